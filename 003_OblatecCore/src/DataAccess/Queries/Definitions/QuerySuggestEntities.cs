@@ -1,0 +1,11 @@
+using Oblatec.Core.DataAccess.Queries.Builders;
+
+namespace Oblatec.Core.DataAccess.Queries.Definitions
+{
+    /// <summary>
+    /// Adds nothing to QueryDefinition.
+    /// </summary>
+    public class QuerySuggestEntities : QueryDefinition
+    {        
+    }
+}

@@ -1,0 +1,13 @@
+namespace Oblatec.Modules.Events
+{
+    public class NotificationEvent
+    {
+        public string RecepientID { get; set; }
+        public bool SendEmail { get; set; }
+        public string EmailSubject { get; set; }
+        public string EmailMessage { get; set; }
+        public bool SendSms { get; set; }
+        public string SmsSubject { get; set; }
+        public string SmsMessage { get; set; }
+    }
+}
