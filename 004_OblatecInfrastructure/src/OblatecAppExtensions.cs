@@ -4,7 +4,6 @@ using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.Settings;
 using Oblatec.Core.Common.Interfaces;
 using JSNLog;
-using Oblatec.Infrastructure.Authorization;
 using Microsoft.Extensions.Logging;
 using Oblatec.Core.DataAccess.Managers;
 using Microsoft.Extensions.DependencyInjection;
@@ -105,7 +104,6 @@ namespace Oblatec.Infrastructure
 
         public static IApplicationBuilder UseOblatecIoCAndDB(this IApplicationBuilder app, ILoggerFactory loggerFactory)
         {
-            app.ApplicationServices.UseRebus();
             var dam = app.ApplicationServices.GetService<IDataAccessManager>();
 
             using (var scope = app.ApplicationServices.CreateScope())

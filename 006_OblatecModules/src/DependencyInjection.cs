@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatec.Core.Common.Interfaces;
-using Oblatec.Core.DataAccess.Dashboards;
 using Oblatec.Core.DataAccess.OData;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Modules.Apps;

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Mvc;
 using Oblatec.Core.Common;
 using Oblatec.Core.Common.Interfaces;
 using Oblatec.Core.Emails;
-using Oblatec.Core.Principal;
 using Oblatec.Modules.Email;
 
 

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Collections.Generic;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 
 namespace Oblatec.Core.DataAccess
 {

@@ -1,19 +1,15 @@
 using System;
 using Oblatec.Core.DataAccess.Adapters;
 using Oblatec.Core.Common;
-using Oblatec.Core.Common.Extensions;
 using Oblatec.Core.Common.Interfaces;
-using Oblatec.Core.DataAccess.Exceptions;
 using Oblatec.Core.DataAccess.Managers;
 using Oblatec.Core.Settings;
 using Oblatec.SciQu.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Modules.Annotations;
 using Oblatec.Web.Infrastructure;
 using Oblatec.Web.Controllers.API;
-using Oblatec.SciTask;
 using System.Linq;
 using Oblatec.Core.DataAccess;
 

@@ -12,7 +12,6 @@ using Oblatec.Core.DataAccess.Entities;
 using Oblatec.Core.DataAccess.Managers;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Core.DataAccess.User;
 using Oblatec.Core.Settings;
 using static Oblatec.Core.Settings.OblatecSettings;
 using Oblatec.Modules.DataUpload.Pipe;

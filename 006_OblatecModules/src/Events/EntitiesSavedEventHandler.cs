@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using Rebus.Bus;
 using Rebus.Handlers;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using System.Linq;
 using Oblatec.Core;
 using System.Collections.Generic;

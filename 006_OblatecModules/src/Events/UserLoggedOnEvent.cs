@@ -6,6 +6,7 @@ using Rebus.Handlers;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 
 namespace Oblatec.Modules.Events
 {

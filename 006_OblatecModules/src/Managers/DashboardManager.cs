@@ -5,7 +5,6 @@ using Oblatec.Core.Common;
 using Oblatec.Core.Common.Interfaces;
 using Oblatec.Core.DataAccess;
 using Oblatec.Core.DataAccess.Managers;
-using Oblatec.Core.DataAccess.User;
 using Oblatec.Modules.Apps;
 using System.Collections.Generic;
 using System.Linq;

@@ -62,7 +62,7 @@ namespace Oblatec.Modules.Managers
         public void SaveToLocalFile(List<DynamicEntity> rows, string filename)
         {
             filename = ResolveLocalPath(filename);
-            File.WriteAllText(filename, JsonConvert.SerializeObject(rows, Formatting.Indented));
+            System.IO.File.WriteAllText(filename, JsonConvert.SerializeObject(rows, Formatting.Indented));
         }
 
         public List<string> GetFiles()
@@ -74,7 +74,7 @@ namespace Oblatec.Modules.Managers
         {
             filename = ResolveLocalPath(filename);
 
-            return JsonConvert.DeserializeObject<List<DynamicEntity>>(File.ReadAllText(filename));
+            return JsonConvert.DeserializeObject<List<DynamicEntity>>(System.IO.File.ReadAllText(filename));
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Core.DataAccess.Queries.Attributes;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel.DataAnnotations;
 

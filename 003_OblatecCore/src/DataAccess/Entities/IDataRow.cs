@@ -1,6 +1,5 @@
 using Oblatec.Core.DataAccess;
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Core.DataAccess.Queries.Attributes;
 using Oblatec.Core.Common.Models;
 
 namespace Oblatec.Core.DataAccess.Entities

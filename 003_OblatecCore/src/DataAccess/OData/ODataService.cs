@@ -80,6 +80,19 @@ namespace Oblatec.Core.DataAccess.OData
                 return new ODataSetPayload() { Name = query.View.Name, Value = qr.Rows };
             }
         }
+
+        /// <summary>
+        /// Atom feeds are OData v3; ODataV3Service serves them.
+        /// </summary>
+        public virtual string GetRootAtomFeed(string hostname)
+        {
+            throw new System.NotSupportedException("Atom feeds are served by ODataV3Service.");
+        }
+
+        public virtual string GetEntitySetAtomFeed(string hostname, string view, IEnumerable<KeyValuePair<string, StringValues>> queryString = null)
+        {
+            throw new System.NotSupportedException("Atom feeds are served by ODataV3Service.");
+        }
     }
 
 }

@@ -54,12 +54,12 @@ namespace Oblatec.Core.DataAccess.OData
         /// </summary>
         public override string GetEntitySetAtomFeed(string hostname, string view, IEnumerable<KeyValuePair<string, StringValues>> queryString = null )
         {
-            var definition = new QueryFromODataURL(_model, view, queryString, useDefaultEdmType:true);
+            var definition = new QueryFromODataURL(_model, view, queryString, true);
             // The feed is built inside the using block because the rows are read while the adapter
             // is still open.
             using (var adapter = _dam.CreateAdapter())
             {
-                var serverQueryResult = adapter.ExecuteQueryDefinition(definition, readOnly: false);
+                var serverQueryResult = adapter.ExecuteQueryDefinition(definition, false);
                 
                 var xml = new StringBuilder();
                 // Escaped once here and reused in both element text and attribute values, so the

@@ -1,5 +1,4 @@
 using Oblatec.Core.Common;
-using Oblatec.Core.DataAccess.Database.Queries.JSON;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -15,7 +15,11 @@ namespace Oblatec.Core.DataAccess.Queries
         {
             Query,
             Insert,
-            Update
+            Update,
+            Unknown,
+            New = Insert,
+            Modified = Update,
+            Updated = Update
         }
 
         public DynamicEntity() : base(StringComparer.OrdinalIgnoreCase)

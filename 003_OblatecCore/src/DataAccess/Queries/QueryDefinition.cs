@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Oblatec.Core.Common;
 using Oblatec.Core.DataAccess.Model;
-using Oblatec.Core.ExpressionParsing;
 using System;
 using System.Collections.Generic;
 using System.Data;

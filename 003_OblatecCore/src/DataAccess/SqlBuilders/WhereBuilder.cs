@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Oblatec.Core.DataAccess.Queries.QueryDefinition;
+using static Oblatec.Core.DataAccess.Queries.QueryDefinition;
 
 namespace Oblatec.Core.DataAccess.SqlBuilders
 {

@@ -1,5 +1,4 @@
 using Oblatec.Modules.DataUpload;
-using Oblatec.Core.DataAccess.Model.StandardEntities;
 
 namespace Oblatec.Modules.Apps.Models
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Oblatec.Modules.DataUpload;
-using Oblatec.Core.DataAccess.Model.StandardEntities;
 
 namespace Oblatec.Modules.Apps.Models
 {

@@ -1,6 +1,5 @@
 using System;
 using Oblatec.Modules.DataUpload;
-using Oblatec.Core.DataAccess.Model.StandardEntities;
 
 namespace Oblatec.Modules.Apps.Models
 {

@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
 using Oblatec.Core;
 using Oblatec.Core.Common;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Utils;
 using Oblatec.Modules.DataUpload.Save;

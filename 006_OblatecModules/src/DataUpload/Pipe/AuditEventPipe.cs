@@ -3,9 +3,8 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Core.DataAccess.Schema;
 using Oblatec.Modules.DataUpload.Save;
 
 namespace Oblatec.Modules.DataUpload.Pipe

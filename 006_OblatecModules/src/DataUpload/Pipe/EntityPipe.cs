@@ -1,6 +1,6 @@
 using Newtonsoft.Json.Linq;
 using Oblatec.Core.DataAccess.Adapters;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using System.Collections.Generic;
 

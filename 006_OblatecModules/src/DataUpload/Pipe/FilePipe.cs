@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Oblatec.Core.Common;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using Table = Oblatec.Core.DataAccess.Model.Datamodel.Table;
 
@@ -30,7 +30,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
         /// </summary>
         private int _idCounter = 0;
 
-        public FilePipe(Save.SaveEntitiesService saveService) : base(saveService)
+        public FilePipe(SaveEntitiesService saveService) : base(saveService)
         {
             _fileTable = _saveService.Model.FindTable("File");
         }

@@ -1,12 +1,8 @@
 using Oblatec.Core.DataAccess;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Core.DataAccess.Session;
-using Oblatec.Core.Logging.Utility;
-using Oblatec.Core.Tools;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
-using Oblatec.Modules.DataUpload.Utility;
 
 namespace Oblatec.Modules.DataUpload.Pipe
 {

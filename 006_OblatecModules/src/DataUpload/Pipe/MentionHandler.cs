@@ -2,7 +2,7 @@ using Newtonsoft.Json.Linq;
 using Oblatec.Core.DataAccess;
 using Oblatec.Core.DataAccess.Adapters;
 using Oblatec.Core.DataAccess.Entities;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using System;
 using System.Collections.Generic;

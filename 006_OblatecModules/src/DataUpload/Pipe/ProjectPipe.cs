@@ -6,8 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblatec.Core.Utils;
-using Oblatec.Core.DataAccess.Model.Datamodel;
-using Oblatec.Core.Permissions;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.Permissions;
 
 namespace Oblatec.Modules.DataUpload.Pipe
 {
@@ -57,7 +57,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
             {
                 _saveService.AddInsertEntity(
                     _saveService.GenerateInsert(new DynamicEntity(multiProjectTable) { { "entityID", entity.ID }, { "projectID", projectID } }, null, true),
-                    isDependency: false);
+                    addToReturn: false);
             }
 
             // Update the original JObject, to include the projectIDs we just parsed.

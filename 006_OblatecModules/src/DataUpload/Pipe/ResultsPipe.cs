@@ -1,5 +1,5 @@
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -76,7 +76,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
                                 { "latestGroup", newRsGroup },
                                 { "eClass", "ResultSet" }
                             },
-                            isDependency: true);
+                            addToReturn: true);
                     else
                         updatedRsEntity["latestGroup"] = newRsGroup;
 

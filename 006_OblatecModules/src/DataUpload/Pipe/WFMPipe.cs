@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 using Oblatec.Core;
 using Oblatec.Core.Common;
 using Oblatec.Core.DataAccess;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Utils;
 
@@ -176,7 +176,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
 
                 _saveService.AddInsertEntity(
                     _saveService.GenerateInsert(new DynamicEntity(stepInputTable) { { "StepID", entity.ID }, { "EntityID", id.Value<string>() }, { "EntityClass", entityClass }, { "SortIndex", sortIndex }, { "Position", position }, { "Type", entityType } }, null, false),
-                    isDependency: false);
+                    addToReturn: false);
             }
         }
     }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Logging;
 using Oblatec.Core.Common;
-using Oblatec.Core.Common.Extension;
 using Oblatec.Core.Common.Interfaces;
 using Oblatec.Core.DataAccess.Adapters;
 using Oblatec.Core.DataAccess.Model;
@@ -93,7 +92,7 @@ namespace Oblatec.Modules.DataUpload.Save
             // For example "!SampleSeq" looks up the sequence with ID "SampleSeq".
             var sequence = value.Substring(1);
             // The sequence ID goes in as a parameter, not into the SQL text.
-            var exist = adapter.ExecuteScalar($"SELECT COUNT(*) FROM Core_Sequence WHERE ID = @id", "@id", sequence) == 1;
+            var exist = System.Convert.ToInt64(adapter.ExecuteScalar($"SELECT COUNT(*) FROM Core_Sequence WHERE ID = @id", "@id", sequence)) == 1;
             if (exist)
             {
                 // Draws exactly one ID from the sequence and replaces the marker with it.

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using Microsoft.Extensions.Logging;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Utils;
 using Oblatec.Modules.DataUpload.Pipe;

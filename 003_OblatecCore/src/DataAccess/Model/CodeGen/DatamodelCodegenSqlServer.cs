@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Oblatec.Core.DataAccess.CodeDom;
 using Oblatec.Core.Utils;
 
 namespace Oblatec.Core.DataAccess.Model.CodeGen

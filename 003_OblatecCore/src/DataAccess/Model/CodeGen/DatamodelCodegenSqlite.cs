@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
-using Oblatec.Core.SimpleUserSystem.Database.Model;
 using Oblatec.Core.Utils;
 using Oblatec.Core.Settings;
 
@@ -393,7 +392,7 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
         /// Order matters: base tables come before audit tables, triggers and sequence rows that
         /// refer to them, views after the tables they select from, and seed rows last.
         /// </summary>
-        public override string InitializeDatabase(Datamodel.Datamodel model)
+        public override string InitializeDatabase(Datamodel model)
         {
             var sql = new StringBuilder();
 

@@ -1,4 +1,3 @@
-using Oblatec.Core.DataAccess.Queries.Builders;
 
 namespace Oblatec.Core.DataAccess.Queries.Definitions
 {

@@ -1,7 +1,7 @@
 using Oblatec.Core.DataAccess;
 using Oblatec.Core.DataAccess.Queries;
 
-namespace Oblatec.Common.Interfaces
+namespace Oblatec.Core.Common.Interfaces
 {
     /// <summary>
     /// Decides whether a changed entity triggers a notification for a subscription and builds it.

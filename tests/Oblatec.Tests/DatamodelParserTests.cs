@@ -1,0 +1,41 @@
+using System.Linq;
+using Oblatec.Core.DataAccess.Model;
+using Xunit;
+
+namespace Oblatec.Tests
+{
+    public class DatamodelParserTests
+    {
+        private const string Description = @"
+GROUP: MD
+  TABLE: User PrimaryEntity
+    Read: All
+    ID: USR 4
+    Description: Users
+  TABLE: Department BasicEntity
+  TABLE: Project PrimaryEntity
+    ID: PRJ
+    Description: Projects
+GROUP: PnS
+  TABLE: Sample PrimaryEntity Project:Multi
+    ID: S 6
+    Description: Samples
+    PosRow INT NOTNULL Default:0
+";
+
+        [Fact]
+        public void PrimaryTableGetsGroupNameSharedColumnsAndProjectTable()
+        {
+            var model = DatamodelParser.Parse(Description);
+
+            var sample = model.FindTable("Sample");
+            Assert.Equal("PnS_Sample", sample.FullName);
+            Assert.True(sample.IDIsGeneratedSequence);
+            Assert.Contains(sample.Columns, c => c.Name == "PosRow" && !c.Database.AllowNull);
+            Assert.Contains(sample.Columns, c => c.Name == "CreatedBy" && c.Database.ForeignKeyTo == "User");
+            var projects = model.FindTable("Sample_Project");
+            Assert.Equal("PnS_Sample_Project", projects.FullName);
+            Assert.Contains(projects.Columns, c => c.Name == "EntityID" && c.Database.IsMasterID);
+        }
+    }
+}
