@@ -90,7 +90,7 @@ namespace Oblatec.Database.Upgrader
 					{
 		                {"Type", ""},
 						{"Report", "Database dynamically upgraded"},
-						{"Content", new Lazy<string>("missing")}
+						{"Content", "missing"}
 					},
 			};
 

@@ -19,11 +19,9 @@ namespace Oblatec.Core.DataAccess
 
         [StringLength(30)]
         [Column(TypeName = "VARCHAR(30)")]
-        [Required]
         public string SubjectClass { get; set; }
         [StringLength(30)]
         [Column(TypeName = "VARCHAR(30)")]
-        [Required]
         public string SubjectID { get; set; }
         public int? SubjectVersion { get; set; }
         [StringLength(30)]

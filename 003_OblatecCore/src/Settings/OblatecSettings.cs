@@ -42,6 +42,10 @@ namespace Oblatec.Core.Settings
             /// DP (by department and project), R (everyone reads) or W (everyone writes).
             /// </summary>
             public string DataAccess { get; set; } = "DP";
+            /// <summary>
+            /// The key that signs and checks the bearer tokens.
+            /// </summary>
+            public string TokenKey { get; set; }
         }
 
         public class FileStorageSettings

@@ -97,9 +97,8 @@ namespace Oblatec.Core.DataAccess.Adapters
                 }
                 if (column.ClrType == "DateTime" && value is string str)
                 {
-                    // A string matching neither date format makes GetDateTimeFromString return
-                    // null, and reading Value on it throws.
-                    return GetDateTimeFromString(str).Value;
+                    // A string matching neither date format, such as an ISO date, is parsed as it is.
+                    return GetDateTimeFromString(str) ?? DateTime.Parse(str, System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             return value;
@@ -168,7 +167,7 @@ namespace Oblatec.Core.DataAccess.Adapters
                 {
                     // The same parameter list is reused, so the version lookup binds @id from it;
                     // this depends on "id" being among the entity's updatable fields.
-                    entity["Version"] = (int)ExecuteScalar("SELECT Version FROM " + entity.Table.FullName + " WHERE id = @id", parameters.ToArray());
+                    entity["Version"] = Convert.ToInt32(ExecuteScalar("SELECT Version FROM " + entity.Table.FullName + " WHERE id = @id", parameters.ToArray()));
                 }
             }
         }

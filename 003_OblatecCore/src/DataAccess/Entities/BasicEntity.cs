@@ -8,7 +8,7 @@ namespace Oblatec.Core.DataAccess.Entities
     /// <summary>
     /// Entity with creation audit only; it has no modified fields to update.
     /// </summary>
-    public class BasicEntity : IBasicEntity
+    public class BasicEntity : IBasicEntity, IDataRow
     {
         [NotMapped]
         public string AccessType { get; set; }

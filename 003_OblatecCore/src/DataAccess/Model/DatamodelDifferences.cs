@@ -87,7 +87,7 @@ namespace Oblatec.Core.DataAccess.Model
                     if (!expectedColumn.Database.AllowNull
                         && string.IsNullOrEmpty(expectedColumn.Database.UpgradeDefaultValue)
                         && string.IsNullOrEmpty(expectedColumn.DefaultValue)
-                        && ((_adapter != null && (int)_adapter.ExecuteScalar("SELECT COUNT(*) FROM " + expectedColumn.Table.FullName) > 0)
+                        && ((_adapter != null && Convert.ToInt64(_adapter.ExecuteScalar("SELECT COUNT(*) FROM " + expectedColumn.Table.FullName)) > 0)
                                 || _adapter == null))
                     {
                         Errors.Add("New NOT NULL columns must set a Default or UpgradeDefault value in "
@@ -165,7 +165,7 @@ namespace Oblatec.Core.DataAccess.Model
                         {
                             if (actualType.EndsWith("VARCHAR")
                                 && (expectedType == "CHAR" || expectedType == "NCHAR")
-                                && (_adapter == null || (int)_adapter.ExecuteScalar("SELECT COUNT(*) FROM " + expectedColumn.Table.FullName) > 0))
+                                && (_adapter == null || Convert.ToInt64(_adapter.ExecuteScalar("SELECT COUNT(*) FROM " + expectedColumn.Table.FullName)) > 0))
                             {
                                 Errors.Add("Cannot change from VARCHAR to CHAR, because table is not empty: column: " + expectedColumn.Name
                                            + " in table: " + expectedColumn.Table.FullName);

@@ -162,15 +162,18 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
             foreach (var table in tables.Where(t => t.DoAudit))
             {
                 // Only non-read-only columns are written by the triggers; the update trigger
-                // records the new values, as the insert trigger does.
+                // records the new values, as the insert trigger does. Existing triggers are
+                // replaced, so columns added since are audited too.
                 var columns = table.Columns.Where(c => !c.ReadOnly);
 
-                sql.AppendLine($"CREATE TRIGGER IF NOT EXISTS {table.FullName}_Insert AFTER INSERT ON {table.FullName} BEGIN");
+                sql.AppendLine($"DROP TRIGGER IF EXISTS {table.FullName}_Insert;");
+                sql.AppendLine($"CREATE TRIGGER {table.FullName}_Insert AFTER INSERT ON {table.FullName} BEGIN");
                 sql.AppendLine($"INSERT INTO _Audit_{table.FullName} (AuditOP, {string.Join(", ", columns.Select(c => c.Name))})");
                 sql.AppendLine($"VALUES ('I', {string.Join(", ", columns.Select(c => "new." + c.Name))});");
                 sql.AppendLine("END;");
 
-                sql.AppendLine($"CREATE TRIGGER IF NOT EXISTS {table.FullName}_Update AFTER UPDATE ON {table.FullName} BEGIN");
+                sql.AppendLine($"DROP TRIGGER IF EXISTS {table.FullName}_Update;");
+                sql.AppendLine($"CREATE TRIGGER {table.FullName}_Update AFTER UPDATE ON {table.FullName} BEGIN");
                 sql.AppendLine($"INSERT INTO _Audit_{table.FullName} (AuditOP, {string.Join(", ", columns.Select(c => c.Name))})");
                 sql.AppendLine($"VALUES ('U', {string.Join(", ", columns.Select(c => "new." + c.Name))});");
                 sql.AppendLine("END;");
@@ -329,7 +332,9 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
 
             // SQLite's ALTER TABLE cannot change a column's type, nullability or default, so the
             // table is renamed, recreated from the model, refilled from the copy, and the copy
-            // dropped.
+            // dropped. The legacy rename leaves the views pointing at the table's name, and the
+            // triggers, dropped with the copy, are created again at the end.
+            sql.AppendLine("PRAGMA legacy_alter_table = ON;");
             sql.AppendLine($"ALTER TABLE {column.Table.FullName} RENAME TO tmp_{column.Table.FullName};");
             sql.AppendLine(GenerateTables(new List<Table> { column.Table }));          
             // A column going from nullable to NOT NULL would make the copy below fail on existing
@@ -360,6 +365,7 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
                 sql.AppendLine($"INSERT INTO {column.Table.FullName}({columnNamesString})SELECT {columnNamesString} FROM tmp_{column.Table.FullName};");
                 sql.AppendLine($"DROP TABLE tmp_{column.Table.FullName};");
             }
+            sql.AppendLine(GenerateAuditTriggers(new List<Table> { column.Table }));
         }
 
         public override string UpsertSequences(IEnumerable<Table> tables)

@@ -1,0 +1,75 @@
+using System.Linq;
+using Oblatec.Core.DataAccess.Adapters;
+using Oblatec.Core.DataAccess.Model;
+using Oblatec.Core.DataAccess.Model.CodeGen;
+using Oblatec.Core.Settings;
+using Oblatec.Infrastructure.Authentication;
+
+namespace Oblatec.Database.Upgrader.Commands
+{
+    /// <summary>
+    /// Brings the database to the model: an empty database is initialised by the code generator of
+    /// its DBMS, an existing one is compared with the model and upgraded by DynamicUpgrade, which
+    /// records its AuditEvent rows; the views are then recreated.
+    /// </summary>
+    public class UpgradeCommand
+    {
+        private readonly Options _options;
+
+        public UpgradeCommand(Options options)
+        {
+            _options = options;
+        }
+
+        public DatamodelDifferences Differences { get; private set; }
+
+        public void Execute()
+        {
+            var settings = new OblatecSettings
+            {
+                ConnectionString = _options.ConnectionString,
+                Database = { DBMS = _options.DBMS },
+                Instance = { URIBase = _options.URIBase }
+            };
+            var accessor = new CurrentUserAccessor();
+
+            IDatabaseAdapter adapter;
+            IDatamodelCodegenDatabase codegen;
+            if (_options.DBMS == "SQLSERVER")
+            {
+                adapter = new SqlServerAdapter(settings, _options.Model, accessor);
+                codegen = new DatamodelCodegenSqlServer(settings);
+            }
+            else
+            {
+                adapter = new SqliteAdapter(settings, _options.Model, accessor);
+                codegen = new DatamodelCodegenSqlite(settings);
+            }
+
+            using (adapter)
+            {
+                var actual = adapter.LoadDatabaseTables();
+                if (!actual.Tables.Any())
+                {
+                    Run(adapter, codegen.InitializeDatabase(_options.Model));
+                    return;
+                }
+
+                Differences = new DatamodelDifferences(_options.Model, actual, _options.DBMS, adapter);
+                if (Differences.AreCompatible || _options.DryRun)
+                    return;
+
+                new DynamicUpgrade(adapter, codegen, Differences, _options.Model).Execute();
+                if (!_options.SkipViews)
+                    Run(adapter, codegen.GenerateViews(_options.Model.Views));
+            }
+        }
+
+        private void Run(IDatabaseAdapter adapter, string sql)
+        {
+            if (!string.IsNullOrEmpty(_options.ScriptFile))
+                System.IO.File.AppendAllText(_options.ScriptFile, sql);
+            adapter.ExecuteMultiStatementSql(sql);
+        }
+    }
+}

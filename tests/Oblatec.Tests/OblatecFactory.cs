@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatec.Core.Common.Interfaces;
+using Oblatec.Core.Common.Models;
+using Oblatec.Core.DataAccess.Managers;
+using Oblatec.Web;
+
+namespace Oblatec.Tests
+{
+    /// <summary>
+    /// The program as it starts in Development, on a database file of its own.
+    /// </summary>
+    public class OblatecFactory : WebApplicationFactory<Program>
+    {
+        public string DatabaseFile { get; } = Path.Combine(Path.GetTempPath(), "oblatec-test-" + Guid.NewGuid().ToString("N") + ".db");
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.UseEnvironment("Development");
+            builder.UseSetting("Oblatec:ConnectionString", "Data Source=" + DatabaseFile);
+            builder.UseSetting("Oblatec:DDLConnectionString", "Data Source=" + DatabaseFile);
+        }
+
+        /// <summary>
+        /// A scope whose current user is the seeded user with this ID.
+        /// </summary>
+        public IServiceScope ScopeAs(string userID)
+        {
+            var scope = Services.CreateScope();
+            var users = scope.ServiceProvider.GetRequiredService<IOblatecUserManager>();
+            scope.ServiceProvider.GetRequiredService<ICurrentUserAccessor>().CurrentUser = new CurrentUser(users.Find(userID));
+            return scope;
+        }
+
+        public IDataAccessManager Dam => Services.GetRequiredService<IDataAccessManager>();
+    }
+}
