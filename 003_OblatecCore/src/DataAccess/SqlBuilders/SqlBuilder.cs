@@ -74,8 +74,10 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
             // If audit is enabled, we first select the source row and put it into the AuditEvent table
             // We need to do this as a multi-statement SQL, and so each SQL on its own line so they can be split client side
+            // The copy records the deletion in the Modified columns, which only updateable tables
+            // have.
             var sql = new StringBuilder();
-            if (table.DoAudit)
+            if (table.DoAudit && table.IsUpdateable)
             {
                 // Columns starting with Modified are left out of the copy placed in the audit
                 // record.

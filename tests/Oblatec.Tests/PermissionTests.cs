@@ -1,0 +1,86 @@
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Oblatec.Core.Common.Interfaces;
+using Oblatec.Core.DataAccess;
+using Xunit;
+using Task = System.Threading.Tasks.Task;
+
+namespace Oblatec.Tests
+{
+    public class PermissionTests : IClassFixture<OblatecFactory>
+    {
+        private const string Admin = "seed-admin@oblatec.example";
+        private const string User = "seed-user@oblatec.example";
+        private readonly OblatecFactory _factory;
+
+        public PermissionTests(OblatecFactory factory)
+        {
+            _factory = factory;
+        }
+
+        [Fact]
+        public async Task AdminGetsThePermissionListOthersAreRefused()
+        {
+            var admin = await _factory.CreateClient().SignedInAs(Admin);
+            var list = JArray.Parse(await admin.GetStringAsync("/api/permission"));
+            Assert.Equal("Project.Create", list[0].Value<string>("id"));
+
+            var user = await _factory.CreateClient().SignedInAs(User);
+            Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/api/permission")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _factory.CreateClient().GetAsync("/api/permission")).StatusCode);
+        }
+
+        [Fact]
+        public async Task ATokenInTheCookieSignsIn()
+        {
+            var client = _factory.CreateClient();
+            var request = new HttpRequestMessage(HttpMethod.Get, "/api/permission");
+            request.Headers.Add("Cookie", "access_token=" + await client.TokenFor(Admin));
+            Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(request)).StatusCode);
+        }
+
+        [Fact]
+        public async Task AnApiKeyIsKeptAsAHashAndSignsInItsUserForItsScope()
+        {
+            string key;
+            using (var scope = _factory.ScopeAs("ADMIN"))
+            {
+                var keys = scope.ServiceProvider.GetRequiredService<IApiKeyManager>();
+                key = keys.AddKey(new ApiKey { Name = "sync", Scope = "sync" });
+                Assert.Equal("ADMIN", keys.GetUserForKey(key, "sync").ID);
+                Assert.Null(keys.GetUserForKey(key, "other"));
+                Assert.DoesNotContain(keys.GetAllKeys(), k => k.Hash == key);
+            }
+
+            var client = _factory.CreateClient();
+            client.DefaultRequestHeaders.Add("X-API-Key", key);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/permission")).StatusCode);
+        }
+
+        [Fact]
+        public async Task DeletingAPermissionRowTakesItFromTheRoleHolders()
+        {
+            var users = _factory.Services.GetRequiredService<IOblatecUserManager>();
+            using (var db = _factory.Dam.CreateEFContext())
+            {
+                db.PermissionMatrix.Add(new PermissionMatrix { ID = "PMTEST", UserRoleID = "Creator", PermissionID = "Project.Create" });
+                db.RoleAccessMatrix.Add(new RoleAccessMatrix { Role = "Creator", UserID = "USER2" });
+                db.SaveChanges();
+            }
+            users.Refresh("USER2");
+            Assert.Contains("Project.Create", users.Find("USER2").Permissions);
+
+            var admin = await _factory.CreateClient().SignedInAs(Admin);
+            var deleted = await admin.DeleteAsync("/api/permission/PMTEST");
+            Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+
+            Assert.Empty(users.Find("USER2").Permissions);
+            using (var db = _factory.Dam.CreateEFContext())
+                Assert.False(db.PermissionMatrix.Any(p => p.ID == "PMTEST"));
+        }
+    }
+}
