@@ -21,7 +21,7 @@ namespace Oblatec.Infrastructure
 
         public byte[] GenerateFromHtml(string html, string watermark = "", bool landscape = false)
         {
-            var inputFilePath = DateTimeOffset.Now.ToUnixTimeSeconds().ToString() + ".html";
+            var inputFilePath = Guid.NewGuid().ToString("N") + ".html";
             var tempFilePath = "../PdfGeneratorService/temp/"+ inputFilePath;
             File.AppendAllText(tempFilePath, html);
 

@@ -17,6 +17,20 @@ namespace Oblatec.Tests
     {
         public string DatabaseFile { get; } = Path.Combine(Path.GetTempPath(), "oblatec-test-" + Guid.NewGuid().ToString("N") + ".db");
 
+        /// <summary>
+        /// The program starts in its start folder, from which its relative paths
+        /// (../PdfGeneratorService) resolve.
+        /// </summary>
+        static OblatecFactory()
+        {
+            var folder = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(folder.FullName, "008_OblatecWeb")))
+                folder = folder.Parent;
+            var start = Path.Combine(folder.FullName, "008_OblatecWeb");
+            Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_OBLATEC_WEB", start);
+            Directory.SetCurrentDirectory(start);
+        }
+
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
             builder.UseEnvironment("Development");
