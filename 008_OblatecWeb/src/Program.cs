@@ -53,6 +53,7 @@ namespace Oblatec.Web
             services.AddSingleton<IApiKeyHasher, ApiKeyHasher>();
             services.AddScoped<SettingsRepository>();
             services.AddScoped<SeedService>();
+            services.AddScoped<IAuthenticator, Authenticator>();
             services.AddMemoryCache();
             services.AddApplicationInsightsTelemetry(builder.Configuration);
 

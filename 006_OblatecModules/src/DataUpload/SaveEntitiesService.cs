@@ -155,6 +155,8 @@ namespace Oblatec.Modules.DataUpload
             finally
             {
                 _db?.Dispose();
+                _db = null;
+                _fileManager = null;
             }
 
             return _entities;
@@ -523,7 +525,7 @@ namespace Oblatec.Modules.DataUpload
                     && jValue.Value<string>().StartsWith("?"))
                 {
                     // Query
-                    var alias = "#" + column.Name + _idCounter;
+                    var alias = "#" + column.Name + _idCounter++;
                     _lookups.Add(alias, new DynamicEntity(Model.FindTable(column.Database.ForeignKeyTo)) { { "Name", jValue.Value<string>().Substring(1) } });
                     entity.Add(fieldName, alias);
                 }

@@ -81,15 +81,16 @@ namespace Oblatec.Modules.DataUpload.Pipe
         public override void CheckUpdatePermissions(Table table, DynamicEntity dbEntity, JObject json)
         {
             CheckSingleAccess(table, json, dbEntity);
-            CheckMultiAccess(table, json);
+            CheckMultiAccess(table, json, dbEntity);
         }
 
         private void CheckMultiAccess(Table table, JObject json, DynamicEntity dbEntity = null)
         {
-            if (!((View)table).ProjectAssocation.Equals("Multiple", StringComparison.OrdinalIgnoreCase))
+            if (!((View)table).ProjectAssocation.Equals("Multi", StringComparison.OrdinalIgnoreCase))
                 return;
 
-            IEnumerable<string> newProjectIDs = json.ValuesIC<string>("projectIDs");
+            // An edit without projectIDs keeps the entity's projects.
+            IEnumerable<string> newProjectIDs = json.ValuesIC<string>("projectIDs") ?? dbEntity?.Value<List<string>>("projectIDs") ?? new List<string>();
             if (dbEntity != null) // If this is an EDIT.
             {
                 var oldProjectIDs = dbEntity.Value<List<string>>("projectIDs");

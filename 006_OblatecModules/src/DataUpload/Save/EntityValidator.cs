@@ -58,8 +58,9 @@ namespace Oblatec.Modules.DataUpload.Save
             if(!_cachedTableNotRecognizedColumns.TryGetValue(entity.Table.FullName, out var fieldNames))
             {
                 // "eClass" is excluded because it names the entity class and is not a table
-                // column.
-                fieldNames = entity.Select(k => k.Key).Where(k => k != "eClass").ToList();
+                // column, and "projectIDs", which ProjectPipe keeps on the entity, because the
+                // link table holds them.
+                fieldNames = entity.Select(k => k.Key).Where(k => k != "eClass" && k != "projectIDs").ToList();
                 _cachedTableNotRecognizedColumns.Add(entity.Table.FullName, fieldNames);
             }
 

@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Oblatec.Core.Common;
+using Oblatec.Modules.DataUpload;
+using Xunit;
+
+namespace Oblatec.Tests
+{
+    public class SaveEntitiesTests : IClassFixture<OblatecFactory>
+    {
+        private readonly OblatecFactory _factory;
+
+        public SaveEntitiesTests(OblatecFactory factory)
+        {
+            _factory = factory;
+            _factory.CreateClient();
+        }
+
+        private JArray Save(string json, string user = "USER")
+        {
+            using var scope = _factory.ScopeAs(user);
+            var saved = scope.ServiceProvider.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(json));
+            return JArray.FromObject(saved);
+        }
+
+        private JObject Fetch(string id, string eClass, string user = "USER")
+        {
+            using var scope = _factory.ScopeAs(user);
+            using var adapter = _factory.Dam.CreateAdapter();
+            return JObject.FromObject(adapter.FetchEntity(id, eClass, true));
+        }
+
+        private object Scalar(string sql, string id)
+        {
+            using var adapter = _factory.Dam.CreateAdapter();
+            return adapter.ExecuteScalar(sql, "@id", id);
+        }
+
+        /// <summary>
+        /// A project owned by USER, so that USER may write entities of it.
+        /// </summary>
+        private string Project()
+        {
+            var project = Save(@"{ ""entities"": [ { ""eClass"": ""Project"", ""name"": ""Project " + Guid.NewGuid() + @""", ""userID"": ""USER"" } ] }", "ADMIN");
+            return project[0].Value<string>("ID");
+        }
+
+        [Fact]
+        public void ABatchWithAliasesNotesAndAuditEventsSavesAndUpdatesByVersion()
+        {
+            var project = Project();
+            var saved = Save(@"{ ""entities"": [
+                { ""eClass"": ""Plate"", ""id"": ""#p1"", ""name"": ""Plate A"", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12 },
+                { ""eClass"": ""Sample"", ""id"": ""#s1"", ""name"": ""Sample A1"", ""plateID"": ""#p1"", ""format"": ""Well"", ""posRow"": 1, ""posCol"": 1,
+                  ""notes"": [ { ""content"": ""drawn 09:00"" } ] },
+                { ""eClass"": ""Sample"", ""id"": ""#s2"", ""name"": ""Sample A2"", ""plateID"": ""#p1"", ""format"": ""Well"", ""posRow"": 1, ""posCol"": 2 },
+                { ""eClass"": ""Experiment"", ""id"": ""#e1"", ""name"": ""Experiment A"", ""projectIDs"": [ """ + project + @""" ], ""auditEvents"": [ { ""report"": ""started"" } ] }
+            ] }");
+
+            var plate = saved.First(e => e.Value<string>("idAlias") == "#p1").Value<string>("ID");
+            var sample = saved.First(e => e.Value<string>("idAlias") == "#s1").Value<string>("ID");
+            var experiment = saved.First(e => e.Value<string>("idAlias") == "#e1").Value<string>("ID");
+            Assert.Equal("S" + plate.Substring(1) + "A01", sample);
+            var fetched = Fetch(sample, "Sample");
+            Assert.Equal("USER", fetched.Value<string>("createdBy") ?? fetched.Value<string>("CreatedBy"));
+            Assert.Equal("drawn 09:00", Scalar("SELECT Content FROM Core_Note WHERE SubjectClass = 'Sample' AND SubjectID = @id", sample));
+            Assert.Equal("started", Scalar("SELECT Report FROM Log_AuditEvent WHERE SubjectClass = 'Experiment' AND SubjectID = @id", experiment));
+
+            var version = Fetch(experiment, "Experiment").Value<int>("version");
+            Save(@"{ ""entities"": [ { ""eClass"": ""Experiment"", ""id"": """ + experiment + @""", ""version"": " + version + @", ""status"": ""InProgress"" } ] }");
+            Assert.Equal("InProgress", Fetch(experiment, "Experiment").Value<string>("status"));
+            var stale = Assert.Throws<UserMessageException>(() => Save(@"{ ""entities"": [ { ""eClass"": ""Experiment"", ""id"": """ + experiment + @""", ""version"": " + version + @", ""status"": ""Planned"" } ] }"));
+            Assert.Equal(ErrorCode.OptimisticConcurrencyFailure, stale.Code);
+        }
+
+        [Fact]
+        public void AnImageInsideHtmlBecomesAFileThatTheFieldLinks()
+        {
+            var png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
+            var saved = Save(@"{ ""entities"": [ { ""eClass"": ""Note"", ""name"": ""Note with image"", ""subjectClass"": ""Project"", ""subjectID"": """ + Project() + @""",
+                ""content"": ""<p>see <img src=\""data:image/png;base64," + png + @"\""></p>"" } ] }");
+
+            var content = (string)Scalar("SELECT Content FROM Core_Note WHERE ID = @id", saved.First(e => e.Value<string>("eClass") == "Note").Value<string>("ID"));
+            var fileID = System.Text.RegularExpressions.Regex.Match(content, "/api/file/(\\w+)").Groups[1].Value;
+            Assert.DoesNotContain("base64", content);
+            using var scope = _factory.ScopeAs("USER");
+            var file = new Oblatec.Modules.Files.FileManager(_factory.Dam.CreateEFContext(), scope.ServiceProvider.GetRequiredService<Oblatec.Core.Settings.OblatecSettings>().FileStorage, _factory.Dam).Get(fileID);
+            Assert.Equal(Convert.FromBase64String(png), file.Content);
+            Assert.Equal("image/png", file.MediaType);
+        }
+
+        [Fact]
+        public void AnApprovalIsCompletedOnlyWithAValidSignatureCode()
+        {
+            var approval = Save(@"{ ""entities"": [ { ""eClass"": ""Approval"", ""name"": ""Approval " + Guid.NewGuid() + @""", ""status"": ""Pending"" } ] }")[0].Value<string>("ID");
+            string Complete(string code) => @"{ ""entities"": [ { ""eClass"": ""Approval"", ""id"": """ + approval + @""", ""version"": 0, ""status"": ""Completed"", ""signature"": { ""code"": """ + code + @""", ""role"": ""Approver"" } } ] }";
+
+            var wrong = Assert.Throws<UserMessageException>(() => Save(Complete("000000")));
+            Assert.Equal(ErrorCode.InvalidPasswordProvided, wrong.Code);
+            Assert.Throws<UserMessageException>(() => Save(@"{ ""entities"": [ { ""eClass"": ""Approval"", ""id"": """ + approval + @""", ""version"": 0, ""status"": ""Completed"" } ] }"));
+
+            string pin;
+            using (var scope = _factory.ScopeAs("USER"))
+                pin = scope.ServiceProvider.GetRequiredService<Oblatec.Core.Common.Interfaces.IAuthenticator>().GetPIN("USER");
+            Save(Complete(pin));
+            Assert.Equal("Completed", Fetch(approval, "Approval").Value<string>("status"));
+            Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WFM_ApprovalSignature WHERE ApprovalID = @id", approval)));
+        }
+
+        [Fact]
+        public void AnEntityWithoutEClassIsRefused()
+        {
+            var error = Assert.Throws<UserMessageException>(() => Save(@"{ ""entities"": [ { ""name"": ""x"" } ] }"));
+            Assert.Equal(ErrorCode.BadData, error.Code);
+        }
+    }
+}
