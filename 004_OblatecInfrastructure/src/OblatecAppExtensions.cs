@@ -33,6 +33,7 @@ namespace Oblatec.Infrastructure
             var emailManager = new EmailManager(dam, userManager, db, settings);
             var listener = new EmailLocalListener(address, settings, emailManager, currentUserAccessor);
             listener.Start(5000);
+            app.Properties[nameof(EmailLocalListener)] = listener;
 
             return app;
         }

@@ -99,6 +99,8 @@ namespace Oblatec.Web
             var loggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
             app.UseOblatecLogging(loggerFactory, builder.Configuration["Logging:LogLevel:Default"]);
             app.UseOblatecIoCAndDB(loggerFactory);
+            if (!string.IsNullOrEmpty(settings.Mail.ImapServer))
+                app.UseEmailListener(settings.Mail.ListenerAddress);
             app.UseRouting();
             app.UseOblatecAuthentication();
             app.UseSdkCheck();

@@ -38,7 +38,7 @@ namespace Oblatec.Core.Emails
 				f.CopyTo(memoryStream);
 				byte[] content = memoryStream.ToArray();
 				if (f.Name == "attachment") attachments.Add(new Tuple<string, byte[]>(f.FileName, content));
-				if (f.Name == "inline") inlines.Add(new Tuple<string, byte[]>(f.FileName, content));
+				if (f.Name == "inline") inlines.Add(new Tuple<string, byte[]>($"{f.FileName}, {f.ContentType}", content));
 			}
             var email = new EmailObject
             {

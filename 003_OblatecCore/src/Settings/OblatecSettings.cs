@@ -69,6 +69,10 @@ namespace Oblatec.Core.Settings
             public int ImapPort { get; set; }
             public string Username { get; set; }
             public string Password { get; set; }
+            /// <summary>
+            /// The address whose mails the listener takes from the inbox.
+            /// </summary>
+            public string ListenerAddress { get; set; }
         }
     }
 }

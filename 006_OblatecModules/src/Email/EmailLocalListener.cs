@@ -17,31 +17,45 @@ namespace Oblatec.Modules.Email
             _settings = settings;
         }
 
+        private Timer _timer;
+
+        /// <summary>
+        /// The timer is kept, so polling goes on for as long as the listener lives.
+        /// </summary>
         public void Start(int period = 5000)
         {
-            new System.Threading.Timer(Poll, null, 0, period);
+            _timer = new System.Threading.Timer(Poll, null, 0, period);
         }
 
 
         public void Poll(object state)
         {
-            using (Oblatec.Core.Emails.EmailFetcher fetcher = new Core.Emails.EmailFetcher(_settings.Mail))
+            // A poll that fails, for example while the server is away, is logged and the next
+            // one tries again.
+            try
             {
-                fetcher.AddRule(_address);
-                var mails = fetcher.FetchMails();
-
-                foreach(var mail in mails)
+                using (Oblatec.Core.Emails.EmailFetcher fetcher = new Core.Emails.EmailFetcher(_settings.Mail))
                 {
-                    try
-                    {
-                        _handler.HandleEmail(Core.Emails.EmailCreator.CreateFromMimeMessage(mail.MimeMessage));
-                        fetcher.MoveToHandled(mail);
-                    } catch
-                    {
-                        fetcher.MoveToErrors(mail);
-                    }
-                }
+                    fetcher.AddRule(_address);
+                    var mails = fetcher.FetchMails();
 
+                    foreach(var mail in mails)
+                    {
+                        try
+                        {
+                            _handler.HandleEmail(Core.Emails.EmailCreator.CreateFromMimeMessage(mail.MimeMessage));
+                            fetcher.MoveToHandled(mail);
+                        } catch
+                        {
+                            fetcher.MoveToErrors(mail);
+                        }
+                    }
+
+                }
+            }
+            catch (System.Exception e)
+            {
+                System.Diagnostics.Trace.TraceError("E-mail poll failed: " + e.Message);
             }
         }
     }

@@ -138,6 +138,8 @@ namespace Oblatec.Modules.Email
 
         public MessageThread FindMessageThread(string threadID)
         {
+            // IDs are stored upper-case, and the thread ID is read from the lower-cased body.
+            threadID = threadID?.ToUpperInvariant();
             using (var context = _dam.CreateEFContext())
             {
                 var thread = context.MessageThreads.FirstOrDefault(mt => mt.ID == threadID);
