@@ -36,7 +36,14 @@ namespace Oblatec.Tests
             builder.UseEnvironment("Development");
             builder.UseSetting("Oblatec:ConnectionString", "Data Source=" + DatabaseFile);
             builder.UseSetting("Oblatec:DDLConnectionString", "Data Source=" + DatabaseFile);
+            foreach (var setting in Settings)
+                builder.UseSetting(setting.Key, setting.Value);
         }
+
+        /// <summary>
+        /// Settings over those of appsettings.json.
+        /// </summary>
+        public System.Collections.Generic.Dictionary<string, string> Settings { get; } = new System.Collections.Generic.Dictionary<string, string>();
 
         /// <summary>
         /// A scope whose current user is the seeded user with this ID.
