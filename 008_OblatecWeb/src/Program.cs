@@ -40,7 +40,7 @@ namespace Oblatec.Web
             var settings = builder.Configuration.GetSection("Oblatec").Get<OblatecSettings>();
             var currentUserAccessor = new CurrentUserAccessor();
             services.AddSingleton(settings);
-            services.AddSingleton(DatamodelLoader.Load(settings));
+            services.AddSingleton(DatamodelLoader.Load(settings, ("Oblatec.SciQu.datamodel", "Val")));
             services.AddSingleton<ICurrentUserAccessor>(currentUserAccessor);
             if (settings.Database.DBMS == "SQLSERVER")
                 services.AddSingleton<IDataAccessManager, SqlServerDataAccessManager>();

@@ -40,7 +40,7 @@ namespace Oblatec.SciQu.Controllers
         }
 
         #region MESSAGES
-        [HttpPost]
+        [HttpPost("MarkDecision")]
         public ActionResult MarkDecision([FromBody]MarkMessageRequest request)
         {
             var message = _db.Messages.Single(m => m.ID == request.MessageID); 
@@ -53,7 +53,7 @@ namespace Oblatec.SciQu.Controllers
             return Json(true);
         }
 
-        [HttpPost]
+        [HttpPost("ResolveThread")]
         public ActionResult ResolveThread([FromBody]MarkThreadRequest request)
         {
             var thread = _db.MessageThreads.Single(t => t.ID == request.ThreadID);
@@ -63,7 +63,7 @@ namespace Oblatec.SciQu.Controllers
             return Json(true);
         }
 
-        [HttpPost]
+        [HttpPost("ReopenThread")]
         public ActionResult ReopenThread([FromBody]MarkThreadRequest request)
         {
             var thread = _db.MessageThreads.Single(t => t.ID == request.ThreadID);

@@ -5,14 +5,17 @@ using Oblatec.Core.Settings;
 namespace Oblatec.Core.DataAccess.Model
 {
     /// <summary>
-    /// Builds the program's model: the core description shipped with this part, then the views of
-    /// DBViews*, parsed against it. Views that select from other views come after them.
+    /// Builds the program's model: the core description shipped with this part, the tables of the
+    /// apps' descriptions under their app prefixes, then the views of DBViews*, parsed against
+    /// it. Views that select from other views come after them.
     /// </summary>
     public static class DatamodelLoader
     {
-        public static Datamodel Load(OblatecSettings settings)
+        public static Datamodel Load(OblatecSettings settings, params (string Resource, string AppPrefix)[] apps)
         {
             var model = DatamodelParser.Parse(ReadResource("Oblatec.Core.datamodel"));
+            foreach (var app in apps)
+                model.Tables.AddRange(DatamodelParser.Parse(ReadResource(app.Resource), model, app.AppPrefix).Tables);
 
             foreach (var views in new[]
             {
