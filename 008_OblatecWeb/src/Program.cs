@@ -18,12 +18,15 @@ using Oblatec.Core.Settings;
 using Oblatec.Core.Utils;
 using Oblatec.Infrastructure;
 using Oblatec.Infrastructure.Authentication;
+using Oblatec.Infrastructure.Email;
 using Oblatec.Infrastructure.Events;
 using Oblatec.Infrastructure.Identity;
 using Oblatec.Modules;
 using Oblatec.Modules.Events;
 using Oblatec.Modules.Managers;
+using Oblatec.Modules.Notifications;
 using Oblatec.Stubs.SignIn;
+using Oblatec.Stubs.Sms;
 using Rebus.Config;
 using Rebus.Transport.InMem;
 
@@ -47,8 +50,18 @@ namespace Oblatec.Web
             else
                 services.AddSingleton<IDataAccessManager, SqliteDataAccessManager>();
             services.AddSingleton<IEventBus, RebusEventBus>();
-            services.AddRebus(configure => configure.Transport(t => t.UseInMemoryTransport(new InMemNetwork(), "oblatec")));
+            services.AddRebus(configure => configure
+                .Transport(t => t.UseInMemoryTransport(new InMemNetwork(), "oblatec"))
+                .Serialization(s => s.Register(_ => new NewtonsoftMessageSerializer())));
             services.AddRebusHandler<UserLoggedOnHandler>();
+            services.AddRebusHandler<EntitiesSavedEventHandler>();
+            services.AddRebusHandler<EntityUpdateEventHandler>();
+            services.AddRebusHandler<NotificationEventHandler>();
+            services.AddScoped<SubscriptionManager>();
+            services.AddSingleton<ISubscriptionTypeHandler, NewRequestInInboxHandler>();
+            services.AddSingleton<IEmailSender, SmtpEmailSender>();
+            services.AddSingleton<ISmsSender, OutboxSmsSender>();
+            services.AddSignalR().AddNewtonsoftJsonProtocol();
             services.AddSingleton<IOblatecUserManager, OblatecUserManager>();
             services.AddSingleton<IApiKeyHasher, ApiKeyHasher>();
             services.AddScoped<SettingsRepository>();
@@ -106,6 +119,7 @@ namespace Oblatec.Web
             app.UseSdkCheck();
             app.MapControllers();
             app.MapSignInStandIn();
+            app.MapHub<NotificationHub>("/hubs/notifications");
             app.Run();
         }
     }

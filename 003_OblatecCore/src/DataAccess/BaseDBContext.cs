@@ -8,6 +8,7 @@ using Oblatec.Core.Common.Models;
 using Oblatec.Core.Common.Interfaces;
 using Oblatec.Core.DataAccess.Entities;
 using Oblatec.Core.Utils;
+using Oblatec.Modules.Events;
 
 namespace Oblatec.Core.DataAccess {
 
@@ -118,7 +119,23 @@ namespace Oblatec.Core.DataAccess {
                 AddRow(row);
         }
 
+        /// <summary>
+        /// Every saved entity whose status changed is reported on the bus as an EntityUpdateEvent,
+        /// with its status before and after.
+        /// </summary>
         public override int SaveChanges()
+        {
+            var statusChanges = ChangeTracker.Entries<PrimaryEntity>()
+                .Where(e => e.State == EntityState.Modified && e.Property(x => x.Status).IsModified)
+                .Select(e => new EntityUpdateEvent { Entity = e.Entity, StatusBefore = (string)e.Property(x => x.Status).OriginalValue, StatusAfter = e.Entity.Status })
+                .ToList();
+            var saved = SaveRows();
+            foreach (var statusChange in statusChanges)
+                _bus?.SendAsync(statusChange).GetAwaiter().GetResult();
+            return saved;
+        }
+
+        private int SaveRows()
         {
             foreach (var entry in this.ChangeTracker.Entries())
             {

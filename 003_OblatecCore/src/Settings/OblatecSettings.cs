@@ -73,6 +73,12 @@ namespace Oblatec.Core.Settings
             /// The address whose mails the listener takes from the inbox.
             /// </summary>
             public string ListenerAddress { get; set; }
+            public string SmtpServer { get; set; }
+            public int SmtpPort { get; set; }
+            /// <summary>
+            /// The sender of the program's e-mail.
+            /// </summary>
+            public string From { get; set; }
         }
     }
 }
