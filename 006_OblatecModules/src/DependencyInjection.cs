@@ -39,6 +39,7 @@ namespace Oblatec.Modules
             services.AddScoped<AppManager>();
             services.AddScoped<DashboardManager>();
             services.AddScoped<IODataService, ODataService>();
+            services.AddScoped<ODataV3Service>();
             services.AddScoped<IApiKeyManager, ApiKeyManager>();
             return services;
         }

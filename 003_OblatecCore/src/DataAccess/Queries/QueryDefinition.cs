@@ -621,14 +621,11 @@ namespace Oblatec.Core.DataAccess.Queries
             if (filter == null)
                 return;
 
-            // Only Left is followed when it exists, so Right is not validated here. Leaf filters
-            // are checked against view columns or a join alias.
-            if (filter.Left != null)
+            // Both sides of a combined filter are followed. Leaf filters are checked against view
+            // columns or a join alias.
+            if (filter.Left != null || filter.Right != null)
             {
                 ValidateFilter(filter.Left);
-            }
-            else if (filter.Right != null)
-            {
                 ValidateFilter(filter.Right);
             }
             else

@@ -59,9 +59,9 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             _parameters = parameters ?? new List<object>();
             _useIndexedParameters = useIndexedParameters;
 
-            // DistinctColumn is read whether or not IsDistinct is set, so it has to be non-null in
-            // both cases.
-            var select = $"SELECT COUNT({((_query.IsDistinct) ? "DISTINCT " : "")}" + GetField(_query.DistinctColumn) + ")";
+            // Rows are counted whole, so views without an ID column count too; only a distinct count
+            // reads DistinctColumn.
+            var select = _query.IsDistinct ? "SELECT COUNT(DISTINCT " + GetField(_query.DistinctColumn) + ")" : "SELECT COUNT(*)";
 
             var sql = GenerateFromJoinWhere(select, true);
 
@@ -138,6 +138,19 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             return GeneratePaging(_query.Fetch, _query.Offset);
         }
 
+        /// <summary>
+        /// The key used to link rows to access types is chosen as a column named ID in any case,
+        /// otherwise the master ID column, otherwise the first column; an empty column list throws
+        /// here.
+        /// </summary>
+        private string PrimaryKeyName()
+        {
+            var pk = _query.View.Columns.FirstOrDefault(c => c.Name.ToUpperInvariant() == "ID") ??
+                     _query.View.Columns.FirstOrDefault(c => c.Database.IsMasterID) ??
+                     _query.View.Columns.First();
+            return pk.Name;
+        }
+
         private string GenerateWhereClause()
         {
             var whereClause = new WhereBuilder(_query.FilterExpression, _parameters, _useIndexedParameters, this);
@@ -177,7 +190,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                     fields = string.Join(", ",
                         columns.Select(x => x.IsAlwaysVisible
                             ? "ent." + x.Name
-                            : "CASE WHEN EXISTS(SELECT * FROM accessTypes WHERE accessType <> 'None') THEN ent." +
+                            : "CASE WHEN EXISTS(SELECT * FROM accessTypes WHERE accessType <> 'None' AND ID = ent." + PrimaryKeyName() + ") THEN ent." +
                                 x.Name + " ELSE NULL END AS " + x.Name));
                 }
                 else
@@ -264,14 +277,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 sql.AppendLine("WHERE " + string.Join(" AND ", whereClauses.Where(x => !string.IsNullOrEmpty(x))));
             }
 
-            // The key used to link rows to access types is chosen as a column named ID in any
-            // case, otherwise the master ID column, otherwise the first column; an empty column
-            // list throws here.
-            var pk = _query.View.Columns.FirstOrDefault(c => c.Name.ToUpperInvariant() == "ID") ??
-                     _query.View.Columns.FirstOrDefault(c => c.Database.IsMasterID) ??
-                     _query.View.Columns.First();
-
-            var pkName = pk.Name;
+            var pkName = PrimaryKeyName();
 
             // accessTypes pairs each visible row key with every ACL access type whose condition it
             // meets, so one row can appear several times with different types.

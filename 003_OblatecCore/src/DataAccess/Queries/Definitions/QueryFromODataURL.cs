@@ -1,3 +1,4 @@
+using Oblatec.Core.Common;
 using Microsoft.Extensions.Primitives;
 using Oblatec.Core.DataAccess.Model;
 using System;
@@ -109,9 +110,9 @@ namespace Oblatec.Core.DataAccess.Queries.Definitions
 
             // non-function
             match = filterRegex.Match(part);
-            // A part matching neither pattern yields null, which is still passed to AddFilter.
+            // A part matching neither pattern cannot be read.
             if (!match.Success)
-                return null;
+                throw new UserMessageException(ErrorCode.INPUT_INVALID, "The filter '" + part + "' could not be read.", "");
 
             Field field = GetField(match.Groups[1].ToString());
             string op = match.Groups[2].ToString().ToLowerInvariant();
