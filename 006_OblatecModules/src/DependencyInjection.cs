@@ -41,6 +41,10 @@ namespace Oblatec.Modules
             services.AddScoped<IODataService, ODataService>();
             services.AddScoped<ODataV3Service>();
             services.AddScoped<IApiKeyManager, ApiKeyManager>();
+            services.AddScoped<ProjectManager>();
+            services.AddScoped<DepartmentManager>();
+            services.AddScoped<SequenceManager>();
+            services.AddScoped<EntityHierarchy>();
             return services;
         }
     }

@@ -93,9 +93,7 @@ SELECT cs.ParentID, entity.ID, entity.Name, entity.Type, entity.Status, entity.V
 
         private NodeInfo Load2WayHierarchy(string entityClass, string rootID)
         {
-            // Unlike FindTable, this lookup needs an exact, case-sensitive name, and it throws
-            // unless exactly one table matches.
-            var table = _model.Tables.Single(t => t.Name == entityClass);
+            var table = _model.FindTable(entityClass);
             // The child query follows the link table named after the entity table with "Parent"
             // appended, so an entity can have several parents.
             var childHierarchy = GetChildHierarchy(table, entityClass, rootID);
@@ -217,7 +215,7 @@ ORDER BY pc.ParentID, entity.ID
                     if (!setParents)
                         dict[node.ParentID].Children.Add(node);
                     else
-                        node.Parents.Add(dict[node.ParentID]);
+                        dict[node.ParentID].Parents.Add(node);
                 }
                 else if (node.ID != rootID)
                 {

@@ -160,11 +160,11 @@ namespace Oblatec.Modules.Managers
             {
                 using (var adapter = _dam.CreateAdapter())
                 {
+                    // The ids are matched as AddAccess stores them, trimmed and upper-cased.
+                    departmentId = departmentId.Trim().ToUpperInvariant();
+                    userID = userID.Trim().ToUpperInvariant();
                     CheckWritePermission(departmentId, adapter);
 
-                    // Unlike AddAccess, the ids are matched as given, without trimming or
-                    // upper-casing, so differently cased input finds no row and throws
-                    // NO_DATA_FOUND.
                     var access = db.DeptAccessMatrix.FirstOrDefault(d => d.UserID == userID && d.DepartmentID == departmentId);
 
                     if (access == null)
@@ -173,6 +173,7 @@ namespace Oblatec.Modules.Managers
                     // The row is removed through the adapter rather than the EF context, so no
                     // SaveChanges is needed here.
                     adapter.DeleteAssociatedRecord(access.ID, "DeptAccessMatrix");
+                    _users.Refresh(userID);
                 }
             }
         }

@@ -221,6 +221,8 @@ namespace Oblatec.Modules.Managers
 
                     // Delete the access
                     a.DeleteAssociatedRecord(access.ID, "ProjectAccessMatrix");
+                    // Make sure the removal shows in the cache.
+                    _users.Refresh(access.UserID != null ? new[] { access.UserID } : db.Users.Where(u => u.DepartmentID == access.DepartmentID).Select(u => u.ID).ToList());
                 }
             }
         }
@@ -339,7 +341,7 @@ namespace Oblatec.Modules.Managers
         {
             // Counts rows that grant the level to the user directly or to the given department;
             // any count above zero grants it.
-            return (int)adapter.ExecuteScalar(@"
+            return (int)(dynamic)adapter.ExecuteScalar(@"
                             SELECT COUNT(*)
                             FROM RLS_ProjectAccessMatrix pac
                             WHERE pac.AccessType = @AccessType

@@ -133,7 +133,7 @@ namespace Oblatec.Modules.Storage
         private void SetExtraProperties(IDatabaseAdapter adapter, DynamicEntity location, bool includeItems = false)
         {
             // Figure out availability if capacity is specified
-            var count = (int)adapter.ExecuteScalar(SQL_COUNT, "@locationID", location.ID);
+            var count = (int)(dynamic)adapter.ExecuteScalar(SQL_COUNT, "@locationID", location.ID);
             location["available"] = null;
             if (location.Value("capacity") != null)
                 location["available"] = location.Value<int>("capacity") - count;

@@ -154,7 +154,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
             value = _saveService.Adapter.CanWrite(projectID, "Project");
             if (!value)
             {
-                var count = (int)_saveService.Adapter.ExecuteScalar(
+                var count = (int)(dynamic)_saveService.Adapter.ExecuteScalar(
                     @"
                             SELECT COUNT(*)
                             FROM RLS_ProjectAccessMatrix pac

@@ -112,7 +112,7 @@ namespace Oblatec.Modules.DataUpload.Save
                 DynamicEntity lastInsert = _saveService.GenerateInsert(xrefEntity, innerJson);
                 // The XRef is queued only when no identical row exists in the database; duplicates
                 // within the same upload are not checked against each other.
-                if (((int)_saveService.Adapter.ExecuteScalar(
+                if (((int)(dynamic)_saveService.Adapter.ExecuteScalar(
                     @"SELECT COUNT(*) FROM Core_XRef WHERE Type = @Type AND FromClass = @FromClass AND FromID = @FromID AND ToClass = @ToClass AND ToID = @ToID",
                     "@Type", lastInsert["Type"], "@FromClass", lastInsert["FromClass"],
                     "@FromID", lastInsert["FromID"], "@ToClass", lastInsert["ToClass"],
