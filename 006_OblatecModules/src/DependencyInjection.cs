@@ -10,6 +10,7 @@ using Oblatec.Modules.Managers;
 using Oblatec.Modules.PnS;
 using Oblatec.Modules.Repositories;
 using Oblatec.Modules.StatusManagement;
+using Oblatec.Modules.Storage;
 using Oblatec.Modules.WFM;
 
 namespace Oblatec.Modules
@@ -45,6 +46,8 @@ namespace Oblatec.Modules
             services.AddScoped<DepartmentManager>();
             services.AddScoped<SequenceManager>();
             services.AddScoped<EntityHierarchy>();
+            services.AddScoped<SyncManager>();
+            services.AddScoped<StorageManager>();
             return services;
         }
     }

@@ -207,7 +207,7 @@ namespace Oblatec.Modules.Storage
 
                 var result = _saveEntities.Save(JObject.FromObject(new
                 {
-                    Rows = inputLocations
+                    Entities = inputLocations
                 }), new SaveEntitiesService.Options { IgnoreTablePermissionCheck = true });
 
                 UpdateNullTags(adapter, result);
@@ -344,7 +344,7 @@ namespace Oblatec.Modules.Storage
 
             // Transactions and item updates go into one Save call, with the transactions ahead of
             // the items in the row list.
-            return _saveEntities.Save(JObject.FromObject(new { Rows = saveRows }), null);
+            return _saveEntities.Save(JObject.FromObject(new { Entities = saveRows }), null);
         }
 
         private void ValidateAndSetCurrentLocationID(IEnumerable<DynamicEntity> items)
