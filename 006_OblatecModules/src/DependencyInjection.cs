@@ -48,6 +48,7 @@ namespace Oblatec.Modules
             services.AddScoped<EntityHierarchy>();
             services.AddScoped<SyncManager>();
             services.AddScoped<StorageManager>();
+            services.AddScoped<AzureItemManager>();
             return services;
         }
     }
