@@ -16,6 +16,8 @@ using Oblatec.Core.DataAccess.Managers;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.Settings;
 using Oblatec.Core.Utils;
+using Oblatec.Demo.AssayDM;
+using Oblatec.Demo.DemoManager;
 using Oblatec.Infrastructure;
 using Oblatec.Infrastructure.Authentication;
 using Oblatec.Infrastructure.Email;
@@ -105,6 +107,8 @@ namespace Oblatec.Web
             });
 
             services.AddModules();
+            services.AddScoped<ServiceResetDatabase>();
+            services.AddScoped<DemoSetupAssayDM>();
             services.AddControllers()
                 .AddNewtonsoftJson(options => options.SerializerSettings.Converters.Add(new StringEnumConverter()));
 

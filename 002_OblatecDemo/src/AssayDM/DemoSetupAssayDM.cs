@@ -61,7 +61,7 @@ namespace Oblatec.Demo.AssayDM
 ";
 
         /// <summary>
-        /// Each method sets an idAlias, and its fields point back to it through subjectID with a
+        /// Each method has an alias as its id, and its fields point back to it through subjectID with a
         /// leading #, so every field must follow its method in this list and use the matching
         /// alias.
         /// </summary>
@@ -71,7 +71,7 @@ namespace Oblatec.Demo.AssayDM
 [
 {
   ""eClass"": ""Method"",
-  ""idAlias"": ""methodID"",
+  ""id"": ""#methodID"",
   ""name"": ""ActivityAssayHZY"",
   ""status"": ""Completed"",
   ""stepType"": ""Assay"",
@@ -147,7 +147,7 @@ namespace Oblatec.Demo.AssayDM
 },
 {
   ""eClass"": ""Method"",
-  ""idAlias"": ""methodID2"",
+  ""id"": ""#methodID2"",
   ""name"": ""SolubilityAssay"",
   ""status"": ""Completed"",
   ""type"": ""Activity"",
