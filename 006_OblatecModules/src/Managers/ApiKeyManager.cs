@@ -119,7 +119,7 @@ namespace Oblatec.Modules.Managers
             var hash = _hasher.CreateHash(key);
             using var db = _dam.CreateEFContext();
             var apiKey = db.ApiKeys.FirstOrDefault(k => k.Hash == hash && k.Status == ACTIVE);
-            return apiKey != null && _hasher.VerifyHash(apiKey.Hash, key) && (forScope == null || string.IsNullOrEmpty(apiKey.Scope) || apiKey.Scope == forScope) ? apiKey : null;
+            return apiKey != null && (forScope == null || string.IsNullOrEmpty(apiKey.Scope) || apiKey.Scope == forScope) ? apiKey : null;
         }
     }
 }
