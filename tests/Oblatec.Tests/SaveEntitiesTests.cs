@@ -100,6 +100,7 @@ namespace Oblatec.Tests
             var wrong = Assert.Throws<UserMessageException>(() => Save(Complete("000000")));
             Assert.Equal(ErrorCode.InvalidPasswordProvided, wrong.Code);
             Assert.Throws<UserMessageException>(() => Save(@"{ ""entities"": [ { ""eClass"": ""Approval"", ""id"": """ + approval + @""", ""version"": 0, ""status"": ""Completed"" } ] }"));
+            Assert.Throws<UserMessageException>(() => Save(@"{ ""entities"": [ { ""eClass"": ""Approval"", ""id"": """ + approval + @""", ""version"": 0, ""Status"": ""Completed"" } ] }"));
 
             string pin;
             using (var scope = _factory.ScopeAs("USER"))

@@ -611,7 +611,7 @@ namespace Oblatec.Modules.DataUpload
 
                 foreach (var field in lookup.Value)
                 {
-                    lookupQuery.AddFilter(new QueryDefinition.Filter(new QueryDefinition.Field(field.Key), "eq", field.Value.ToString()));
+                    lookupQuery.AddFilter(new QueryDefinition.Filter(new QueryDefinition.Field(field.Key), "eq", field.Value.ToString()), "AND");
                 }
 
                 var queryResult = Adapter.ExecuteQueryDefinition(lookupQuery);

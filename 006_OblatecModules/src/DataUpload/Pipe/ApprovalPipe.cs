@@ -1,3 +1,4 @@
+using System;
 using Newtonsoft.Json.Linq;
 using Oblatec.Core;
 using Oblatec.Core.Common;
@@ -23,7 +24,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
 
         public override void CheckInsertPermissions(Table table, JObject json)
         {
-            if ((table as View).Name != "Approval" || json == null || json.ContainsKey(FIELD_SIGNATURE))
+            if ((table as View).Name != "Approval" || json == null || json.GetValue(FIELD_SIGNATURE, StringComparison.OrdinalIgnoreCase) != null)
                 return;
 
 			// Despite its name this holds the requested status.
@@ -37,7 +38,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
 		
 		public override void CheckUpdatePermissions(Table table, DynamicEntity dbEntity, JObject json)
         {
-			if ((table as View).Name != "Approval" || json == null || !json.ContainsKey("status"))
+			if ((table as View).Name != "Approval" || json == null || json.GetValue("status", StringComparison.OrdinalIgnoreCase) == null)
                 return;
 
 			var currentStatus = dbEntity.Value<string>("status");

@@ -148,7 +148,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
 			// Uses a short-lived context and returns a materialized list, so the context can be
 			// disposed safely.
 			using (var context = _saveService.Dam.CreateEFContext())
-				return context.XRefs.Where(x => x.FromID == fromID).ToList();
+				return context.XRefs.Where(x => x.FromID == fromID && x.Type == "Mention").ToList();
 		}
 
 		/// <summary>
