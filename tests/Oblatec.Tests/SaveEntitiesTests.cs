@@ -111,6 +111,17 @@ namespace Oblatec.Tests
         }
 
         [Fact]
+        public void NameLookupsOfOneRowResolveForEveryEntity()
+        {
+            var tag = Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant();
+            Save(@"{ ""entities"": [
+                { ""eClass"": ""Sample"", ""id"": ""SL1" + tag + @""", ""name"": ""Lookup1 " + tag + @""", ""format"": ""Tube"", ""departmentID"": ""?Oblatec"" },
+                { ""eClass"": ""Sample"", ""id"": ""SL2" + tag + @""", ""name"": ""Lookup2 " + tag + @""", ""format"": ""Tube"", ""departmentID"": ""?Oblatec"" } ] }");
+            Assert.Equal("SCIF", Scalar("SELECT DepartmentID FROM PnS_Sample WHERE ID = @id", "SL1" + tag));
+            Assert.Equal("SCIF", Scalar("SELECT DepartmentID FROM PnS_Sample WHERE ID = @id", "SL2" + tag));
+        }
+
+        [Fact]
         public void AnEntityWithoutEClassIsRefused()
         {
             var error = Assert.Throws<UserMessageException>(() => Save(@"{ ""entities"": [ { ""name"": ""x"" } ] }"));

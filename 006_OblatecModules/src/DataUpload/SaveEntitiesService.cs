@@ -760,9 +760,10 @@ namespace Oblatec.Modules.DataUpload
             entities.AddRange(entitiesToUpdate);
 
             // Find any entities that has idAlias set.
-            var reversed = _idAliases.ToDictionary(x => x.Value, x => x.Key);
-            // The reversed map sends each generated ID back to its alias. Entities whose ID was
-            // never an alias get no idAlias.
+            var reversed = _idAliases.GroupBy(x => x.Value).ToDictionary(g => g.Key, g => g.First().Key);
+            // The reversed map sends each generated ID back to its alias; of several aliases of
+            // one ID, such as two lookups of the same row, the first is kept. Entities whose ID
+            // was never an alias get no idAlias.
             foreach (var entity in entities.Where(e => e.ContainsKey("id") && e["id"] is string && !string.IsNullOrEmpty(e.ID) && reversed.ContainsKey(e.ID)))
             {
                 if (reversed.ContainsKey(entity.ID))
