@@ -66,7 +66,7 @@ namespace Oblatec.Web
             services.AddSignalR().AddNewtonsoftJsonProtocol();
             services.AddSingleton<IOblatecUserManager, OblatecUserManager>();
             services.AddSingleton<IApiKeyHasher, ApiKeyHasher>();
-            services.AddScoped<SettingsRepository>();
+            services.AddSingleton<SettingsRepository>();
             services.AddScoped<SeedService>();
             services.AddScoped<IAuthenticator, Authenticator>();
             services.AddMemoryCache();

@@ -7,13 +7,14 @@ namespace Oblatec.Core.Settings
 {
     /// <summary>
     /// Hands the program's settings to the services that read them, and holds the resources of
-    /// the installed apps (the content of each Core_AppResource, by the app's ID and the route).
+    /// the installed apps (the content of each Core_AppResource, by the app's ID and the route);
+    /// one instance serves the program.
     /// </summary>
     public class SettingsRepository
     {
         private readonly OblatecSettings _settings;
         private readonly IDataAccessManager _dam;
-        private static readonly ConcurrentDictionary<string, byte[]> _resources = new ConcurrentDictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, byte[]> _resources = new ConcurrentDictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
         public SettingsRepository(OblatecSettings settings, IDataAccessManager dam)
         {
