@@ -23,11 +23,6 @@ namespace Oblatec.Tests
             _factory.CreateClient();
         }
 
-        private T As<T>(string user, Func<IServiceProvider, T> call)
-        {
-            using var scope = _factory.ScopeAs(user);
-            return call(scope.ServiceProvider);
-        }
 
         private static JObject Board(string name, JObject shares = null) =>
             new JObject { { "name", name + " " + Guid.NewGuid() }, { "description", "d" }, { "widgets", new JArray() }, { "shares", shares ?? new JObject() } };
@@ -35,16 +30,16 @@ namespace Oblatec.Tests
         [Fact]
         public void OwnDashboardsAreCreatedReadUpdatedAndDeleted()
         {
-            var board = As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("Mine")));
-            Assert.NotNull(As("USER", s => s.GetRequiredService<DashboardManager>().Get(board.ID)));
-            As("USER", s => s.GetRequiredService<DashboardManager>().Update(new JObject { { "id", board.ID }, { "name", "Renamed " + board.ID }, { "widgets", new JArray(1) } }));
-            Assert.StartsWith("Renamed", As("USER", s => s.GetRequiredService<DashboardManager>().Get(board.ID)).Name);
+            var board = _factory.As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("Mine")));
+            Assert.NotNull(_factory.As("USER", s => s.GetRequiredService<DashboardManager>().Get(board.ID)));
+            _factory.As("USER", s => s.GetRequiredService<DashboardManager>().Update(new JObject { { "id", board.ID }, { "name", "Renamed " + board.ID }, { "widgets", new JArray(1) } }));
+            Assert.StartsWith("Renamed", _factory.As("USER", s => s.GetRequiredService<DashboardManager>().Get(board.ID)).Name);
 
-            var stranger = Assert.Throws<UserMessageException>(() => As("USER2", s => s.GetRequiredService<DashboardManager>().Update(new JObject { { "id", board.ID }, { "widgets", new JArray() } })));
+            var stranger = Assert.Throws<UserMessageException>(() => _factory.As("USER2", s => s.GetRequiredService<DashboardManager>().Update(new JObject { { "id", board.ID }, { "widgets", new JArray() } })));
             Assert.Equal(ErrorCode.E00005, stranger.Code);
 
-            As("USER", s => { s.GetRequiredService<DashboardManager>().Delete(board.ID); return 0; });
-            Assert.Null(As("USER", s => s.GetRequiredService<DashboardManager>().Get(board.ID)));
+            _factory.As("USER", s => { s.GetRequiredService<DashboardManager>().Delete(board.ID); return 0; });
+            Assert.Null(_factory.As("USER", s => s.GetRequiredService<DashboardManager>().Get(board.ID)));
         }
 
         [Fact]
@@ -53,17 +48,17 @@ namespace Oblatec.Tests
             var users = _factory.Services.GetRequiredService<Oblatec.Core.Common.Interfaces.IOblatecUserManager>();
             if (users.Find("OUTSIDER") == null)
                 users.Create(new User { ID = "OUTSIDER", Name = "Outsider", DepartmentID = "ELSEWHERE", IsActive = true, Email = "outsider@oblatec.example" });
-            As("ADMIN", s => { new UserRoleManager(users, _factory.Dam, s.GetRequiredService<Oblatec.Core.Common.Interfaces.ICurrentUserAccessor>(), null).AssignUser(new UserRoleModel("Reviewer", "USER2")); return 0; });
+            _factory.As("ADMIN", s => { new UserRoleManager(users, _factory.Dam, s.GetRequiredService<Oblatec.Core.Common.Interfaces.ICurrentUserAccessor>(), null).AssignUser(new UserRoleModel("Reviewer", "USER2")); return 0; });
 
-            var byDepartment = As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("Dept", new JObject { { "departmentIDs", new JArray("SCIF") } }))).ID;
-            var byUser = As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("User", new JObject { { "userIDs", new JArray("USER2") } }))).ID;
-            var byRole = As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("Role", new JObject { { "userRoles", new JArray("Reviewer") } }))).ID;
+            var byDepartment = _factory.As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("Dept", new JObject { { "departmentIDs", new JArray("SCIF") } }))).ID;
+            var byUser = _factory.As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("User", new JObject { { "userIDs", new JArray("USER2") } }))).ID;
+            var byRole = _factory.As("USER", s => s.GetRequiredService<DashboardManager>().Create(Board("Role", new JObject { { "userRoles", new JArray("Reviewer") } }))).ID;
 
-            var seenByUser2 = As("USER2", s => s.GetRequiredService<DashboardManager>().GetAll()).Select(d => d.ID).ToList();
+            var seenByUser2 = _factory.As("USER2", s => s.GetRequiredService<DashboardManager>().GetAll()).Select(d => d.ID).ToList();
             Assert.Contains(byDepartment, seenByUser2);
             Assert.Contains(byUser, seenByUser2);
             Assert.Contains(byRole, seenByUser2);
-            var seenByOutsider = As("OUTSIDER", s => s.GetRequiredService<DashboardManager>().GetAll()).Select(d => d.ID).ToList();
+            var seenByOutsider = _factory.As("OUTSIDER", s => s.GetRequiredService<DashboardManager>().GetAll()).Select(d => d.ID).ToList();
             Assert.DoesNotContain(byDepartment, seenByOutsider);
             Assert.DoesNotContain(byUser, seenByOutsider);
             Assert.DoesNotContain(byRole, seenByOutsider);
@@ -85,21 +80,21 @@ namespace Oblatec.Tests
                 db.AppResources.Add(new AppResource { AppID = app.ID, Route = "dashboards/overview.json", FileContentID = "FC" + feature });
                 db.SaveChanges();
             }
-            As("ADMIN", s =>
+            _factory.As("ADMIN", s =>
             {
                 s.GetRequiredService<SettingsRepository>().LoadResources();
                 s.GetRequiredService<AppManager>().BootstrapApps(false, false);
                 return 0;
             });
 
-            Assert.Contains(As("USER", s => s.GetRequiredService<DashboardManager>().GetAll()), d => d.ID == "APPDASH" + feature);
+            Assert.Contains(_factory.As("USER", s => s.GetRequiredService<DashboardManager>().GetAll()), d => d.ID == "APPDASH" + feature);
 
             var features = _factory.Services.GetRequiredService<PreviewFeatureRepository>();
-            bool Enabled() => As("USER", s => features.GetFeaturesForUser().Single(f => f.ID == feature).Enabled);
+            bool Enabled() => _factory.As("USER", s => features.GetFeaturesForUser().Single(f => f.ID == feature).Enabled);
             Assert.False(Enabled());
             features.UpdateFeatureForInstance(new PreviewFeatureModel(feature, "New view", null, true));
             Assert.True(Enabled());
-            As("USER", s => { features.UpdateFeatureForUser(new PreviewFeatureModel(feature, "New view", null, false)); return 0; });
+            _factory.As("USER", s => { features.UpdateFeatureForUser(new PreviewFeatureModel(feature, "New view", null, false)); return 0; });
             Assert.False(Enabled());
         }
     }

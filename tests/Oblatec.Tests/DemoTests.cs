@@ -23,11 +23,7 @@ namespace Oblatec.Tests
             _factory.CreateClient();
         }
 
-        private long Count(string sql)
-        {
-            using var adapter = _factory.Dam.CreateAdapter();
-            return Convert.ToInt64(adapter.ExecuteScalar(sql));
-        }
+        private long Count(string sql) => Convert.ToInt64(_factory.Scalar(sql));
 
         [Fact]
         public void TheAssayDemoCreatesItsInboxesAndMethodsWithTheirFields()

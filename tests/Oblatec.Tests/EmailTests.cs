@@ -31,11 +31,6 @@ namespace Oblatec.Tests
             return form;
         }
 
-        private object Scalar(string sql, string id)
-        {
-            using var adapter = _factory.Dam.CreateAdapter();
-            return adapter.ExecuteScalar(sql, "@id", id);
-        }
 
         [Fact]
         public async Task AMailLandsInAThreadOnTheEntityItNamesAndARepliesInTheSameThread()
@@ -51,11 +46,11 @@ namespace Oblatec.Tests
             var response = await client.PostAsync("/api/email", Mail("seed-user@oblatec.example", project + "\nplease look", attachment: "a,b\n1,2"));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 
-            var thread = (string)Scalar("SELECT ID FROM Core_MessageThread WHERE SubjectClass = 'Project' AND SubjectID = @id", project);
+            var thread = (string)_factory.Scalar("SELECT ID FROM Core_MessageThread WHERE SubjectClass = 'Project' AND SubjectID = @id", "@id", project);
             Assert.NotNull(thread);
-            var message = (string)Scalar("SELECT ID FROM Core_Message WHERE ThreadID = @id", thread);
-            var attachment = (string)Scalar("SELECT ID FROM Core_File WHERE SubjectID = @id AND Type = 'Attachment'", message);
-            Assert.NotNull(Scalar("SELECT ID FROM Core_File WHERE SubjectID = @id AND Type = 'RawEmailContent'", message));
+            var message = (string)_factory.Scalar("SELECT ID FROM Core_Message WHERE ThreadID = @id", "@id", thread);
+            var attachment = (string)_factory.Scalar("SELECT ID FROM Core_File WHERE SubjectID = @id AND Type = 'Attachment'", "@id", message);
+            Assert.NotNull(_factory.Scalar("SELECT ID FROM Core_File WHERE SubjectID = @id AND Type = 'RawEmailContent'", "@id", message));
             using (var scope = _factory.ScopeAs("USER"))
             {
                 var files = new FileManager(_factory.Dam.CreateEFContext(), scope.ServiceProvider.GetRequiredService<OblatecSettings>().FileStorage, _factory.Dam);
@@ -63,7 +58,7 @@ namespace Oblatec.Tests
             }
 
             await client.PostAsync("/api/email", Mail("seed-user@oblatec.example", "thanks\nthreadid: <" + thread + ">"));
-            Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM Core_Message WHERE ThreadID = @id", thread)));
+            Assert.Equal(2L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM Core_Message WHERE ThreadID = @id", "@id", thread)));
         }
 
         [Fact]

@@ -22,16 +22,11 @@ namespace Oblatec.Tests
             _factory.CreateClient();
         }
 
-        private T As<T>(string user, Func<IServiceProvider, T> call)
-        {
-            using var scope = _factory.ScopeAs(user);
-            return call(scope.ServiceProvider);
-        }
 
-        private void As(string user, Action<IServiceProvider> call) => As(user, s => { call(s); return 0; });
+        private void Do(string user, Action<IServiceProvider> call) => _factory.As(user, s => { call(s); return 0; });
 
         private JArray Save(string user, string entities) =>
-            As(user, s => JArray.FromObject(s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": " + entities + " }"))));
+            _factory.As(user, s => JArray.FromObject(s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": " + entities + " }"))));
 
         private IOblatecUserManager Users => _factory.Services.GetRequiredService<IOblatecUserManager>();
 
@@ -40,20 +35,20 @@ namespace Oblatec.Tests
         {
             var project = Save("ADMIN", @"[ { ""eClass"": ""Project"", ""name"": ""Managed " + Guid.NewGuid() + @""" } ]")[0].Value<string>("ID");
 
-            As("ADMIN", s => s.GetRequiredService<ProjectManager>().AddAccess(project, "Write", "USER2", null));
-            Assert.Contains(JArray.FromObject(As("ADMIN", s => s.GetRequiredService<ProjectManager>().GetAccessControlList(project))), a => a.ToString().Contains("USER2"));
+            Do("ADMIN", s => s.GetRequiredService<ProjectManager>().AddAccess(project, "Write", "USER2", null));
+            Assert.Contains(JArray.FromObject(_factory.As("ADMIN", s => s.GetRequiredService<ProjectManager>().GetAccessControlList(project))), a => a.ToString().Contains("USER2"));
             Assert.Contains(Users.Find("USER2").Projects, p => p.ID == project && p.AccessType == "Write");
 
-            As("ADMIN", s => s.GetRequiredService<ProjectManager>().UpsertSetting(project, "layout", JObject.Parse("{\"columns\": 3}")));
-            Assert.Contains("3", As("USER2", s => s.GetRequiredService<ProjectManager>().GetSetting(project, "layout")).Content);
+            _factory.As("ADMIN", s => s.GetRequiredService<ProjectManager>().UpsertSetting(project, "layout", JObject.Parse("{\"columns\": 3}")));
+            Assert.Contains("3", _factory.As("USER2", s => s.GetRequiredService<ProjectManager>().GetSetting(project, "layout")).Content);
 
-            var refused = Assert.Throws<UserMessageException>(() => As("USER", s => s.GetRequiredService<ProjectManager>().AddAccess(project, "Write", "USER", null)));
+            var refused = Assert.Throws<UserMessageException>(() => Do("USER", s => s.GetRequiredService<ProjectManager>().AddAccess(project, "Write", "USER", null)));
             Assert.Equal(ErrorCode.NoProjectWriteAccess, refused.Code);
 
-            As("ADMIN", s => s.GetRequiredService<ProjectManager>().RemoveAccess("USER2", project));
+            Do("ADMIN", s => s.GetRequiredService<ProjectManager>().RemoveAccess("USER2", project));
             Assert.DoesNotContain(Users.Find("USER2").Projects, p => p.ID == project);
 
-            As("ADMIN", s => s.GetRequiredService<ProjectManager>().Delete(project));
+            Do("ADMIN", s => s.GetRequiredService<ProjectManager>().Delete(project));
             using var adapter = _factory.Dam.CreateAdapter();
             Assert.Equal(0L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM MD_Project WHERE ID = @id", "@id", project)));
         }
@@ -68,17 +63,17 @@ namespace Oblatec.Tests
                     db.Departments.Add(new Department { ID = "LAB9", Name = "Lab nine", Status = "Completed" });
                 db.SaveChanges();
             }
-            As("ADMIN", s => s.GetRequiredService<DepartmentManager>().AddAccess("LAB9", "USER", "Read"));
+            Do("ADMIN", s => s.GetRequiredService<DepartmentManager>().AddAccess("LAB9", "USER", "Read"));
             Assert.Contains(Users.Find("USER").Departments, d => d.ID == "LAB9" && d.AccessType == "Read");
-            As("ADMIN", s => s.GetRequiredService<DepartmentManager>().RemoveAccess("lab9", "user"));
+            Do("ADMIN", s => s.GetRequiredService<DepartmentManager>().RemoveAccess("lab9", "user"));
             Assert.DoesNotContain(Users.Find("USER").Departments, d => d.ID == "LAB9");
         }
 
         [Fact]
         public void SequencesAreListedAndUpserted()
         {
-            As("ADMIN", s => s.GetRequiredService<SequenceManager>().UpsertAsync(new Sequence { ID = "SampleID", Prefix = "SX", MinDigits = 7, NextValue = 500 }).GetAwaiter().GetResult());
-            var sequence = As("ADMIN", s => s.GetRequiredService<SequenceManager>().GetAll()).Single(q => q.ID == "SampleID");
+            _factory.As("ADMIN", s => s.GetRequiredService<SequenceManager>().UpsertAsync(new Sequence { ID = "SampleID", Prefix = "SX", MinDigits = 7, NextValue = 500 }).GetAwaiter().GetResult());
+            var sequence = _factory.As("ADMIN", s => s.GetRequiredService<SequenceManager>().GetAll()).Single(q => q.ID == "SampleID");
             Assert.Equal("SX", sequence.Value<string>("Prefix"));
             Assert.Equal("SXnnnnnnn", sequence.Value<string>("pattern"));
         }
@@ -91,7 +86,7 @@ namespace Oblatec.Tests
                 { ""eClass"": ""Plate"", ""id"": ""#a"", ""name"": ""A" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12 },
                 { ""eClass"": ""Plate"", ""id"": ""#b"", ""name"": ""B" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12, ""parents"": [ ""#a"" ] },
                 { ""eClass"": ""Plate"", ""id"": ""#c"", ""name"": ""C" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12, ""parents"": [ ""#b"" ] } ]");
-            var b = As("USER", s => s.GetRequiredService<EntityHierarchy>().LoadData("plate", plates[1].Value<string>("ID")));
+            var b = _factory.As("USER", s => s.GetRequiredService<EntityHierarchy>().LoadData("plate", plates[1].Value<string>("ID")));
             Assert.Equal(plates[2].Value<string>("ID"), b.Children.Single().ID);
             Assert.Equal(plates[0].Value<string>("ID"), b.Parents.Single().ID);
 
@@ -99,7 +94,7 @@ namespace Oblatec.Tests
                 { ""eClass"": ""Sample"", ""id"": ""#r"", ""name"": ""R" + tag + @""", ""format"": ""Tube"" },
                 { ""eClass"": ""Sample"", ""name"": ""R1" + tag + @""", ""format"": ""Tube"", ""parentID"": ""#r"" },
                 { ""eClass"": ""Sample"", ""name"": ""R2" + tag + @""", ""format"": ""Tube"", ""parentID"": ""#r"" } ]");
-            var root = As("USER", s => s.GetRequiredService<EntityHierarchy>().LoadData("Sample", samples[0].Value<string>("ID")));
+            var root = _factory.As("USER", s => s.GetRequiredService<EntityHierarchy>().LoadData("Sample", samples[0].Value<string>("ID")));
             Assert.Equal(2, root.Children.Count);
         }
     }

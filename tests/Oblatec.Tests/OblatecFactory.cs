@@ -57,5 +57,20 @@ namespace Oblatec.Tests
         }
 
         public IDataAccessManager Dam => Services.GetRequiredService<IDataAccessManager>();
+
+        /// <summary>
+        /// Calls into the program's services in a scope whose current user is the seeded user.
+        /// </summary>
+        public T As<T>(string userID, Func<IServiceProvider, T> call)
+        {
+            using var scope = ScopeAs(userID);
+            return call(scope.ServiceProvider);
+        }
+
+        public object Scalar(string sql, params object[] parameters)
+        {
+            using var adapter = Dam.CreateAdapter();
+            return adapter.ExecuteScalar(sql, parameters);
+        }
     }
 }

@@ -32,11 +32,6 @@ namespace Oblatec.Tests
             return JObject.FromObject(adapter.FetchEntity(id, eClass, true));
         }
 
-        private object Scalar(string sql, string id)
-        {
-            using var adapter = _factory.Dam.CreateAdapter();
-            return adapter.ExecuteScalar(sql, "@id", id);
-        }
 
         /// <summary>
         /// A project owned by USER, so that USER may write entities of it.
@@ -65,8 +60,8 @@ namespace Oblatec.Tests
             Assert.Equal("S" + plate.Substring(1) + "A01", sample);
             var fetched = Fetch(sample, "Sample");
             Assert.Equal("USER", fetched.Value<string>("createdBy") ?? fetched.Value<string>("CreatedBy"));
-            Assert.Equal("drawn 09:00", Scalar("SELECT Content FROM Core_Note WHERE SubjectClass = 'Sample' AND SubjectID = @id", sample));
-            Assert.Equal("started", Scalar("SELECT Report FROM Log_AuditEvent WHERE SubjectClass = 'Experiment' AND SubjectID = @id", experiment));
+            Assert.Equal("drawn 09:00", _factory.Scalar("SELECT Content FROM Core_Note WHERE SubjectClass = 'Sample' AND SubjectID = @id", "@id", sample));
+            Assert.Equal("started", _factory.Scalar("SELECT Report FROM Log_AuditEvent WHERE SubjectClass = 'Experiment' AND SubjectID = @id", "@id", experiment));
 
             var version = Fetch(experiment, "Experiment").Value<int>("version");
             Save(@"{ ""entities"": [ { ""eClass"": ""Experiment"", ""id"": """ + experiment + @""", ""version"": " + version + @", ""status"": ""InProgress"" } ] }");
@@ -82,7 +77,7 @@ namespace Oblatec.Tests
             var saved = Save(@"{ ""entities"": [ { ""eClass"": ""Note"", ""name"": ""Note with image"", ""subjectClass"": ""Project"", ""subjectID"": """ + Project() + @""",
                 ""content"": ""<p>see <img src=\""data:image/png;base64," + png + @"\""></p>"" } ] }");
 
-            var content = (string)Scalar("SELECT Content FROM Core_Note WHERE ID = @id", saved.First(e => e.Value<string>("eClass") == "Note").Value<string>("ID"));
+            var content = (string)_factory.Scalar("SELECT Content FROM Core_Note WHERE ID = @id", "@id", saved.First(e => e.Value<string>("eClass") == "Note").Value<string>("ID"));
             var fileID = System.Text.RegularExpressions.Regex.Match(content, "/api/file/(\\w+)").Groups[1].Value;
             Assert.DoesNotContain("base64", content);
             using var scope = _factory.ScopeAs("USER");
@@ -107,7 +102,7 @@ namespace Oblatec.Tests
                 pin = scope.ServiceProvider.GetRequiredService<Oblatec.Core.Common.Interfaces.IAuthenticator>().GetPIN("USER");
             Save(Complete(pin));
             Assert.Equal("Completed", Fetch(approval, "Approval").Value<string>("status"));
-            Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM WFM_ApprovalSignature WHERE ApprovalID = @id", approval)));
+            Assert.Equal(1L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM WFM_ApprovalSignature WHERE ApprovalID = @id", "@id", approval)));
         }
 
         [Fact]
@@ -117,8 +112,8 @@ namespace Oblatec.Tests
             Save(@"{ ""entities"": [
                 { ""eClass"": ""Sample"", ""id"": ""SL1" + tag + @""", ""name"": ""Lookup1 " + tag + @""", ""format"": ""Tube"", ""departmentID"": ""?Oblatec"" },
                 { ""eClass"": ""Sample"", ""id"": ""SL2" + tag + @""", ""name"": ""Lookup2 " + tag + @""", ""format"": ""Tube"", ""departmentID"": ""?Oblatec"" } ] }");
-            Assert.Equal("SCIF", Scalar("SELECT DepartmentID FROM PnS_Sample WHERE ID = @id", "SL1" + tag));
-            Assert.Equal("SCIF", Scalar("SELECT DepartmentID FROM PnS_Sample WHERE ID = @id", "SL2" + tag));
+            Assert.Equal("SCIF", _factory.Scalar("SELECT DepartmentID FROM PnS_Sample WHERE ID = @id", "@id", "SL1" + tag));
+            Assert.Equal("SCIF", _factory.Scalar("SELECT DepartmentID FROM PnS_Sample WHERE ID = @id", "@id", "SL2" + tag));
         }
 
         [Fact]

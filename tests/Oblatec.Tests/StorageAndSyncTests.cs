@@ -22,11 +22,6 @@ namespace Oblatec.Tests
             _factory.CreateClient();
         }
 
-        private static T As<T>(OblatecFactory factory, string user, Func<IServiceProvider, T> call)
-        {
-            using var scope = factory.ScopeAs(user);
-            return call(scope.ServiceProvider);
-        }
 
         private static DynamicEntity Item(string id) => new DynamicEntity { { "eClass", "Sample" }, { "id", id } };
 
@@ -34,30 +29,30 @@ namespace Oblatec.Tests
         public void SamplesAreCheckedIntoALocationAndOutAgainWithinItsCapacity()
         {
             var tag = Guid.NewGuid().ToString("N").Substring(0, 6);
-            var freezer = As(_factory, "USER", s => s.GetRequiredService<StorageManager>().Insert(new[] { new DynamicEntity { { "name", "Freezer" + tag } } })).Single().ID;
-            var shelf = As(_factory, "USER", s => s.GetRequiredService<StorageManager>().Insert(new[] { new DynamicEntity { { "name", "Shelf" + tag }, { "locationID", freezer }, { "capacity", 2 } } })).Single().ID;
-            var samples = As(_factory, "USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [
+            var freezer = _factory.As("USER", s => s.GetRequiredService<StorageManager>().Insert(new[] { new DynamicEntity { { "name", "Freezer" + tag } } })).Single().ID;
+            var shelf = _factory.As("USER", s => s.GetRequiredService<StorageManager>().Insert(new[] { new DynamicEntity { { "name", "Shelf" + tag }, { "locationID", freezer }, { "capacity", 2 } } })).Single().ID;
+            var samples = _factory.As("USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [
                 { ""eClass"": ""Sample"", ""name"": ""S1" + tag + @""", ""format"": ""Tube"" }, { ""eClass"": ""Sample"", ""name"": ""S2" + tag + @""", ""format"": ""Tube"" },
                 { ""eClass"": ""Sample"", ""name"": ""S3" + tag + @""", ""format"": ""Tube"" } ] }")).Select(e => e.ID).ToList());
 
-            var location = As(_factory, "USER", s => s.GetRequiredService<StorageManager>().Get(shelf));
+            var location = _factory.As("USER", s => s.GetRequiredService<StorageManager>().Get(shelf));
             Assert.Equal("Freezer" + tag + " > Shelf" + tag, location.Value<string>("displayName"));
             Assert.Equal(2, location.Value<int>("available"));
 
-            As(_factory, "USER", s => s.GetRequiredService<StorageManager>().CheckIn(shelf, new[] { Item(samples[0]), Item(samples[1]) }));
+            _factory.As("USER", s => s.GetRequiredService<StorageManager>().CheckIn(shelf, new[] { Item(samples[0]), Item(samples[1]) }));
             using (var adapter = _factory.Dam.CreateAdapter())
             {
                 Assert.Equal(shelf, adapter.ExecuteScalar("SELECT LocationID FROM PnS_Sample WHERE ID = @id", "@id", samples[0]));
                 Assert.Equal(2L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM PnS_StorageTcnItem i JOIN PnS_StorageTransaction t ON t.ID = i.TransactionID WHERE t.LocationID = @id AND t.Type = 'CheckIn'", "@id", shelf)));
             }
-            Assert.Equal(0, As(_factory, "USER", s => s.GetRequiredService<StorageManager>().Get(shelf)).Value<int>("available"));
+            Assert.Equal(0, _factory.As("USER", s => s.GetRequiredService<StorageManager>().Get(shelf)).Value<int>("available"));
 
-            var full = Assert.Throws<UserMessageException>(() => As(_factory, "USER", s => s.GetRequiredService<StorageManager>().CheckIn(shelf, new[] { Item(samples[2]) })));
+            var full = Assert.Throws<UserMessageException>(() => _factory.As("USER", s => s.GetRequiredService<StorageManager>().CheckIn(shelf, new[] { Item(samples[2]) })));
             Assert.Equal(ErrorCode.GenericValidation, full.Code);
-            var unknown = Assert.Throws<UserMessageException>(() => As(_factory, "USER", s => s.GetRequiredService<StorageManager>().Get("NOWHERE")));
+            var unknown = Assert.Throws<UserMessageException>(() => _factory.As("USER", s => s.GetRequiredService<StorageManager>().Get("NOWHERE")));
             Assert.Equal(ErrorCode.CanNotFindPathToExecute, unknown.Code);
 
-            As(_factory, "USER", s => s.GetRequiredService<StorageManager>().CheckOut(new[] { Item(samples[0]), Item(samples[1]) }));
+            _factory.As("USER", s => s.GetRequiredService<StorageManager>().CheckOut(new[] { Item(samples[0]), Item(samples[1]) }));
             using (var adapter = _factory.Dam.CreateAdapter())
                 Assert.IsType<DBNull>(adapter.ExecuteScalar("SELECT LocationID FROM PnS_Sample WHERE ID = @id", "@id", samples[0]));
         }
@@ -66,9 +61,9 @@ namespace Oblatec.Tests
         public void ExportedEntitiesLoadIntoAFreshDatabaseAndUpdateByNameTheSecondTime()
         {
             var name = "Synced" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            As(_factory, "USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Method"", ""name"": """ + name + @""", ""stepType"": ""Assay"" } ] }")));
+            _factory.As("USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Method"", ""name"": """ + name + @""", ""stepType"": ""Assay"" } ] }")));
             var file = name + ".json";
-            As(_factory, "ADMIN", s =>
+            _factory.As("ADMIN", s =>
             {
                 var sync = s.GetRequiredService<SyncManager>();
                 var rows = sync.GetEntities("Method", JObject.Parse(@"{ ""filters"": [ { ""field"": ""name"", ""value"": """ + name + @""" } ] }"));
@@ -80,10 +75,10 @@ namespace Oblatec.Tests
 
             using var fresh = new OblatecFactory();
             fresh.CreateClient();
-            As(fresh, "ADMIN", s => s.GetRequiredService<SyncManager>().LoadEntities(s.GetRequiredService<SyncManager>().GetEntitiesFromLocalFile(file)));
-            var loaded = As(fresh, "ADMIN", s => s.GetRequiredService<SyncManager>().GetEntitiesFromLocalFile(file));
+            fresh.As("ADMIN", s => s.GetRequiredService<SyncManager>().LoadEntities(s.GetRequiredService<SyncManager>().GetEntitiesFromLocalFile(file)));
+            var loaded = fresh.As("ADMIN", s => s.GetRequiredService<SyncManager>().GetEntitiesFromLocalFile(file));
             loaded[0]["stepType"] = "Purification";
-            As(fresh, "ADMIN", s => s.GetRequiredService<SyncManager>().LoadEntities(loaded, overrideAll: true));
+            fresh.As("ADMIN", s => s.GetRequiredService<SyncManager>().LoadEntities(loaded, overrideAll: true));
             using var adapter = fresh.Dam.CreateAdapter();
             Assert.Equal(1L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM WFM_Method WHERE Name = @n", "@n", name)));
             Assert.Equal("Purification", adapter.ExecuteScalar("SELECT StepType FROM WFM_Method WHERE Name = @n", "@n", name));

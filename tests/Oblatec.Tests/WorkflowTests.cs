@@ -23,16 +23,11 @@ namespace Oblatec.Tests
             _factory.CreateClient();
         }
 
-        private T Run<T>(string user, Func<IServiceProvider, T> call)
-        {
-            using var scope = _factory.ScopeAs(user);
-            return call(scope.ServiceProvider);
-        }
 
         private string Submit(string plate)
         {
-            var inbox = Run("ADMIN", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""RequestInbox"", ""name"": ""Inbox " + Guid.NewGuid() + @""" } ] }"))[0].ID);
-            Run("USER2", s => s.GetRequiredService<ServiceSubmitRequest>().Execute(JObject.Parse(@"{ ""request"": { ""inboxID"": """ + inbox + @""", ""type"": ""Assay"", ""description"": ""pH panel"" },
+            var inbox = _factory.As("ADMIN", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""RequestInbox"", ""name"": ""Inbox " + Guid.NewGuid() + @""" } ] }"))[0].ID);
+            _factory.As("USER2", s => s.GetRequiredService<ServiceSubmitRequest>().Execute(JObject.Parse(@"{ ""request"": { ""inboxID"": """ + inbox + @""", ""type"": ""Assay"", ""description"": ""pH panel"" },
                 ""note"": ""urgent"", ""payload"": { ""samples"": [ { ""name"": ""A " + plate + @""", ""plate"": """ + plate + @""", ""well"": ""A1"" }, { ""name"": ""B " + plate + @""", ""plate"": """ + plate + @""", ""well"": ""B2"" } ] } }")));
             using var db = _factory.Dam.CreateEFContext();
             return db.Requests.Single(r => r.InboxID == inbox).ID;
@@ -55,9 +50,9 @@ namespace Oblatec.Tests
                 Assert.Equal(2, db.Samples.Single(s => s.ID == samples[1]).PosRow);
             }
 
-            Assert.Throws<UserMessageException>(() => Run("USER2", s => s.GetRequiredService<ServiceSubmitRequest>().Execute(JObject.Parse("{ \"payload\": {} }"))));
+            Assert.Throws<UserMessageException>(() => _factory.As("USER2", s => s.GetRequiredService<ServiceSubmitRequest>().Execute(JObject.Parse("{ \"payload\": {} }"))));
 
-            Run("USER", s => s.GetRequiredService<ServiceMarkRequestReceived>().Execute(request));
+            _factory.As("USER", s => s.GetRequiredService<ServiceMarkRequestReceived>().Execute(request));
             using (var db = _factory.Dam.CreateEFContext())
             {
                 var received = db.Requests.Single(r => r.ID == request);
@@ -69,12 +64,12 @@ namespace Oblatec.Tests
         [Fact]
         public void RootSampleAttributesMergeIntoEveryDescendant()
         {
-            var ids = Run("USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [
+            var ids = _factory.As("USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [
                 { ""eClass"": ""Sample"", ""id"": ""#root"", ""name"": ""Root " + Guid.NewGuid() + @""", ""format"": ""Tube"", ""attributes"": { ""keep"": 1 } },
                 { ""eClass"": ""Sample"", ""id"": ""#child"", ""name"": ""Child " + Guid.NewGuid() + @""", ""format"": ""Tube"", ""parentID"": ""#root"" },
                 { ""eClass"": ""Sample"", ""name"": ""Grandchild " + Guid.NewGuid() + @""", ""format"": ""Tube"", ""parentID"": ""#child"" } ] }")).Select(e => e.ID).ToList());
 
-            Run("USER", s => s.GetRequiredService<ServiceUpdateSampleHierarchy>().Execute(new List<ServiceUpdateSampleHierarchy.RootSample>
+            _factory.As("USER", s => s.GetRequiredService<ServiceUpdateSampleHierarchy>().Execute(new List<ServiceUpdateSampleHierarchy.RootSample>
                 { new ServiceUpdateSampleHierarchy.RootSample { ID = ids[0], Attributes = new Dictionary<string, object> { { "unit", "mg/ml" } } } }));
 
             using var db = _factory.Dam.CreateEFContext();
@@ -87,7 +82,7 @@ namespace Oblatec.Tests
         public void StatusChangesFollowTheStrategyAndCascadeFromTheRequest()
         {
             var request = Submit("Plate " + Guid.NewGuid());
-            var allowed = Run("USER", s => s.GetRequiredService<StatusRepository>().GetAllowedStatuses("Request", request));
+            var allowed = _factory.As("USER", s => s.GetRequiredService<StatusRepository>().GetAllowedStatuses("Request", request));
             Assert.Equal(new[] { "Canceled", "Sent", "Received", "Planned", "InProgress", "Pending", "Approved", "Completed" }, allowed);
 
             var experiment = "EXPST" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
@@ -98,7 +93,7 @@ namespace Oblatec.Tests
                 db2.SaveChanges();
             }
 
-            Run("USER", s => s.GetRequiredService<StatusRepository>().Update(JArray.Parse(@"[ { ""id"": """ + request + @""", ""eClass"": ""Request"", ""newStatus"": ""Completed"" },
+            _factory.As("USER", s => s.GetRequiredService<StatusRepository>().Update(JArray.Parse(@"[ { ""id"": """ + request + @""", ""eClass"": ""Request"", ""newStatus"": ""Completed"" },
                 { ""id"": """ + experiment + @""", ""eClass"": ""Experiment"", ""newStatus"": ""Approved"" } ]")));
             using var db = _factory.Dam.CreateEFContext();
             Assert.Equal("Initial", db.Experiments.Single(e => e.ID == experiment).Status);

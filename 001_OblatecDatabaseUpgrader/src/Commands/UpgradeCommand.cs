@@ -21,8 +21,6 @@ namespace Oblatec.Database.Upgrader.Commands
             _options = options;
         }
 
-        public DatamodelDifferences Differences { get; private set; }
-
         public void Execute()
         {
             var settings = new OblatecSettings
@@ -55,11 +53,11 @@ namespace Oblatec.Database.Upgrader.Commands
                     return;
                 }
 
-                Differences = new DatamodelDifferences(_options.Model, actual, _options.DBMS, adapter);
-                if (Differences.AreCompatible || _options.DryRun)
+                var differences = new DatamodelDifferences(_options.Model, actual, _options.DBMS, adapter);
+                if (differences.AreCompatible || _options.DryRun)
                     return;
 
-                new DynamicUpgrade(adapter, codegen, Differences, _options.Model).Execute();
+                new DynamicUpgrade(adapter, codegen, differences, _options.Model).Execute();
                 if (!_options.SkipViews)
                     Run(adapter, codegen.GenerateViews(_options.Model.Views));
             }
