@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Oblatec.Core.Common;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Settings;
 using Oblatec.Database.Upgrader.Commands;
+using Oblatec.Modules.DataUpload;
 using Xunit;
 
 namespace Oblatec.Tests
@@ -36,8 +40,8 @@ namespace Oblatec.Tests
         [Fact]
         public void UpgradeAddsANewColumnWithItsAuditEventsAndThenChangesNothing()
         {
-            Upgrade();
-            Upgrade();
+            Upgrade("Note", ("Remark", "NVARCHAR(100)", true, null));
+            Upgrade("Note", ("Remark", "NVARCHAR(100)", true, null));
 
             using var adapter = _factory.Dam.CreateAdapter();
             Assert.Equal(1L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM pragma_table_info('Core_Note') WHERE name = 'Remark'")));
@@ -45,15 +49,51 @@ namespace Oblatec.Tests
             Assert.Equal(1L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM Log_AuditEvent WHERE Type = 'DB_NewColumn' AND Report LIKE '%Core_Note: Remark%'")));
         }
 
+        [Fact]
+        public void ATableWithRowsGainsSeveralColumnsAtOnceAndKeepsItsRowsAndUniqueIndex()
+        {
+            var users = Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM MD_User"));
+            Upgrade("User", ("Level", "INT", false, "1"), ("Remark", "NVARCHAR(100)", true, null));
+
+            using var adapter = _factory.Dam.CreateAdapter();
+            Assert.Equal(users, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM MD_User WHERE Level = 1 AND Remark IS NULL")));
+            Assert.Equal(2L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM pragma_table_info('_Audit_MD_User') WHERE name IN ('Level', 'Remark')")));
+            Assert.Contains("new.Remark", (string)adapter.ExecuteScalar("SELECT sql FROM sqlite_master WHERE name = 'MD_User_Update'"));
+            Assert.Equal(1L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM sqlite_master WHERE name = 'UQ_Name__MD_User'")));
+        }
+
+        [Fact]
+        public void AnUpgradeTheModelForbidsReportsItsErrorsAndChangesNothing()
+        {
+            var error = Assert.Throws<UserMessageException>(() => Upgrade("Department", ("Grade", "INT", false, null)));
+            Assert.Contains("New NOT NULL columns must set a Default or UpgradeDefault value", error.Message);
+            Assert.Equal(0L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM pragma_table_info('MD_Department') WHERE name = 'Grade'")));
+        }
+
+        [Fact]
+        public void ASecondEntityWithATakenNameIsRefusedAsAConstraintViolation()
+        {
+            var name = "Unique " + Guid.NewGuid();
+            string Save() => _factory.As("USER", services => services.GetRequiredService<SaveEntitiesService>()
+                .Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Sample"", ""name"": """ + name + @""", ""format"": ""Tube"" } ] }"))[0].ID);
+
+            Save();
+            var error = Assert.Throws<SqliteException>(Save);
+            Assert.Equal(19, error.SqliteErrorCode);
+            Assert.Contains("UNIQUE constraint failed: PnS_Sample.Name", error.Message);
+        }
+
         /// <summary>
-        /// Upgrades the database to the program's model with a column Remark added to Core_Note.
+        /// Upgrades the database to the program's model with columns (name, type, nullable,
+        /// upgrade default) added to a table.
         /// </summary>
-        private void Upgrade()
+        private void Upgrade(string table, params (string Name, string Type, bool AllowNull, string UpgradeDefault)[] columns)
         {
             var settings = _factory.Services.GetRequiredService<OblatecSettings>();
             var model = DatamodelLoader.Load(settings);
-            var note = model.FindTable("Note");
-            note.Columns.Add(new Datamodel.Column(note, "Remark", "NVARCHAR(100)", true, false, false));
+            var changed = model.FindTable(table);
+            foreach (var column in columns)
+                changed.Columns.Add(new Datamodel.Column(changed, column.Name, column.Type, column.AllowNull, false, false) { Database = { UpgradeDefaultValue = column.UpgradeDefault } });
             new UpgradeCommand(new Options(settings.DDLConnectionString, settings.Database.DBMS, null, model, false, settings.Instance.URIBase, false)).Execute();
         }
 

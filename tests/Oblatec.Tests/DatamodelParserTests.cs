@@ -21,6 +21,11 @@ GROUP: PnS
     ID: S 6
     Description: Samples
     PosRow INT NOTNULL Default:0
+  TABLE: Plate PrimaryEntity
+    ID: P
+    Description: Plates
+    View: Name NRows
+    NRows INT
 ";
 
         [Fact]
@@ -36,6 +41,16 @@ GROUP: PnS
             var projects = model.FindTable("Sample_Project");
             Assert.Equal("PnS_Sample_Project", projects.FullName);
             Assert.Contains(projects.Columns, c => c.Name == "EntityID" && c.Database.IsMasterID);
+        }
+
+        [Fact]
+        public void FormListsFollowTheViewListOrElseHoldTheTablesOwnColumns()
+        {
+            var model = DatamodelParser.Parse(Description);
+
+            Assert.Equal(new[] { "PosRow" }, model.FindTable("Sample").Create);
+            Assert.Equal(new[] { "PosRow" }, model.FindTable("Sample").Update);
+            Assert.Equal(new[] { "Name", "NRows" }, model.FindTable("Plate").Create);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using Oblatec.Core.Common;
 using Oblatec.Core.DataAccess.Adapters;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.DataAccess.Model.CodeGen;
@@ -10,7 +11,9 @@ namespace Oblatec.Database.Upgrader.Commands
     /// <summary>
     /// Brings the database to the model: an empty database is initialised by the code generator of
     /// its DBMS, an existing one is compared with the model and upgraded by DynamicUpgrade, which
-    /// records its AuditEvent rows; the views are then recreated.
+    /// records its AuditEvent rows; the views are then recreated. A model the database cannot be
+    /// brought to is reported with the differences' errors, and nothing is changed. The unique
+    /// indices follow the model after every run.
     /// </summary>
     public class UpgradeCommand
     {
@@ -50,16 +53,23 @@ namespace Oblatec.Database.Upgrader.Commands
                 if (!actual.Tables.Any())
                 {
                     Run(adapter, codegen.InitializeDatabase(_options.Model));
+                    Run(adapter, codegen.GenerateIndices(_options.Model.Tables));
                     return;
                 }
 
                 var differences = new DatamodelDifferences(_options.Model, actual, _options.DBMS, adapter);
-                if (differences.AreCompatible || _options.DryRun)
+                if (differences.Errors.Any())
+                    throw new UserMessageException(ErrorCode.NONE, differences.Errors);
+                if (_options.DryRun)
                     return;
 
-                new DynamicUpgrade(adapter, codegen, differences, _options.Model).Execute();
-                if (!_options.SkipViews)
-                    Run(adapter, codegen.GenerateViews(_options.Model.Views));
+                if (!differences.AreCompatible)
+                {
+                    new DynamicUpgrade(adapter, codegen, differences, _options.Model).Execute();
+                    if (!_options.SkipViews)
+                        Run(adapter, codegen.GenerateViews(_options.Model.Views));
+                }
+                Run(adapter, codegen.GenerateIndices(_options.Model.Tables));
             }
         }
 

@@ -129,9 +129,10 @@ namespace Oblatec.Core.DataAccess.Model
                     invalidFK.Database.ForeignKeyTo = _appPrefix + "_" + invalidFK.Database.ForeignKeyTo;
                 }
 
-                // When no Create list is given, shared and JSON columns are left out. Update then
-                // reuses the same list instance, so changing one list changes the other.
-                if (table.Create == null)
+                // When neither a Create nor a View list is given, shared and JSON columns are left
+                // out. Update then reuses the same list instance, so changing one list changes the
+                // other.
+                if (!table.Create.Any())
                 {
                     table.Create = table.Columns.Where(c => !c.Database.IsShared && c.Database.Type != "JSON")
                         .Select(c => c.Name).ToList();

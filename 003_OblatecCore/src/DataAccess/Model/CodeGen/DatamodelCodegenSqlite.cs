@@ -258,12 +258,10 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
 
                 // SQLite rejects ADD COLUMN of a NOT NULL column without a default, so the upgrade
                 // default is used for existing rows and the table is then rebuilt through
-                // AlterColumn.
+                // AlterColumn, once all missing columns are added.
                 if (string.IsNullOrEmpty(missingColumn.DefaultValue) && !missingColumn.Database.AllowNull)
                 {
                     sql.AppendLine($"DEFAULT {missingColumn.Database.UpgradeDefaultValue};");
-
-                    AlterColumn(sql, missingColumn);
                 }
                 else if (!string.IsNullOrEmpty(missingColumn.DefaultValue))
                 {
@@ -281,6 +279,13 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
                     sql.AppendLine($"ALTER TABLE _Audit_{missingColumn.Table.FullName} ADD COLUMN {missingColumn.Name} {missingColumn.Database.SqliteType};");
                 }
 
+                sql.AppendLine("COMMIT;");
+            }
+
+            foreach (var missingColumn in differences.MissingColumns.Where(c => string.IsNullOrEmpty(c.DefaultValue) && !c.Database.AllowNull))
+            {
+                sql.AppendLine("BEGIN TRANSACTION;");
+                AlterColumn(sql, missingColumn);
                 sql.AppendLine("COMMIT;");
             }
 
@@ -345,8 +350,8 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
             }
 
             // The column list comes from the target model, so every listed column must already
-            // exist in the tmp_ copy; for a missing column that is ensured by the ADD COLUMN
-            // issued just before.
+            // exist in the tmp_ copy; for missing columns that is ensured by the ADD COLUMNs
+            // issued before.
             var columnNamesString = string.Join(", ", column.Table.Columns.Select(x => x.Name));
 
             sql.AppendLine($"INSERT INTO {column.Table.FullName}({columnNamesString})SELECT {columnNamesString} FROM tmp_{column.Table.FullName};");
