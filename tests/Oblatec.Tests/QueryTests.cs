@@ -61,6 +61,14 @@ namespace Oblatec.Tests
         }
 
         [Fact]
+        public void AFreeTextHitIsLabelledWithItsClass()
+        {
+            using var scope = _factory.ScopeAs("USER");
+            using var adapter = _factory.Dam.CreateAdapter();
+            Assert.Equal("Sample", adapter.FreeTextSearchQuery(_name).Single(r => r.SubjectID != _plate).SubjectClass);
+        }
+
+        [Fact]
         public void AnUnknownFieldInAnyFilterIsRefused()
         {
             var error = Assert.Throws<UserMessageException>(() => Dataset("USER", @"[ { ""collection"": ""samples"", ""eClass"": ""Sample"", ""filters"": [

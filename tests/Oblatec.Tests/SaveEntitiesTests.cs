@@ -70,10 +70,12 @@ namespace Oblatec.Tests
             Assert.Equal(ErrorCode.OptimisticConcurrencyFailure, stale.Code);
         }
 
+        private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
+
         [Fact]
         public void AnImageInsideHtmlBecomesAFileThatTheFieldLinks()
         {
-            var png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
+            var png = Png;
             var saved = Save(@"{ ""entities"": [ { ""eClass"": ""Note"", ""name"": ""Note with image"", ""subjectClass"": ""Project"", ""subjectID"": """ + Project() + @""",
                 ""content"": ""<p>see <img src=\""data:image/png;base64," + png + @"\""></p>"" } ] }");
 
@@ -84,6 +86,37 @@ namespace Oblatec.Tests
             var file = new Oblatec.Modules.Files.FileManager(_factory.Dam.CreateEFContext(), scope.ServiceProvider.GetRequiredService<Oblatec.Core.Settings.OblatecSettings>().FileStorage, _factory.Dam).Get(fileID);
             Assert.Equal(Convert.FromBase64String(png), file.Content);
             Assert.Equal("image/png", file.MediaType);
+        }
+
+        [Fact]
+        public void AnImageAndAMentionInOneHtmlFieldAreBothKept()
+        {
+            var saved = Save(@"{ ""entities"": [ { ""eClass"": ""Sample"", ""id"": ""#s1"", ""name"": ""Mentioned " + Guid.NewGuid() + @""", ""format"": ""Tube"" },
+                { ""eClass"": ""Note"", ""id"": ""#n"", ""name"": ""Note " + Guid.NewGuid() + @""", ""subjectClass"": ""Project"", ""subjectID"": """ + Project() + @""",
+                  ""content"": ""<p><img src=\""data:image/png;base64," + Png + @"\""> see <a data-entity=\""Sample:#s1\"">S</a></p>"" } ] }");
+            var note = saved.First(e => e.Value<string>("idAlias") == "#n").Value<string>("ID");
+            var sample = saved.First(e => e.Value<string>("idAlias") == "#s1").Value<string>("ID");
+
+            var content = (string)_factory.Scalar("SELECT Content FROM Core_Note WHERE ID = @id", "@id", note);
+            var file = (string)_factory.Scalar("SELECT ID FROM Core_File WHERE SubjectID = @id", "@id", note);
+            Assert.Contains("/api/file/" + file, content);
+            Assert.Contains("xref=\"Sample:", content);
+            Assert.Equal(1L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM Core_File WHERE SubjectID = @id OR Name LIKE '#imgFile%'", "@id", note)));
+            Assert.Equal(sample, _factory.Scalar("SELECT ToID FROM Core_XRef WHERE FromID = @id AND Type = 'Mention'", "@id", note));
+        }
+
+        [Fact]
+        public void ANewResultSetTakesGroupOneAndItsNextBatchOfValuesGroupTwo()
+        {
+            string Value(string resultSet) => @"{ ""eClass"": ""ResultValue"", ""resultSetID"": """ + resultSet + @""", ""subjectID"": ""S1"", ""subjectClass"": ""Sample"", ""type"": ""pH"", ""valueText"": ""7"" }";
+            var saved = Save(@"{ ""entities"": [ { ""eClass"": ""ResultSet"", ""id"": ""#rs"", ""name"": ""Results " + Guid.NewGuid() + @""", ""originID"": ""S1"", ""latestGroup"": 0, ""published"": false, ""approved"": false, ""projectIDs"": [ """ + Project() + @""" ] },
+                " + Value("#rs") + " ] }");
+            var resultSet = saved.First(e => e.Value<string>("idAlias") == "#rs").Value<string>("ID");
+            Assert.Equal(1L, Convert.ToInt64(_factory.Scalar("SELECT LatestGroup FROM Assay_ResultSet WHERE ID = @id", "@id", resultSet)));
+
+            Save(@"{ ""entities"": [ " + Value(resultSet) + " ] }");
+            Assert.Equal(2L, Convert.ToInt64(_factory.Scalar("SELECT LatestGroup FROM Assay_ResultSet WHERE ID = @id", "@id", resultSet)));
+            Assert.Equal(2L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM Assay_ResultValue WHERE ResultSetID = @id", "@id", resultSet)));
         }
 
         [Fact]

@@ -83,5 +83,22 @@ namespace Oblatec.Tests
             Assert.Equal(1L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM WFM_Method WHERE Name = @n", "@n", name)));
             Assert.Equal("Purification", adapter.ExecuteScalar("SELECT StepType FROM WFM_Method WHERE Name = @n", "@n", name));
         }
+
+        [Fact]
+        public void ImportedRowsGetIDsOfTheirOwnAndAMappedNameAddsACopy()
+        {
+            var name = "Mapped" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var id = _factory.As("USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Method"", ""name"": """ + name + @""", ""stepType"": ""Assay"" } ] }"))[0].ID);
+            _factory.As("ADMIN", s =>
+            {
+                var sync = s.GetRequiredService<SyncManager>();
+                var rows = sync.GetEntities("Method", JObject.Parse(@"{ ""filters"": [ { ""field"": ""name"", ""value"": """ + name + @""" } ] }"));
+                Assert.DoesNotContain(rows.Single().Keys, k => k.Equals("id", StringComparison.OrdinalIgnoreCase));
+                return sync.LoadEntities(rows, mapNames: new Dictionary<string, string> { { name, name + " copy" } });
+            });
+
+            Assert.Equal(name, _factory.Scalar("SELECT Name FROM WFM_Method WHERE ID = @id", "@id", id));
+            Assert.NotEqual(id, _factory.Scalar("SELECT ID FROM WFM_Method WHERE Name = @n", "@n", name + " copy"));
+        }
     }
 }

@@ -43,7 +43,7 @@ namespace Oblatec.Tests
             {
                 Assert.Equal("Sent", db.Requests.Single(r => r.ID == request).Status);
                 Assert.Equal("urgent", db.Notes.Single(n => n.SubjectID == request).Content);
-                var collection = db.XRefs.Single(x => x.FromID == request && x.Type == "RequestPayload").ToID;
+                var collection = db.XRefs.Single(x => x.FromID == request && x.Type == "Payload").ToID;
                 var plate = db.Plates.Single(p => p.Name == plateName);
                 var samples = db.CollItems.Where(c => c.CollectionID == collection).Select(c => c.EntityID).ToList();
                 Assert.Equal(new[] { "S" + plate.ID.Substring(1) + "A01", "S" + plate.ID.Substring(1) + "B02" }, samples.OrderBy(s => s));
@@ -59,6 +59,34 @@ namespace Oblatec.Tests
                 Assert.Equal("Received", received.Status);
                 Assert.Equal("USER", received.RecipientID);
             }
+        }
+
+        [Fact]
+        public void TheRequestPayloadViewListsTheSubmittedSamples()
+        {
+            var request = Submit("Plate " + Guid.NewGuid());
+            Assert.Equal(2L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM WFM_V_RequestPayload WHERE RequestID = @id AND EClass = 'Sample'", "@id", request)));
+        }
+
+        [Fact]
+        public void OnlyTheScientistOfAResultSetMayApproveIt()
+        {
+            var resultSet = "RSST" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            using (_factory.ScopeAs("USER"))
+            using (var db = _factory.Dam.CreateEFContext())
+            {
+                db.ResultSets.Add(new ResultSet { ID = resultSet, Name = resultSet, OriginID = "S1", ScientistID = "USER2" });
+                db.SaveChanges();
+            }
+            string Approve(string user)
+            {
+                _factory.As(user, s => s.GetRequiredService<StatusRepository>().Update(JArray.Parse(@"[ { ""id"": """ + resultSet + @""", ""eClass"": ""ResultSet"", ""newStatus"": ""Approved"" } ]")));
+                using var db = _factory.Dam.CreateEFContext();
+                return db.ResultSets.Single(r => r.ID == resultSet).Status;
+            }
+
+            Assert.Equal("Initial", Approve("USER"));
+            Assert.Equal("Approved", Approve("USER2"));
         }
 
         [Fact]

@@ -36,6 +36,9 @@ namespace Oblatec.Core.DataAccess
         public bool Published { get; set; }
         [Required]
         public bool Approved { get; set; }
+        [StringLength(30)]
+        [Column(TypeName = "VARCHAR(30)")]
+        public string ScientistID { get; set; }
 
         [JsonIgnore]
         [Column(TypeName = "NVARCHAR(MAX)")]

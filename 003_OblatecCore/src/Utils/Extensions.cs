@@ -3,12 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Serialization;
 
 namespace Oblatec.Core.Utils
 {
     public static class StringExtensions
     {
-        public static string ToLowerFirst(this string s) => string.IsNullOrEmpty(s) ? s : char.ToLowerInvariant(s[0]) + s.Substring(1);
+        private static readonly CamelCaseNamingStrategy CamelCase = new CamelCaseNamingStrategy();
+
+        /// <summary>
+        /// Camel-cases as JSON does: "SampleName" gives "sampleName", "ID" gives "id".
+        /// </summary>
+        public static string ToLowerFirst(this string s) => CamelCase.GetPropertyName(s, false);
 
         public static string ToUpperFirst(this string s) => string.IsNullOrEmpty(s) ? s : char.ToUpperInvariant(s[0]) + s.Substring(1);
 

@@ -101,7 +101,7 @@ namespace Oblatec.Modules.WFM
                     FromID    = request.ID,
                     ToClass   = "Collection",
                     ToID      = col.ID,
-                    Type      = "RequestPayload"
+                    Type      = "Payload"
                 };
                 records.Add(xref);
 

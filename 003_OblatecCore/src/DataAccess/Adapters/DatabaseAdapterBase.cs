@@ -688,7 +688,7 @@ namespace Oblatec.Core.DataAccess.Adapters
          {
             // Every hit is wrapped as its own result item with a zero score, and the row itself is
             // the only associated entity.
-            var searchResultItem = new FreeTextResultModel(0, result.GetType().ToString(), result.ID, string.Empty);
+            var searchResultItem = new FreeTextResultModel(0, result.Value<string>("EClass"), result.ID, string.Empty);
             searchResultItem.AssociatedEntities = new List<DynamicEntity>();
             searchResultItem.AssociatedEntities.Add(result);
 

@@ -37,7 +37,8 @@ namespace Oblatec.Modules.DataUpload.Pipe
 		{
 			//Html field
 			if (column != null && column.Database.Type == "HTML") {
-				var newValue = value.Value<string>();
+				// Another pipe may already have rewritten the field, e.g. FilePipe its images.
+				var newValue = entity.HasField(column.Name) ? entity.Value<string>(column.Name) : value.Value<string>();
 				var oldValue = dbEntity?.Value<string>(column.Name);
 
 				//Ignore if no change

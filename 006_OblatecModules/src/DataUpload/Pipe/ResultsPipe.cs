@@ -50,8 +50,10 @@ namespace Oblatec.Modules.DataUpload.Pipe
             if (!_resultEntityNextValue.ContainsKey(rsIDAlias))
             {
                 _resultEntityNextValue[rsIDAlias] = 1;
-                if (entitiesToInsert.Any(e => e.Table.FullName == "Assay_ResultSet" && e.ID == rsIDAlias))
+                var newRs = entitiesToInsert.FirstOrDefault(e => e.Table.FullName == "Assay_ResultSet" && e.ID == rsIDAlias);
+                if (newRs != null)
                 {
+                    newRs["latestGroup"] = 1;
                     _resultEntityGroup[rsIDAlias] = 1;
                 }
                 else
