@@ -35,6 +35,7 @@ namespace Oblatec.Tests
             Assert.Equal(1L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM Core_Sequence WHERE ID = 'SampleID'")));
             Assert.Equal(0L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM Core_V_Entity")));
             Assert.Equal("Admin", adapter.ExecuteScalar("SELECT Name FROM MD_User WHERE ID = 'ADMIN'"));
+            Assert.Equal("wal", adapter.ExecuteScalar("PRAGMA journal_mode"));
         }
 
         [Fact]

@@ -407,6 +407,9 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
         {
             var sql = new StringBuilder();
 
+            // Write-ahead logging, so that readers and the one writer do not lock each other out.
+            sql.AppendLine("PRAGMA journal_mode = WAL;");
+
             // Generate Tables
             sql.AppendLine(GenerateUserTables());
             sql.AppendLine(GenerateTables(model.Tables));
