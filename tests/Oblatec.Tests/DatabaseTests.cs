@@ -76,12 +76,12 @@ namespace Oblatec.Tests
         {
             var name = "Unique " + Guid.NewGuid();
             string Save() => _factory.As("USER", services => services.GetRequiredService<SaveEntitiesService>()
-                .Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Sample"", ""name"": """ + name + @""", ""format"": ""Tube"" } ] }"))[0].ID);
+                .Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Plate"", ""name"": """ + name + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12 } ] }"))[0].ID);
 
             Save();
             var error = Assert.Throws<SqliteException>(Save);
             Assert.Equal(19, error.SqliteErrorCode);
-            Assert.Contains("UNIQUE constraint failed: PnS_Sample.Name", error.Message);
+            Assert.Contains("UNIQUE constraint failed: PnS_Plate.Name", error.Message);
         }
 
         /// <summary>

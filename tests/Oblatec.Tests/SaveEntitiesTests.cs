@@ -150,6 +150,20 @@ namespace Oblatec.Tests
         }
 
         [Fact]
+        public void AChildSampleWithoutANameTakesItsParentsNameAndContent()
+        {
+            var saved = Save(@"{ ""entities"": [
+                { ""eClass"": ""Plate"", ""id"": ""#p1"", ""name"": ""Child plate " + Guid.NewGuid() + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12 },
+                { ""eClass"": ""Sample"", ""id"": ""#s1"", ""name"": ""Parent well A01"", ""plateID"": ""#p1"", ""format"": ""Well"", ""posRow"": 1, ""posCol"": 1, ""content"": ""Serum"" },
+                { ""eClass"": ""Sample"", ""id"": ""#s3"", ""format"": ""Tube"", ""parentID"": ""#s1"", ""posRow"": 0, ""posCol"": 0 } ] }");
+            var well = saved.First(e => e.Value<string>("idAlias") == "#s1").Value<string>("ID");
+            var tube = saved.First(e => e.Value<string>("idAlias") == "#s3").Value<string>("ID");
+            Assert.Equal("Parent well A01", _factory.Scalar("SELECT Name FROM PnS_Sample WHERE ID = @id", "@id", well));
+            Assert.Equal("Parent well A01", _factory.Scalar("SELECT Name FROM PnS_Sample WHERE ID = @id", "@id", tube));
+            Assert.Equal("Serum", _factory.Scalar("SELECT Content FROM PnS_Sample WHERE ID = @id", "@id", tube));
+        }
+
+        [Fact]
         public void AnEntityWithoutEClassIsRefused()
         {
             var error = Assert.Throws<UserMessageException>(() => Save(@"{ ""entities"": [ { ""name"": ""x"" } ] }"));
