@@ -44,6 +44,23 @@ GROUP: PnS
         }
 
         [Fact]
+        public void CommentsEndTheLineAndQuotedTextKeepsItsHashWithinItsLine()
+        {
+            var lines = new DatamodelTokenizer("A 'x # y' B # it's a comment\nC 'open\nD E").TokenLines;
+            Assert.Equal(new[] { "A", "'x # y'", "B" }, lines[0].Select(t => t.Text));
+            Assert.Equal(new[] { "C", "'open" }, lines[1].Select(t => t.Text));
+            Assert.Equal(new[] { "D", "E" }, lines[2].Select(t => t.Text));
+        }
+
+        [Fact]
+        public void AnAppPrefixStandsOnceBeforeTheNameWhenTheGroupIsSetAgain()
+        {
+            var table = new Datamodel.Table("EntryRef") { Group = "App", AppPrefix = "Val" };
+            table.Group = "App";
+            Assert.Equal("App_Val_EntryRef", table.FullName);
+        }
+
+        [Fact]
         public void FormListsFollowTheViewListOrElseHoldTheTablesOwnColumns()
         {
             var model = DatamodelParser.Parse(Description);

@@ -44,11 +44,11 @@ namespace Oblatec.Tests
         /// Puts a mail to the listener's address into the inbox and waits until it is moved to one
         /// of the listener's folders; answers that folder.
         /// </summary>
-        private static string Deliver(string from)
+        private static string Deliver(string from, MimeEntity body = null)
         {
             var subject = "Mail " + Guid.NewGuid();
             using var imap = Imap();
-            var message = new MimeMessage { Subject = subject, Body = new TextPart("html") { Text = "<p>hello</p>" } };
+            var message = new MimeMessage { Subject = subject, Body = body ?? new TextPart("html") { Text = "<p>hello</p>" } };
             message.From.Add(MailboxAddress.Parse(from));
             message.To.Add(MailboxAddress.Parse("lab@localhost"));
             imap.Inbox.Append(message);
@@ -75,6 +75,17 @@ namespace Oblatec.Tests
         {
             Assert.Equal("Polling-Handled", Deliver("seed-user@oblatec.example"));
             Assert.Equal("Polling-Errors", Deliver("stranger@elsewhere.example"));
+        }
+
+        [Fact]
+        public void MailsWithoutATextBodyOrWithAForwardedMailAreHandled()
+        {
+            var onlyAttachment = new MimePart("text", "csv") { Content = new MimeContent(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("a,b"))), FileName = "data.csv", ContentDisposition = new ContentDisposition(ContentDisposition.Attachment) };
+            Assert.Equal("Polling-Handled", Deliver("seed-user@oblatec.example", onlyAttachment));
+
+            var forwarded = new MimeMessage { Subject = "Earlier", Body = new TextPart("plain") { Text = "earlier text" } };
+            var withForward = new Multipart("mixed") { new TextPart("html") { Text = "<p>see below</p>" }, new MessagePart { Message = forwarded, ContentId = "earlier@localhost" } };
+            Assert.Equal("Polling-Handled", Deliver("seed-user@oblatec.example", withForward));
         }
     }
 }

@@ -61,6 +61,22 @@ namespace Oblatec.Tests
         }
 
         [Fact]
+        public void AnEditedSubscriptionRecordsItsModification()
+        {
+            using var scope = _factory.ScopeAs("USER");
+            using var db = _factory.Dam.CreateEFContext();
+            var subscription = new Subscription { ID = "SUB" + Guid.NewGuid().ToString("N").Substring(0, 8), UserID = "USER", Type = SubscriptionEnum.NEW_REQUEST_IN_INBOX, Status = "Active", Email = true };
+            db.Subscriptions.Add(subscription);
+            db.SaveChanges();
+            var created = subscription.ModifiedUtc;
+
+            Thread.Sleep(20);
+            subscription.Status = "Inactive";
+            db.SaveChanges();
+            Assert.True(subscription.ModifiedUtc > created);
+        }
+
+        [Fact]
         public async Task ANewRequestInAWatchedInboxNotifiesTheSubscriberOnTheHubAndByEmail()
         {
             var inbox = Save(@"{ ""entities"": [ { ""eClass"": ""RequestInbox"", ""name"": ""Inbox " + Guid.NewGuid() + @""" } ] }", "ADMIN")[0].Value<string>("ID");

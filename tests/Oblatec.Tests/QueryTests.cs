@@ -69,6 +69,47 @@ namespace Oblatec.Tests
         }
 
         [Fact]
+        public void NullsInFiltersMatchAsTheirOperatorsSay()
+        {
+            using (var scope = _factory.ScopeAs("USER"))
+                scope.ServiceProvider.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Sample"", ""name"": ""Loose " + _name + @""", ""format"": ""Tube"" } ] }"));
+            int Count(string filter) => ((List<DynamicEntity>)Dataset("USER", @"[ { ""collection"": ""samples"", ""eClass"": ""Sample"", ""filters"": [
+                { ""field"": ""plateID"", ""value"": """ + _plate + @""" }, " + filter + " ] } ]")["samples"]).Count;
+
+            Assert.Equal(1, Count(@"{ ""field"": ""barcode"", ""values"": [ ""none"", null ] }"));
+            Assert.Equal(1, Count(@"{ ""field"": ""name"", ""op"": ""ne"", ""value"": null }"));
+            Assert.Equal(1, Count(@"{ ""field"": ""name"", ""op"": ""not_in"", ""values"": [ ""other"", null ] }"));
+        }
+
+        [Fact]
+        public void AnEntityThatIsNotFoundIsNullAndItsExpandIsSkipped()
+        {
+            var result = Dataset("USER", @"[ { ""entity"": ""missing"", ""eClass"": ""Sample"", ""filters"": [ { ""field"": ""id"", ""value"": ""NOSUCHSAMPLE"" } ], ""expand"": [ ""notes"" ] } ]");
+            Assert.Null(result["missing"]);
+        }
+
+        [Fact]
+        public void FiltersOnAnAssociatedTableAndItsSubQueryFindTheChildPlateAlsoThroughAnXRef()
+        {
+            List<DynamicEntity> Save(string json)
+            {
+                using var scope = _factory.ScopeAs("USER");
+                return scope.ServiceProvider.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": " + json + " }"));
+            }
+            var plates = Save(@"[ { ""eClass"": ""Plate"", ""id"": ""#a"", ""name"": ""Parent " + _name + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12 },
+                { ""eClass"": ""Plate"", ""id"": ""#c"", ""name"": ""Child " + _name + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12, ""parents"": [ ""#a"" ] } ]");
+            var parent = plates.First(e => e.Value<string>("idAlias") == "#a").ID;
+            var child = plates.First(e => e.Value<string>("idAlias") == "#c").ID;
+            var linking = Save(@"[ { ""eClass"": ""Sample"", ""name"": ""Linking " + _name + @""", ""format"": ""Tube"", ""xrefs"": [ { ""type"": ""Link"", ""toClass"": ""Plate"", ""toID"": """ + child + @""" } ] } ]").First(e => e.Value<string>("eClass") == "Sample").ID;
+
+            var byParent = @"{ ""field"": ""PlateParent/ParentID"", ""value"": """ + parent + @""" }, { ""field"": ""PlateParent/ParentID"", ""op"": ""isnotnull"" }";
+            Assert.Equal(child, ((DynamicEntity)Dataset("USER", @"[ { ""entity"": ""child"", ""eClass"": ""Plate"", ""xref"": { ""from"": """ + linking + @""" }, ""filters"": [ " + byParent + " ] } ]")["child"]).ID);
+
+            var bySubQuery = @"{ ""field"": ""id"", ""op"": ""in"", ""subQuery"": { ""eClass"": ""PlateParent"", ""groups"": [ [ { ""field"": ""parentID"", ""value"": """ + parent + @""" } ] ] } }";
+            Assert.Equal(child, ((List<DynamicEntity>)Dataset("USER", @"[ { ""collection"": ""plates"", ""eClass"": ""Plate"", ""filters"": [ " + bySubQuery + " ] } ]")["plates"]).Single().ID);
+        }
+
+        [Fact]
         public void AnUnknownFieldInAnyFilterIsRefused()
         {
             var error = Assert.Throws<UserMessageException>(() => Dataset("USER", @"[ { ""collection"": ""samples"", ""eClass"": ""Sample"", ""filters"": [

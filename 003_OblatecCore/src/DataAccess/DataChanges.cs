@@ -25,6 +25,7 @@ namespace Oblatec.Core.DataAccess
 
         public DataChanges AddNew(Entity entity)
         {
+			CheckID(entity.ID);
 			NewEntities.Add(new NewEntity(entity));
 			return this;
         }

@@ -10,7 +10,7 @@ namespace Oblatec.Core.DataAccess
 {
     /// <summary>
     /// BasicEntity does not set Modified fields, so this class declares them and fills them in
-    /// CreatedAudit.
+    /// CreatedAudit and ModifiedAudit.
     /// </summary>
     [Table("EvM_Subscription")]
     public class Subscription : BasicEntity
@@ -84,6 +84,13 @@ namespace Oblatec.Core.DataAccess
             // times match exactly.
             ModifiedDate = CreatedDate;
             ModifiedUtc = CreatedUtc;
+            ModifiedBy = currentUser.ID;
+        }
+
+        public override void ModifiedAudit(CurrentUser currentUser)
+        {
+            ModifiedDate = Now.Date;
+            ModifiedUtc = Now.Utc;
             ModifiedBy = currentUser.ID;
         }
     }

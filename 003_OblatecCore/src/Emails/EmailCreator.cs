@@ -53,9 +53,8 @@ namespace Oblatec.Core.Emails
 		public static EmailObject CreateFromMimeMessage(MimeMessage message)
 		{
 			if (message is null) return null;
-			// HTML is preferred over plain text; if the message has neither, bodyStr is null and
-			// the Replace below throws.
-			string bodyStr = message.HtmlBody is null ? message.TextBody : message.HtmlBody;
+			// HTML is preferred over plain text; a message with neither has an empty body.
+			string bodyStr = (message.HtmlBody is null ? message.TextBody : message.HtmlBody) ?? "";
             // Backslashes are doubled before double quotes become single quotes, so the body can
             // sit inside a quoted string later.
             bodyStr = bodyStr.Replace(@"\", @"\\");
@@ -65,8 +64,9 @@ namespace Oblatec.Core.Emails
 				var bodyParts = message.BodyParts.ToList();
 				foreach (MimeEntity p in bodyParts) {
                     // The first body part is the main body itself, so parts sharing its Content-Id
-                    // are skipped rather than stored as inlines.
-                    if (p.ContentId == bodyParts[0].ContentId) continue;
+                    // are skipped rather than stored as inlines, as are attached messages, which
+                    // are no MimePart.
+                    if (p.ContentId == bodyParts[0].ContentId || !(p is MimePart)) continue;
 					var memoryStream = new MemoryStream();
 					(p as MimePart).Content.DecodeTo(memoryStream);
 					string f = (p as MimePart).FileName;

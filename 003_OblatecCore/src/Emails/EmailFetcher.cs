@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using MailKit;
 using MailKit.Net.Imap;
+using MailKit.Search;
 using MimeKit;
 using Oblatec.Core.Settings;
 
@@ -64,9 +65,10 @@ namespace Oblatec.Core.Emails
                         continue;
                     }
                     // The move gives the message a new UID in the target folder; that UID, not the
-                    // inbox one, is stored for the next moves.
-                    var movedUniqueId = inbox.MoveTo(summary.UniqueId, inprogress).Value;
-                    mails.Add(new MimeMessageWithUniqueId {UniqueId = movedUniqueId, MimeMessage = message});
+                    // inbox one, is stored for the next moves. A server that does not report it
+                    // leaves it to be found below.
+                    var movedUniqueId = inbox.MoveTo(summary.UniqueId, inprogress);
+                    mails.Add(new MimeMessageWithUniqueId {UniqueId = movedUniqueId ?? UniqueId.Invalid, MimeMessage = message});
                 }
                 catch (Exception)
                 {
@@ -74,6 +76,15 @@ namespace Oblatec.Core.Emails
                 }
             }
             inbox.Close();
+            // Moved mails without a reported UID are found in the in-progress folder by their
+            // Message-Id.
+            if (mails.Any(m => !m.UniqueId.IsValid && m.MimeMessage.MessageId != null))
+            {
+                inprogress.Open(FolderAccess.ReadOnly);
+                foreach (var mail in mails.Where(m => !m.UniqueId.IsValid && m.MimeMessage.MessageId != null))
+                    mail.UniqueId = inprogress.Search(SearchQuery.HeaderContains("Message-Id", mail.MimeMessage.MessageId)).LastOrDefault();
+                inprogress.Close();
+            }
             return mails;
         }
 

@@ -19,6 +19,7 @@ namespace Oblatec.Core.Settings
         public SecuritySettings Security { get; set; } = new SecuritySettings();
         public FileStorageSettings FileStorage { get; set; } = new FileStorageSettings();
         public MailSettings Mail { get; set; } = new MailSettings();
+        public AzureDevOpsSettings AzureDevOps { get; set; } = new AzureDevOpsSettings();
 
         public class DatabaseSettings
         {
@@ -79,6 +80,16 @@ namespace Oblatec.Core.Settings
             /// The sender of the program's e-mail.
             /// </summary>
             public string From { get; set; }
+        }
+
+        /// <summary>
+        /// Where bug reports and ratings go; the access token comes from the configuration alone.
+        /// </summary>
+        public class AzureDevOpsSettings
+        {
+            public string Uri { get; set; } = "https://dev.azure.com/oblatec";
+            public string PersonalAccessToken { get; set; }
+            public string Project { get; set; } = "Oblatec";
         }
     }
 }

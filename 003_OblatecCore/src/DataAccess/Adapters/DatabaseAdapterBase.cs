@@ -671,13 +671,14 @@ namespace Oblatec.Core.DataAccess.Adapters
 
       void DisposeCommands(IDbTransaction currentTransaction = null)
       {
-         // Without a transaction, every tracked command is disposed.
-         var commandsToDispose = currentTransaction == null ? _commands : _commands.Where(c => c.Transaction == currentTransaction);
+         // Without a transaction, every tracked command is disposed. Only the disposed ones stop
+         // being tracked.
+         var commandsToDispose = (currentTransaction == null ? _commands : _commands.Where(c => c.Transaction == currentTransaction)).ToList();
 
          foreach (var command in commandsToDispose)
             command.Dispose();
 
-         _commands.Clear();
+         _commands.RemoveAll(commandsToDispose.Contains);
       }
 
       public virtual List<FreeTextResultModel> FreeTextSearchQuery(string searchTerm)

@@ -159,9 +159,9 @@ SELECT c.table_name,
        JOIN information_schema.tables AS t
             ON t.table_schema = c.table_schema AND t.table_name = c.table_name
        LEFT JOIN INFORMATION_SCHEMA.TABLE_CONSTRAINTS as TC
-            ON tc.TABLE_SCHEMA = c.TABLE_SCHEMA AND tc.TABLE_NAME = c.TABLE_NAME
+            ON tc.TABLE_SCHEMA = c.TABLE_SCHEMA AND tc.TABLE_NAME = c.TABLE_NAME AND tc.CONSTRAINT_TYPE = 'PRIMARY KEY'
        LEFT JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE as KCU
-            ON kcu.CONSTRAINT_NAME = tc.CONSTRAINT_NAME
+            ON kcu.CONSTRAINT_NAME = tc.CONSTRAINT_NAME AND kcu.COLUMN_NAME = c.COLUMN_NAME
  WHERE t.table_type IN ( 'BASE TABLE', 'VIEW' )
        AND t.table_schema = 'dbo'
 ORDER BY c.table_name, c.ordinal_position"))

@@ -306,6 +306,7 @@ namespace Oblatec.Core.DataAccess.Model
             [JsonIgnore] public string TSType { get; private set; }
             [JsonIgnore] public string EdmType { get; private set; }
             [JsonIgnore] public string OracleType { get; private set; }
+            [JsonIgnore] public string PostgresType { get; private set; }
             [JsonIgnore] public string SqliteType { get; private set; }
             [JsonIgnore] public string SqlServerType { get; private set; }
             [JsonIgnore] public Type DataTableType { get; private set; }
@@ -327,6 +328,7 @@ namespace Oblatec.Core.DataAccess.Model
                 SqlServerType = Type;
                 SqliteType = Type;
                 OracleType = Type;
+                PostgresType = Type;
                 _column.ClrType = Type;
                 DataTableType = typeof(string);
                 DbType = DbType.AnsiString;
@@ -342,6 +344,7 @@ namespace Oblatec.Core.DataAccess.Model
                         Size = "MAX";
                         SqliteType = "NVARCHAR";
                         OracleType = "NCLOB";
+                        PostgresType = "TEXT";
                         _column.ClrType = "string";
                         DbType = DbType.String;
                         break;
@@ -350,6 +353,7 @@ namespace Oblatec.Core.DataAccess.Model
                         Size = "MAX";
                         SqliteType = "VARBINARY";
                         OracleType = "BLOB";
+                        PostgresType = "BYTEA";
                         _column.ClrType = "byte[]";
                         DataTableType = typeof(byte[]);
                         DbType = DbType.Binary;
@@ -372,6 +376,7 @@ namespace Oblatec.Core.DataAccess.Model
                     case "DATETIME":
                     case "DATETIME2":
                         OracleType = "DATE";
+                        PostgresType = "TIMESTAMP";
                         _column.ClrType = "DateTime";
                         DataTableType = typeof(DateTime);
                         DbType = DbType.DateTime;
@@ -381,6 +386,7 @@ namespace Oblatec.Core.DataAccess.Model
                         SqlServerType = "DATETIME";
                         SqliteType = "DATETIME";
                         OracleType = "DATE";
+                        PostgresType = "TIMESTAMP";
                         _column.ClrType = "DateTime";
                         DataTableType = typeof(DateTime);
                         DbType = DbType.DateTime;
@@ -390,12 +396,14 @@ namespace Oblatec.Core.DataAccess.Model
                         // runs. The Type setter does this by assigning Size before calling
                         // SetTypes.
                         OracleType = Size == "MAX" ? "CLOB" : "VARCHAR2";
+                        PostgresType = Size == "MAX" ? "TEXT" : "VARCHAR";
                         _column.ClrType = "string";
                         DbType = Size == "MAX" ? DbType.AnsiString : DbType.AnsiStringFixedLength;
                         TSType = "string";
                         break;
                     case "NVARCHAR":
                         OracleType = Size == "MAX" ? "NCLOB" : "NVARCHAR2";
+                        PostgresType = Size == "MAX" ? "TEXT" : "VARCHAR";
                         _column.ClrType = "string";
                         DbType = Size == "MAX" ? DbType.String : DbType.StringFixedLength;
                         TSType = "string";
@@ -410,6 +418,7 @@ namespace Oblatec.Core.DataAccess.Model
                         SqliteType = "BIT";
                         SqlServerType = "BIT";
                         OracleType = "NUMBER(1,0)";
+                        PostgresType = "BOOLEAN";
                         _column.ClrType = "bool";
                         DataTableType = typeof(bool);
                         DbType = DbType.Boolean;
@@ -423,6 +432,7 @@ namespace Oblatec.Core.DataAccess.Model
                         break;
                     case "FLOAT":
                         OracleType = "DOUBLE PRECISION";
+                        PostgresType = "DOUBLE PRECISION";
                         _column.ClrType = "double";
                         DataTableType = typeof(double);
                         DbType = DbType.Double;
@@ -761,6 +771,7 @@ namespace Oblatec.Core.DataAccess.Model
         public class View
         {
             private string _name;
+            private string _baseName;
             private string _group;
             private string _appPrefix;
             [JsonIgnore] public string AppPrefix { get { return _appPrefix; } set { _appPrefix = value; SetName(); } }
@@ -772,12 +783,11 @@ namespace Oblatec.Core.DataAccess.Model
             {
                 if (newName != null)
                 {
-                    _name = newName;
+                    _baseName = newName;
                 }
-                if (!string.IsNullOrEmpty(AppPrefix))
-                {
-                    _name = AppPrefix + "_" + _name;
-                }
+                // The prefix goes before the name as it was given, so setting the prefix or the
+                // group again does not repeat it.
+                _name = string.IsNullOrEmpty(AppPrefix) ? _baseName : AppPrefix + "_" + _baseName;
                 FullName = (this is Table ? Group : Group + "_V") + "_" + _name;
             }
             public override string ToString()

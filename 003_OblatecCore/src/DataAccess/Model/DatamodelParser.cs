@@ -268,7 +268,8 @@ namespace Oblatec.Core.DataAccess.Model
 
             if (projectStr != null)
             {
-                table.ProjectAssocation = projectStr;
+                // Stored as Multi or Single whatever its case, as every reader compares it so.
+                table.ProjectAssocation = new[] { "Multi", "Single" }.FirstOrDefault(p => p.Equals(projectStr, StringComparison.OrdinalIgnoreCase)) ?? projectStr;
             }
 
             switch (table.TableCategory)
@@ -389,7 +390,7 @@ namespace Oblatec.Core.DataAccess.Model
             column.Label = line.Value("Label");
             column.Description = line.Value("Description");
             column.UI.Options = line.Value("Form:Options");
-            column.Database.IsMasterID = line.Any(t => t.Text == "MasterID");
+            column.Database.IsMasterID = line.Has("MasterID");
             column.IsAlwaysVisible = line.Has("AlwVis");
             column.DefaultValue = line.Value("Default");
             column.RequireAuditEvent = line.Has(nameof(Datamodel.Column.RequireAuditEvent));

@@ -50,11 +50,11 @@ namespace Oblatec.Core.DataAccess.Model
                     AddChar(c);
 
                 }
-                else if (c == '#')
+                else if (c == '#' && !isInString)
                 {
                     isInComment = true;
                 }
-                else if (c == '\'')
+                else if (c == '\'' && !isInComment)
                 {
                     AddChar(c);
                     // An unescaped quote toggles string mode, and the closing quote ends the token
@@ -73,7 +73,7 @@ namespace Oblatec.Core.DataAccess.Model
                     }
                     else if (isInComment)
                     {
-                        AddChar(c);
+                        // Comment text is skipped.
                     }
                     else if (isInString)
                     {
@@ -129,6 +129,7 @@ namespace Oblatec.Core.DataAccess.Model
             // empty entry.
             if (currentLine != null && currentLine.Count > 0) currentLine = null;
             isInComment = false;
+            isInString = false;
         }
 
         private void FinishToken()

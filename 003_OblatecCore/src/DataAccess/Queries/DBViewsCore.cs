@@ -193,7 +193,7 @@ UNION
 SELECT
     rv.ID,
     s.ExperimentID,
-    'ResultSet' AS Record,
+    'ResultValue' AS Record,
     rv.AuditID, rv.AuditOp AS Operation, rv.ModifiedUtc AS Utc, rv.ModifiedBy AS UserID, rv.Status, rv.Version, rs.Type,
     ae.Report AS Comment
 FROM dbo.Assay_ResultSet rs
@@ -250,15 +250,16 @@ GROUP: Core
             l.Append(AddColumn(t, "Description"));
             l.Append(AddColumn(t, "DepartmentID"));
 
-            // This builds the Searchables expression, for example "CAST(Name AS NVARCHAR) +
-            // CAST(Barcode AS NVARCHAR)" when those two columns are marked searchable.
+            // This builds the Searchables expression, for example "COALESCE(CAST(Name AS
+            // NVARCHAR), '') + COALESCE(CAST(Barcode AS NVARCHAR), '')" when those two columns are
+            // marked searchable.
             var sc = new List<string>();
             foreach (var sc1 in t.Columns.Where(c => c.Searchable))
             {
                 // Each searchable column is cast to NVARCHAR so that columns of different types
-                // can be joined with +. If any one of them is NULL, the whole Searchables value is
-                // NULL.
-                sc.Add("CAST(" + sc1.Name + " AS NVARCHAR)");
+                // can be joined with +. A NULL column adds an empty text, so the others are still
+                // found.
+                sc.Add("COALESCE(CAST(" + sc1.Name + " AS NVARCHAR), '')");
             }
 
             // A table with no searchable columns still needs a Searchables column to keep the
@@ -411,7 +412,7 @@ GROUP: Audit
                 {
                     // Non-string IDs are cast to VARCHAR(30) so that the ID column has a string
                     // type in every UNION branch.
-                    l.Append("CAST(e.ID AS VARCHAR(30)),");
+                    l.Append("CAST(e.ID AS VARCHAR(30)) AS ID,");
                 }
             }
             l.Append(AddColumn(t, "ModifiedUtc", "CreatedUtc", "Utc", "e"));

@@ -90,11 +90,13 @@ namespace Oblatec.Core.DataAccess.Queries
                     try
                     {
                         // QueryEntity returns null when no row matches, so an entity may be stored
-                        // as null, whereas an alias throws in that case.
+                        // as null, whereas an alias throws in that case. A null row is not passed
+                        // on to sub-queries or expand.
                         var res = QueryEntity(eClass, qItem, scope);
-                        ress.Add(res);
+                        if (res != null)
+                            ress.Add(res);
 
-                        result[entity] = ress[0];
+                        result[entity] = res;
                     }
                     catch (Exception ex)
                     {
@@ -224,7 +226,7 @@ namespace Oblatec.Core.DataAccess.Queries
             var vtab = _model.FindTable(view);
 
             // Find the master ID column in the associated view
-            var viewColumn = vtab.Columns.First(c => c.Database.IsMasterID);
+            var viewColumn = vtab.Columns.FirstOrDefault(c => c.Database.IsMasterID);
             // Rejects the expand when the view's master ID column has a foreign key to a table
             // other than the queried view.
             if (viewColumn == null ||

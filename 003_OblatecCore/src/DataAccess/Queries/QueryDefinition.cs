@@ -336,9 +336,9 @@ namespace Oblatec.Core.DataAccess.Queries
                         {
                             constraint = "(" + constraint + " OR " + filter.Field.TableOrViewAlias + ".departmentID = ent.departmentID)";
                         }
-                        // Added directly rather than through AddJoin, so a second filter on the
-                        // same associated alias adds a second join with the same alias.
-                        Joins.Add(new Join(table.FullName, filter.Field.TableOrViewAlias, constraint, true));
+                        // Added through AddJoin, so a second filter on the same associated alias
+                        // reuses the join.
+                        AddJoin(new Join(table.FullName, filter.Field.TableOrViewAlias, constraint, true));
                     }
                 }
             }

@@ -70,7 +70,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             // A single ProjectID column replaces the lookup through the view's _Project link
             // table. Views qualify by having a projectid column; tables by a "Single" project
             // association.
-            if ((table == null && view.Columns.Any(c => c.NameLC == "projectid")) || (table != null && table.ProjectAssocation.Equals("Single", StringComparison.OrdinalIgnoreCase)))
+            if ((table == null && view.Columns.Any(c => c.NameLC == "projectid")) || (table != null && string.Equals(table.ProjectAssocation, "Single", StringComparison.OrdinalIgnoreCase)))
             {
                 projectJoin = "ent.ProjectID = acl.ProjectID";
             }

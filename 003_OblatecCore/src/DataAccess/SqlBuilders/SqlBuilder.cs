@@ -326,15 +326,17 @@ END AS AccessType");
             sql.AppendLine("FROM ent");
             bool requiresWhere = false;
             // The custom join has to be repeated here because its aliases are only in scope inside
-            // the ent CTE, and any filters that use them must then be applied again.
+            // the ent CTE, and any filters that use them must then be applied again. The xref
+            // criteria are not: the xref alias is joined inside the ent CTE only.
             if (!string.IsNullOrEmpty(customJoin))
             {
                 sql.AppendLine(customJoin);
 
-                if (whereClauses.Any(x => !string.IsNullOrEmpty(x)))
+                var outerClauses = new List<string>() { whereClause, _query.CustomWhere };
+                if (outerClauses.Any(x => !string.IsNullOrEmpty(x)))
                 {
                     requiresWhere = true;
-                    sql.AppendLine("WHERE " + string.Join(" AND ", whereClauses.Where(x => !string.IsNullOrEmpty(x))));
+                    sql.AppendLine("WHERE " + string.Join(" AND ", outerClauses.Where(x => !string.IsNullOrEmpty(x))));
                 }
             }
 

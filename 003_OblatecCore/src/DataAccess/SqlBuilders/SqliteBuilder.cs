@@ -33,8 +33,9 @@ namespace Oblatec.Core.DataAccess.SqlBuilders {
         protected override string InsertDeleteAuditEvent(string tableName, string columns) {
             StringBuilder sql = new StringBuilder();
             sql.AppendLine($"INSERT INTO _Audit_{tableName} (AuditOP, ModifiedDate, ModifiedUtc, ModifiedBy, {columns})");
-            // Copies the row by ID, so it must run before the delete; 'now' is UTC in SQLite.
-            sql.AppendLine($"SELECT 'D' AS AuditOP, date('now') AS ModifiedDate, datetime('now') AS ModifiedUtc, @DeletedBy AS ModifiedBy, {columns} FROM {tableName} WHERE ID = @DeleteID");
+            // Copies the row by ID, so it must run before the delete; 'now' is UTC in SQLite, and
+            // ModifiedDate is local time, as on the other backend.
+            sql.AppendLine($"SELECT 'D' AS AuditOP, datetime('now', 'localtime') AS ModifiedDate, datetime('now') AS ModifiedUtc, @DeletedBy AS ModifiedBy, {columns} FROM {tableName} WHERE ID = @DeleteID");
             return sql.ToString();
         }
 

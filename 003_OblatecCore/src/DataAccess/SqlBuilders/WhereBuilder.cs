@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using static Oblatec.Core.DataAccess.Queries.QueryDefinition;
 
 namespace Oblatec.Core.DataAccess.SqlBuilders
@@ -149,8 +150,10 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             else if (filter.Values.Any())
             {
                 // Nulls and duplicates are removed before placeholders are made, so each distinct
-                // value binds exactly once.
+                // value binds exactly once. The parentheses keep "IN ... OR IS NULL" together
+                // inside an AND group.
                 var values = filter.Values.Where(v => v != null).Distinct().ToList();
+                sql.Append("(");
                 if (values.Count > 0)
                 {
                     sql.Append(GetField(filter.Field) + " IN (");
@@ -168,6 +171,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                     }
                     AddIsNull(filter, sql);
                 }
+                sql.Append(")");
             } else
             {
                 sql.Append("0=1");
@@ -198,16 +202,17 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 StringBuilder subQuerySqlBuilder = new StringBuilder();
                 foreach (Filter filt in filterarray)
                 {
-                    // The nested builder writes into this builder's parameter list, so sub-query
-                    // values follow the outer ones in the same order as their placeholders.
-                    WhereBuilder builder = new WhereBuilder(filt, _parameters);
+                    // The nested builder writes into this builder's parameter list, in the same
+                    // form and through the same SqlBuilder, so sub-query values follow the outer
+                    // ones in the same order as their placeholders.
+                    WhereBuilder builder = new WhereBuilder(filt, _parameters, _useIndexedParameters, _sqlBuilder);
 
                     if (subQuerySqlBuilder.Length == 0) subQuerySqlBuilder.Append(builder._sql);
                     else subQuerySqlBuilder.Append(" AND " + builder._sql);
 
-                    // Every "ent" in the generated text, including any inside field or parameter
-                    // names, is replaced with this group's alias.
-                    subQuerySqlBuilder.Replace("ent", "el" + indexOfEClass);
+                    // Every "ent." alias in the generated text is replaced with this group's alias;
+                    // field and parameter names that hold the letters stay as they are.
+                    subQuerySqlBuilder = new StringBuilder(Regex.Replace(subQuerySqlBuilder.ToString(), @"\bent\.", "el" + indexOfEClass + "."));
 
                 }
                 indexOfEClass++;
@@ -237,18 +242,29 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             return sql;
         }
         /// <summary>
-        /// An empty list gives "1=1", so every row matches. Unlike IN, null entries are bound as
-        /// ordinary parameters.
+        /// An empty list gives "1=1", so every row matches. As with IN, a null entry is not bound
+        /// but becomes "IS NOT NULL".
         /// </summary>
         void AddWhereNotIn(Filter filter, StringBuilder sql)
         {
             if (filter.Values.Any())
             {
-                sql.Append(GetField(filter.Field) + " NOT IN (");
-                for (var i = 0; i < filter.Values.Count; i++)
+                var values = filter.Values.Where(v => v != null).ToList();
+                sql.Append("(");
+                if (values.Count > 0)
                 {
-                    if (i > 0) sql.Append(", ");
-                    AddParameter(filter.Field, filter.Values[i], sql, i.ToString());
+                    sql.Append(GetField(filter.Field) + " NOT IN (");
+                    for (var i = 0; i < values.Count; i++)
+                    {
+                        if (i > 0) sql.Append(", ");
+                        AddParameter(filter.Field, values[i], sql, i.ToString());
+                    }
+                    sql.Append(")");
+                }
+                if (filter.Values.Contains(null))
+                {
+                    if (values.Count > 0) sql.Append(" AND ");
+                    sql.Append(GetField(filter.Field) + " IS NOT NULL");
                 }
                 sql.Append(")");
             } else
@@ -295,8 +311,15 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
         void AddWhereNotEquals(Filter filter, StringBuilder sql)
         {
-            sql.Append(GetField(filter.Field) + " <> ");
-            AddParameter(filter.Field, filter.Value, sql);
+            if (filter.Value == null)
+            {
+                sql.Append(GetField(filter.Field) + " IS NOT NULL");
+            }
+            else
+            {
+                sql.Append(GetField(filter.Field) + " <> ");
+                AddParameter(filter.Field, filter.Value, sql);
+            }
         }
 
         void AddParameter(Field field, string value, StringBuilder sql, string additionalIndex = "")

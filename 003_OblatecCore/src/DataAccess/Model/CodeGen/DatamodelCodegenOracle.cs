@@ -19,14 +19,13 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 sb.AppL("CREATE TABLE {0}(", table.FullName);
                 foreach (var column in table.Columns)
                 {
-                    sb.AppL("  {0} {1} {2} {3},", column.Name, column.Database.OracleType + (!string.IsNullOrEmpty(column.Database.Size) ? "(" + column.Database.Size + ")" : ""),
+                    sb.AppL("  {0} {1} {2} {3},", column.Name, column.Database.OracleType + (!string.IsNullOrEmpty(column.Database.Size) && column.Database.Size != "MAX" && !column.Database.OracleType.Contains("(") ? "(" + column.Database.Size + ")" : ""),
                         column.Database.AllowNull ? "" : "NOT NULL",
                         column.Database.IsPrimaryKey ? "PRIMARY KEY" : "");
                 }
-                // Drops the comma after the last column. The line ends with a comma and a line
-                // break, so Length - 3 points at the comma only if AppL writes a two-character
-                // line break. A table with no columns would remove the wrong character.
-                sb.Remove(sb.Length - 3, 1);
+                // Drops the comma after the last column. The line ends with a comma and the
+                // platform's line break. A table with no columns would remove the wrong character.
+                sb.Remove(sb.Length - Environment.NewLine.Length - 1, 1);
                 sb.AppL(");");
                 sb.AppL("/\n");
 
@@ -63,10 +62,10 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 sb.AppL("  AuditOp CHAR(1) NOT NULL,");
                 foreach (var column in table.Columns)
                 {
-                    sb.AppL("  {0} {1} {2},", column.Name, column.Database.OracleType,
+                    sb.AppL("  {0} {1} {2},", column.Name, column.Database.OracleType + (!string.IsNullOrEmpty(column.Database.Size) && column.Database.Size != "MAX" && !column.Database.OracleType.Contains("(") ? "(" + column.Database.Size + ")" : ""),
                           column.Database.AllowNull ? "" : "NOT NULL");
                 }
-                sb.Remove(sb.Length - 3, 1);
+                sb.Remove(sb.Length - Environment.NewLine.Length - 1, 1);
                 sb.AppL(");");
                 sb.AppL("/\n");
                 sb.AppL("CREATE SEQUENCE SeqA_{0};", table.Name);
@@ -76,7 +75,7 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 sb.AppL("  BEFORE INSERT ON {0}", table.FullName);
                 sb.AppL("  FOR EACH ROW");
                 sb.AppL("BEGIN");
-                sb.AppL("  SELECT SeqA_{0}.nextval INTO :new.id FROM dual;", table.FullName);
+                sb.AppL("  SELECT SeqA_{0}.nextval INTO :new.AuditID FROM dual;", table.Name);
                 sb.AppL("END;");
                 sb.AppL("/\n");
             }

@@ -18,29 +18,24 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 sb.AppL("CREATE TABLE {0}(", table.FullName);
                 foreach (var column in table.Columns)
                 {
-                    sb.AppL("  {0} {1} {2} {3},", column.Name, column.Database.OracleType + (""),
+                    sb.AppL("  {0} {1} {2} {3},", column.Name, column.Database.PostgresType + (!string.IsNullOrEmpty(column.Database.Size) && column.Database.Size != "MAX" ? "(" + column.Database.Size + ")" : ""),
                         column.Database.AllowNull ? "" : "NOT NULL",
                         column.Database.IsPrimaryKey ? "PRIMARY KEY" : "");
                 }
-                // Removes the trailing comma of the last column line on the same two-character
-                // line-break basis as the Oracle generator.
-                sb.Remove(sb.Length - 3, 1);
+                // Removes the trailing comma of the last column line, before the platform's line
+                // break, as the Oracle generator does.
+                sb.Remove(sb.Length - Environment.NewLine.Length - 1, 1);
                 sb.AppL(");");
                 sb.AppL("/\n");
 
-                // Only a BIGINT first column gets a sequence and an insert trigger. Here both
-                // names are built from the full table name.
+                // Only a BIGINT first column gets a sequence, which fills it as the column's
+                // default. The name is built from the full table name.
                 if (table.Columns[0].Database.Type == "BIGINT")
                 {
                     sb.AppL("CREATE SEQUENCE Seq_{0};", table.FullName);
                     sb.AppL("/\n");
 
-                    sb.AppL("CREATE OR REPLACE TRIGGER Trg_Insert_{0}", table.FullName);
-                    sb.AppL("  BEFORE INSERT ON {0}", table.FullName);
-                    sb.AppL("  FOR EACH ROW");
-                    sb.AppL("BEGIN");
-                    sb.AppL("  SELECT Seq_{0}.nextval INTO :new.id FROM dual;", table.FullName);
-                    sb.AppL("END;");
+                    sb.AppL("ALTER TABLE {0} ALTER COLUMN {1} SET DEFAULT nextval('Seq_{0}');", table.FullName, table.Columns[0].Name);
                     sb.AppL("/\n");
                 }
             }

@@ -186,18 +186,18 @@ END");
                 var existingColumn = columnPair.Item1;
                 var newColumn = columnPair.Item2;
 
-                // The constraint name comes from the table's Group and Name, not from the column.
-                // So every column altered in the same table drops and re-adds the same constraint
-                // name.
-                var dfcName = "DF_" + newColumn.Table.Group + "_" + newColumn.Table.Name;
+                // The constraint name comes from the table's Group and Name and the column, so
+                // each altered column re-adds a default of its own.
+                var dfcName = "DF_" + newColumn.Table.Group + "_" + newColumn.Table.Name + "_" + newColumn.Name;
 
-                // The default constraint is dropped first because SQL Server will not alter a
-                // column that a default constraint is bound to. It is re-added after the ALTER
-                // only when the new column has a default.
-                output.AppendLine("IF EXISTS(SELECT * FROM sys.objects WHERE type = 'D' AND name = '" + dfcName + "')");
+                // The column's default constraint, whatever its name, is dropped first because SQL
+                // Server will not alter a column that a default constraint is bound to. It is
+                // re-added after the ALTER only when the new column has a default.
+                output.AppendLine("DECLARE @dfc sysname = QUOTENAME((SELECT name FROM sys.default_constraints WHERE parent_object_id = OBJECT_ID('" + newColumn.Table.FullName + "') AND parent_column_id = COLUMNPROPERTY(OBJECT_ID('" + newColumn.Table.FullName + "'), '" + newColumn.Name + "', 'ColumnId')))");
+                output.AppendLine("IF @dfc IS NOT NULL");
                 output.AppendLine("BEGIN");
                 // ReSharper disable once StringLiteralTypo
-                output.AppendLine("ALTER TABLE " + newColumn.Table.FullName + " DROP CONSTRAINT " + dfcName);
+                output.AppendLine("EXEC('ALTER TABLE " + newColumn.Table.FullName + " DROP CONSTRAINT ' + @dfc)");
                 output.AppendLine("END");
                 output.AppendLine("SQL_STATEMENT_SEPARATOR");
 
@@ -207,7 +207,7 @@ END");
                 if (!newColumn.Database.AllowNull && existingColumn.Database.AllowNull)
                 {
                     var defaultValue = string.IsNullOrEmpty(newColumn.Database.UpgradeDefaultValue) ? newColumn.DefaultValue : newColumn.Database.UpgradeDefaultValue;
-                    output.AppendLine("UPDATE " + newColumn.Table.FullName + " SET " + newColumn.Name + " = " + defaultValue);
+                    output.AppendLine("UPDATE " + newColumn.Table.FullName + " SET " + newColumn.Name + " = " + defaultValue + " WHERE " + newColumn.Name + " IS NULL");
                     output.AppendLine("SQL_STATEMENT_SEPARATOR");
                 }
                 output.Append("ALTER TABLE " + newColumn.Table.FullName + " ALTER COLUMN " + newColumn.Name + " " + newColumn.Database.SqlServerType);
@@ -326,55 +326,40 @@ END");
                     output.AppL("SQL_STATEMENT_SEPARATOR\n");
 
                     // Stored content gets the same two-byte prefix here and in the update trigger,
-                    // so the rows stay comparable. When the column is NULL, no search row is
-                    // written.
+                    // so the rows stay comparable. Every inserted row is written, except those
+                    // whose column is NULL.
                     output.AppL("CREATE TRIGGER" + triggerName + "Insert ON " + table.FullName + " AFTER INSERT AS");
-                    output.AppL("declare @insertID varchar(30);");
-                    output.AppL("declare @content VARBINARY(MAX);");
-                    output.AppL("select @insertID= I.ID from INSERTED I;");
-                    output.AppL("select @content= CONVERT(VARBINARY(MAX), I." + column.Name + ") from INSERTED I;");
-                    output.AppL("IF @content IS NOT NULL");
-                    output.AppL("BEGIN");
                     output.AppL("INSERT INTO [dbo].[FreeTextSearch] (SubjectID, SubjectClass, ColumnName, Content)");
-                    output.AppL("values(@insertID,'" + table.Name + "', '" + column.Name + "', 0xFFFE + @content);");
-                    output.AppL("END");
+                    output.AppL("SELECT I.ID, '" + table.Name + "', '" + column.Name + "', 0xFFFE + CONVERT(VARBINARY(MAX), I." + column.Name + ")");
+                    output.AppL("FROM INSERTED I WHERE I." + column.Name + " IS NOT NULL;");
                     output.AppL("SQL_STATEMENT_SEPARATOR\n");
 
                     output.AppL("DROP TRIGGER IF EXISTS" + triggerName + "Update");
                     output.AppL("SQL_STATEMENT_SEPARATOR\n");
 
                     output.AppL("CREATE TRIGGER" + triggerName + "Update ON " + table.FullName + " AFTER UPDATE AS");
-                    output.AppL("declare @insertID varchar(30);");
-                    output.AppL("declare @content VARBINARY(MAX);");
-                    output.AppL("select @insertID= I.ID from INSERTED I;");
-                    output.AppL("select @content= CONVERT(VARBINARY(MAX), I." + column.Name + ") from INSERTED I;");
 
-                    output.AppL("IF @content IS NOT NULL");
-                    output.AppL("BEGIN");
+                    // A non-NULL value overwrites the row for this one column, or adds it when the
+                    // row had none. A NULL value removes the search rows for the whole subject,
+                    // across every column of that class.
+                    output.AppL("UPDATE F SET Content = 0xFFFE + CONVERT(VARBINARY(MAX), I." + column.Name + ")");
+                    output.AppL("FROM [dbo].[FreeTextSearch] F JOIN INSERTED I ON F.SubjectID = I.ID");
+                    output.AppL("WHERE F.SubjectClass = '" + table.Name + "' AND F.ColumnName = '" + column.Name + "' AND I." + column.Name + " IS NOT NULL;");
 
-                    // A non-NULL value overwrites the row for this one column. A NULL value
-                    // removes the search rows for the whole subject, across every column of that
-                    // class.
-                    output.AppL("UPDATE [dbo].[FreeTextSearch]");
-                    output.AppL("SET Content = 0xFFFE + @content");
-                    output.AppL("WHERE SubjectID = @insertID AND SubjectClass = '" + table.Name + "' AND ColumnName = '" + column.Name + "'");
+                    output.AppL("INSERT INTO [dbo].[FreeTextSearch] (SubjectID, SubjectClass, ColumnName, Content)");
+                    output.AppL("SELECT I.ID, '" + table.Name + "', '" + column.Name + "', 0xFFFE + CONVERT(VARBINARY(MAX), I." + column.Name + ")");
+                    output.AppL("FROM INSERTED I WHERE I." + column.Name + " IS NOT NULL AND NOT EXISTS (SELECT * FROM [dbo].[FreeTextSearch] F");
+                    output.AppL("WHERE F.SubjectID = I.ID AND F.SubjectClass = '" + table.Name + "' AND F.ColumnName = '" + column.Name + "');");
 
-                    output.AppL("END");
-                    output.AppL("ELSE");
-                    output.AppL("BEGIN");
-
-                    output.AppL("DELETE FROM [dbo].[FreeTextSearch]");
-                    output.AppL("WHERE SubjectID = @insertID AND SubjectClass = '" + table.Name + "'");
-                    output.AppL("END");
+                    output.AppL("DELETE F FROM [dbo].[FreeTextSearch] F JOIN INSERTED I ON F.SubjectID = I.ID");
+                    output.AppL("WHERE F.SubjectClass = '" + table.Name + "' AND I." + column.Name + " IS NULL;");
                     output.AppL("SQL_STATEMENT_SEPARATOR\n");
 
                     output.AppL("DROP TRIGGER IF EXISTS" + triggerName + "Delete");
                     output.AppL("SQL_STATEMENT_SEPARATOR\n");
                     output.AppL("CREATE TRIGGER" + triggerName + "Delete ON " + table.FullName + " AFTER DELETE AS");
-                    output.AppL("declare @deletedID varchar(30);");
-                    output.AppL("select @deletedID= D.ID from DELETED D;");
-                    output.AppL("DELETE FROM [dbo].[FreeTextSearch]");
-                    output.AppL("WHERE SubjectID = @deletedID AND SubjectClass = '" + table.Name + "'");
+                    output.AppL("DELETE F FROM [dbo].[FreeTextSearch] F JOIN DELETED D ON F.SubjectID = D.ID");
+                    output.AppL("WHERE F.SubjectClass = '" + table.Name + "'");
                     output.AppL("SQL_STATEMENT_SEPARATOR\n");
 
                     output.AppL("DROP TRIGGER IF EXISTS" + triggerName + "StatusChange");
@@ -383,26 +368,9 @@ END");
                     // change fires one delete per searchable column. Any status in the list
                     // removes all search rows for the subject.
                     output.AppL("CREATE TRIGGER" + triggerName + "StatusChange ON " + table.FullName + " AFTER UPDATE AS");
-                    output.AppL("declare @updateID varchar(30);");
-                    output.AppL("declare @status varchar(30);");
-                    output.AppL("declare @needDeleting int;");
-                    output.AppL("select @updateID= I.ID from INSERTED I;");
-                    output.AppL("select @status= I.[Status] from INSERTED I;");
-                    output.AppL("SET @needDeleting = ( ");
-                    output.AppL("CASE");
-                    output.AppL("WHEN @status = 'Deleted' THEN 1");
-                    output.AppL("WHEN @status = 'Discarded' THEN 1");
-                    output.AppL("WHEN @status = 'Canceled' THEN 1");
-                    output.AppL("WHEN @status = 'Blocked' THEN 1");
-                    output.AppL("WHEN @status = 'Failed' THEN 1");
-                    output.AppL("WHEN @status = 'Creating' THEN 1");
-                    output.AppL("ELSE 0");
-                    output.AppL("END)");
-                    output.AppL("IF @needDeleting = 1");
-                    output.AppL("BEGIN");
-                    output.AppL("DELETE FROM [dbo].[FreeTextSearch]");
-                    output.AppL("WHERE SubjectID = @updateID AND SubjectClass = '" + table.Name + "'");
-                    output.AppL("END");
+                    output.AppL("DELETE F FROM [dbo].[FreeTextSearch] F JOIN INSERTED I ON F.SubjectID = I.ID");
+                    output.AppL("WHERE F.SubjectClass = '" + table.Name + "'");
+                    output.AppL("AND I.[Status] IN ('Deleted', 'Discarded', 'Canceled', 'Blocked', 'Failed', 'Creating')");
                     output.AppL("SQL_STATEMENT_SEPARATOR\n");
                 }
             }

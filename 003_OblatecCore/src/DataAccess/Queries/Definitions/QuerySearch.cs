@@ -14,9 +14,6 @@ namespace Oblatec.Core.DataAccess.Queries.Definitions
             IncludeAccessTypeColumn = false;
             IncludeEClassColumn = false;
             CustomWhere = "(ent.ID LIKE @SearchTerm OR ent.Name LIKE @SearchTerm OR ent.ExternalID LIKE @SearchTerm OR ent.Searchables LIKE @SearchTerm)";
-            // Parsing runs a second time here, after the base constructor; sortings and filters
-            // added there are added again.
-            ParseQueryParams(queryParams);
             // With no $orderby the newest changes come first, and $top defaults to 20.
             if (Sortings.Count == 0)
                 Sortings = new List<Sorting>() { new Sorting() { Field = new Field("modifiedUtc"), Direction = Sorting.Dir.DESC } };
