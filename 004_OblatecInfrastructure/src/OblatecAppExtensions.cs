@@ -52,7 +52,7 @@ namespace Oblatec.Infrastructure
                 if (response.StatusCode == 401 && request.Method == "GET" &&
                     path.StartsWith("/api/file", System.StringComparison.InvariantCultureIgnoreCase))
                 {
-                    response.Redirect($"/?ReturnUrl={path}{request.QueryString}");
+                    response.Redirect("/?ReturnUrl=" + System.Uri.EscapeDataString(path + request.QueryString));
                 }
             });
 

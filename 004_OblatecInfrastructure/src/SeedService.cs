@@ -201,7 +201,11 @@ namespace Oblatec.Infrastructure
             }
             if (password != null)
             {
-                await CreateAspNetUser(user.Email, password);
+                // An account that cannot be set, e.g. for a password the policy refuses, is
+                // reported and not counted as seeded.
+                var result = await CreateAspNetUser(user.Email, password);
+                if (!result.Succeeded)
+                    throw new UserMessageException(ErrorCode.INPUT_INVALID, "The account of " + user.Email + " could not be set: " + string.Join(" ", result.Errors.Select(e => e.Description)), "");
             }
             return user;
         }

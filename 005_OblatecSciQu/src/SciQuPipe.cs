@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Oblatec.Core.DataAccess.Queries;
@@ -10,7 +11,7 @@ namespace Oblatec.SciQu
     public class SciQuPipe : EntityPipe
     {
         private const string SCI_QU_PROJECT_TYPE = "SciQu";
-        private static readonly Dictionary<string, string> _projectTypes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly ConcurrentDictionary<string, string> _projectTypes = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public SciQuPipe(SaveEntitiesService saveService) : base(saveService)
         {

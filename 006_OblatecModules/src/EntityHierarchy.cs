@@ -196,9 +196,9 @@ ORDER BY pc.ParentID, entity.ID
                             Status   = reader.GetString(4),
                             Version  = reader.GetInt32(5)
                         };
-                        // An ID reached along more than one path is read several times; the last
-                        // copy wins in the dictionary, but every copy is still added to nodes.
-                        dict[node.ID] = node;
+                        // An ID reached along more than one path is read several times; the first
+                        // copy stands for it under every parent, so each branch has its descendants.
+                        dict.TryAdd(node.ID, node);
                         nodes.Add(node);
                     }
                 }
@@ -212,10 +212,9 @@ ORDER BY pc.ParentID, entity.ID
                 // any other node it throws, so a broken link is reported and not dropped quietly.
                 if (node.ParentID != null && dict.ContainsKey(node.ParentID))
                 {
-                    if (!setParents)
-                        dict[node.ParentID].Children.Add(node);
-                    else
-                        dict[node.ParentID].Parents.Add(node);
+                    var links = setParents ? dict[node.ParentID].Parents : dict[node.ParentID].Children;
+                    if (!links.Contains(dict[node.ID]))
+                        links.Add(dict[node.ID]);
                 }
                 else if (node.ID != rootID)
                 {

@@ -92,6 +92,14 @@ namespace Oblatec.Tests
             var features = _factory.Services.GetRequiredService<PreviewFeatureRepository>();
             bool Enabled() => _factory.As("USER", s => features.GetFeaturesForUser().Single(f => f.ID == feature).Enabled);
             Assert.False(Enabled());
+            _factory.As("USER2", s =>
+            {
+                var own = features.GetFeaturesForUser().Single(f => f.ID == feature);
+                own.Enabled = true;
+                features.UpdateFeatureForUser(own);
+                return 0;
+            });
+            Assert.False(Enabled());
             features.UpdateFeatureForInstance(new PreviewFeatureModel(feature, "New view", null, true));
             Assert.True(Enabled());
             _factory.As("USER", s => { features.UpdateFeatureForUser(new PreviewFeatureModel(feature, "New view", null, false)); return 0; });

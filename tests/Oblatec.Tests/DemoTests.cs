@@ -38,6 +38,8 @@ namespace Oblatec.Tests
             Assert.Equal(4, Count("SELECT COUNT(*) FROM WFM_Field f JOIN WFM_Method m ON m.ID = f.SubjectID WHERE m.Name = 'ActivityAssayHZY'"));
             Assert.Equal(5, Count("SELECT COUNT(*) FROM WFM_Field f JOIN WFM_Method m ON m.ID = f.SubjectID WHERE m.Name = 'SolubilityAssay'"));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM WFM_Field WHERE SubjectID LIKE '#%'"));
+            foreach (var result in new[] { "Solubility", "Precipitate" })
+                Assert.Matches((string)_factory.Scalar("SELECT f.LabelRegex FROM WFM_Field f JOIN WFM_Method m ON m.ID = f.SubjectID WHERE m.Name = 'SolubilityAssay' AND f.Name = @name", "@name", result), result);
         }
 
         [Fact]

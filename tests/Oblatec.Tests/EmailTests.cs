@@ -27,7 +27,7 @@ namespace Oblatec.Tests
             var form = new MultipartFormDataContent();
             form.Add(new StringContent(new JObject { { "auth", auth }, { "from", from }, { "subject", "Results" }, { "body", body } }.ToString()), "mailData");
             if (attachment != null)
-                form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(attachment)), "attachment", "results.txt");
+                form.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(attachment)), "attachment", "results.csv");
             return form;
         }
 
@@ -55,9 +55,14 @@ namespace Oblatec.Tests
             {
                 var files = new FileManager(_factory.Dam.CreateEFContext(), scope.ServiceProvider.GetRequiredService<OblatecSettings>().FileStorage, _factory.Dam);
                 Assert.Equal("a,b\n1,2", Encoding.UTF8.GetString(files.Get(attachment).Content));
+                Assert.Equal("text/csv", files.Get(attachment).MediaType);
             }
 
             await client.PostAsync("/api/email", Mail("seed-user@oblatec.example", "thanks\nthreadid: <" + thread + ">"));
+            Assert.Equal(2L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM Core_Message WHERE ThreadID = @id", "@id", thread)));
+
+            var unmarked = await client.PostAsync("/api/email", Mail("seed-user@oblatec.example", "thanks\nthreadid: " + thread));
+            Assert.Equal(HttpStatusCode.OK, unmarked.StatusCode);
             Assert.Equal(2L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM Core_Message WHERE ThreadID = @id", "@id", thread)));
         }
 

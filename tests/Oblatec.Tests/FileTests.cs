@@ -67,6 +67,19 @@ namespace Oblatec.Tests
         }
 
         [Fact]
+        public void AFilesNameAndMediaTypeAreEdited()
+        {
+            var id = SaveFile(_database, "x");
+            using (var scope = _database.ScopeAs("USER"))
+                scope.ServiceProvider.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [
+                    { ""eClass"": ""File"", ""id"": """ + id + @""", ""version"": 0, ""name"": ""renamed.txt"", ""mediaType"": ""text/plain"" } ] }"));
+            using var db = _database.Dam.CreateEFContext();
+            var file = db.Files.Single(f => f.ID == id);
+            Assert.Equal("renamed.txt", file.Name);
+            Assert.Equal("text/plain", file.MediaType);
+        }
+
+        [Fact]
         public async Task SymlinksServeTheirTargetAndOthersSubjectsAndStrangersAreRefused()
         {
             var client = await _database.CreateClient().SignedInAs("seed-user@oblatec.example");
@@ -94,7 +107,7 @@ namespace Oblatec.Tests
             var anonymous = _database.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
             var redirect = await anonymous.GetAsync("/api/file/" + id + "?v=2");
             Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
-            Assert.Equal("/?ReturnUrl=/api/file/" + id + "?v=2", redirect.Headers.Location.OriginalString);
+            Assert.Equal("/?ReturnUrl=" + Uri.EscapeDataString("/api/file/" + id + "?v=2"), redirect.Headers.Location.OriginalString);
         }
     }
 }

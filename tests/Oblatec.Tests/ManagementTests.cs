@@ -96,6 +96,16 @@ namespace Oblatec.Tests
                 { ""eClass"": ""Sample"", ""name"": ""R2" + tag + @""", ""format"": ""Tube"", ""parentID"": ""#r"" } ]");
             var root = _factory.As("USER", s => s.GetRequiredService<EntityHierarchy>().LoadData("Sample", samples[0].Value<string>("ID")));
             Assert.Equal(2, root.Children.Count);
+
+            var diamond = Save("USER", @"[
+                { ""eClass"": ""Plate"", ""id"": ""#r"", ""name"": ""R" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12 },
+                { ""eClass"": ""Plate"", ""id"": ""#l"", ""name"": ""L" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12, ""parents"": [ ""#r"" ] },
+                { ""eClass"": ""Plate"", ""id"": ""#m"", ""name"": ""M" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12, ""parents"": [ ""#r"" ] },
+                { ""eClass"": ""Plate"", ""id"": ""#j"", ""name"": ""J" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12, ""parents"": [ ""#l"", ""#m"" ] },
+                { ""eClass"": ""Plate"", ""id"": ""#k"", ""name"": ""K" + tag + @""", ""format"": ""Plate"", ""nRows"": 8, ""nCols"": 12, ""parents"": [ ""#j"" ] } ]");
+            var top = _factory.As("USER", s => s.GetRequiredService<EntityHierarchy>().LoadData("plate", diamond.First(p => p.Value<string>("idAlias") == "#r").Value<string>("ID")));
+            Assert.Equal(2, top.Children.Count);
+            Assert.All(top.Children, branch => Assert.Equal(diamond.First(p => p.Value<string>("idAlias") == "#k").Value<string>("ID"), branch.Children.Single().Children.Single().ID));
         }
     }
 }

@@ -62,6 +62,32 @@ namespace Oblatec.Tests
         }
 
         [Fact]
+        public void AnAccountWhosePasswordThePolicyRefusesIsReportedNotSeeded()
+        {
+            using var scope = _factory.ScopeAs("ADMIN");
+            var seed = scope.ServiceProvider.GetRequiredService<Oblatec.Infrastructure.SeedService>();
+            Assert.Throws<Oblatec.Core.Common.UserMessageException>(() => seed.SeedE2ETestUsers(new JArray(new JObject { { "id", "SHORTPW" } }), "1").GetAwaiter().GetResult());
+        }
+
+        [Fact]
+        public void AnEditedPermissionRowReachesTheRoleHolders()
+        {
+            var users = _factory.Services.GetRequiredService<IOblatecUserManager>();
+            using (_factory.ScopeAs("ADMIN"))
+            using (var db = _factory.Dam.CreateEFContext())
+            {
+                db.PermissionMatrix.Add(new PermissionMatrix { ID = "PMEDIT", UserRoleID = "Editor", PermissionID = "Project.Read" });
+                db.RoleAccessMatrix.Add(new RoleAccessMatrix { Role = "Editor", UserID = "CUSTOMER" });
+                db.SaveChanges();
+            }
+            users.Refresh("CUSTOMER");
+            Assert.DoesNotContain("Project.Create", users.Find("CUSTOMER").Permissions);
+
+            _factory.As("ADMIN", s => s.GetRequiredService<Oblatec.Modules.DataUpload.SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""PermissionMatrix"", ""id"": ""PMEDIT"", ""permissionID"": ""Project.Create"" } ] }")));
+            Assert.Contains("Project.Create", users.Find("CUSTOMER").Permissions);
+        }
+
+        [Fact]
         public async Task DeletingAPermissionRowTakesItFromTheRoleHolders()
         {
             var users = _factory.Services.GetRequiredService<IOblatecUserManager>();

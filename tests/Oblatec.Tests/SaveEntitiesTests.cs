@@ -34,11 +34,11 @@ namespace Oblatec.Tests
 
 
         /// <summary>
-        /// A project owned by USER, so that USER may write entities of it.
+        /// A project owned by the user, so that the user may write entities of it.
         /// </summary>
-        private string Project()
+        private string Project(string user = "USER")
         {
-            var project = Save(@"{ ""entities"": [ { ""eClass"": ""Project"", ""name"": ""Project " + Guid.NewGuid() + @""", ""userID"": ""USER"" } ] }", "ADMIN");
+            var project = Save(@"{ ""entities"": [ { ""eClass"": ""Project"", ""name"": ""Project " + Guid.NewGuid() + @""", ""userID"": """ + user + @""" } ] }", "ADMIN");
             return project[0].Value<string>("ID");
         }
 
@@ -103,6 +103,49 @@ namespace Oblatec.Tests
             Assert.Contains("xref=\"Sample:", content);
             Assert.Equal(1L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM Core_File WHERE SubjectID = @id OR Name LIKE '#imgFile%'", "@id", note)));
             Assert.Equal(sample, _factory.Scalar("SELECT ToID FROM Core_XRef WHERE FromID = @id AND Type = 'Mention'", "@id", note));
+
+            Save(@"{ ""entities"": [ { ""eClass"": ""Note"", ""id"": """ + note + @""", ""version"": " + Fetch(note, "Note").Value<int>("version") + @", ""content"": " + Newtonsoft.Json.JsonConvert.ToString(content.Replace(" see ", " look at ")) + " } ] }");
+            Assert.Equal(sample, _factory.Scalar("SELECT ToID FROM Core_XRef WHERE FromID = @id AND Type = 'Mention'", "@id", note));
+        }
+
+        [Fact]
+        public void AMentionAfterALineBreakIsCreatedAndKeptWhenTheNoteIsEdited()
+        {
+            var sample = Save(@"{ ""entities"": [ { ""eClass"": ""Sample"", ""name"": ""Mentioned " + Guid.NewGuid() + @""", ""format"": ""Tube"" } ] }")[0].Value<string>("ID");
+            var note = Save(@"{ ""entities"": [ { ""eClass"": ""Note"", ""name"": ""Note " + Guid.NewGuid() + @""", ""subjectClass"": ""Project"", ""subjectID"": """ + Project() + @""",
+                ""content"": ""<p>first</p>\n<p>see <a data-entity=\""Sample:" + sample + @"\"">S</a></p>"" } ] }")[0].Value<string>("ID");
+            string Mentioned() => (string)_factory.Scalar("SELECT ToID FROM Core_XRef WHERE FromID = @id AND Type = 'Mention'", "@id", note);
+            Assert.Equal(sample, Mentioned());
+
+            var content = (string)_factory.Scalar("SELECT Content FROM Core_Note WHERE ID = @id", "@id", note);
+            Save(@"{ ""entities"": [ { ""eClass"": ""Note"", ""id"": """ + note + @""", ""version"": " + Fetch(note, "Note").Value<int>("version") + @", ""content"": " + Newtonsoft.Json.JsonConvert.ToString(content.Replace("first", "edited")) + " } ] }");
+            Assert.StartsWith("<p>edited</p>", (string)_factory.Scalar("SELECT Content FROM Core_Note WHERE ID = @id", "@id", note));
+            Assert.Equal(sample, Mentioned());
+        }
+
+        [Fact]
+        public void AutomaticExperimentNamesSkipEveryNumberInUse()
+        {
+            var project = Project("USER2");
+            var prefix = "EXP-USER2-" + (DateTime.Today.Year % 100).ToString("00") + "-";
+            string Experiment(string name) => @"{ ""eClass"": ""Experiment"", ""name"": """ + name + @""", ""projectIDs"": [ """ + project + @""" ] }";
+            Save(@"{ ""entities"": [ " + Experiment(prefix + "001") + ", " + Experiment(prefix + "004") + " ] }", "USER2");
+
+            Save(@"{ ""entities"": [ " + Experiment("!auto") + ", " + Experiment("!auto") + " ] }", "USER2");
+            Assert.Equal(4L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(DISTINCT Name) FROM WFM_Experiment WHERE Name LIKE @prefix", "@prefix", prefix + "%")));
+        }
+
+        [Fact]
+        public void ChangedResultValuesAreRecordedAsResultValuesInTheExperimentsAuditTrail()
+        {
+            var project = Project();
+            var saved = Save(@"{ ""entities"": [
+                { ""eClass"": ""Experiment"", ""id"": ""#e"", ""name"": ""Audited " + Guid.NewGuid() + @""", ""projectIDs"": [ """ + project + @""" ] },
+                { ""eClass"": ""Step"", ""id"": ""#st"", ""name"": ""Step " + Guid.NewGuid() + @""", ""experimentID"": ""#e"" },
+                { ""eClass"": ""ResultSet"", ""id"": ""#rs"", ""name"": ""Results " + Guid.NewGuid() + @""", ""originID"": ""#st"", ""latestGroup"": 0, ""published"": false, ""approved"": false, ""projectIDs"": [ """ + project + @""" ] },
+                { ""eClass"": ""ResultValue"", ""resultSetID"": ""#rs"", ""subjectID"": ""S1"", ""subjectClass"": ""Sample"", ""type"": ""pH"", ""valueText"": ""7"" } ] }");
+            var experiment = saved.First(e => e.Value<string>("idAlias") == "#e").Value<string>("ID");
+            Assert.Equal(1L, Convert.ToInt64(_factory.Scalar("SELECT COUNT(*) FROM Audit_V_AuditExperiment WHERE ExperimentID = @id AND Record = 'ResultValue'", "@id", experiment)));
         }
 
         [Fact]

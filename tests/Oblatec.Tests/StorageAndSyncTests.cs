@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatec.Core.Common;
+using Oblatec.Core.Common.Interfaces;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Modules.DataUpload;
 using Oblatec.Modules.Managers;
@@ -82,6 +83,22 @@ namespace Oblatec.Tests
             using var adapter = fresh.Dam.CreateAdapter();
             Assert.Equal(1L, Convert.ToInt64(adapter.ExecuteScalar("SELECT COUNT(*) FROM WFM_Method WHERE Name = @n", "@n", name)));
             Assert.Equal("Purification", adapter.ExecuteScalar("SELECT StepType FROM WFM_Method WHERE Name = @n", "@n", name));
+        }
+
+        [Fact]
+        public void ALoadOverwritesOnlyWhenEveryExistingNameIsAllowedAndLeavesTheCallerAsItIs()
+        {
+            var names = new List<string> { "Kept" + Guid.NewGuid().ToString("N").Substring(0, 6), "Kept" + Guid.NewGuid().ToString("N").Substring(0, 6) };
+            foreach (var name in names)
+                _factory.As("USER", s => s.GetRequiredService<SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""Method"", ""name"": """ + name + @""", ""stepType"": ""Assay"" } ] }")));
+            _factory.As("ADMIN", s =>
+            {
+                var sync = s.GetRequiredService<SyncManager>();
+                Assert.Equal("ADMIN", s.GetRequiredService<ICurrentUserAccessor>().CurrentUser.ID);
+                var rows = sync.GetEntities("Method", JObject.Parse(@"{ ""filters"": [ { ""field"": ""name"", ""values"": " + JArray.FromObject(names) + @" } ] }"));
+                Assert.Throws<UserMessageException>(() => sync.LoadEntities(rows, overrideNames: names.Take(1).ToList()));
+                return sync.LoadEntities(rows, overrideNames: names);
+            });
         }
 
         [Fact]

@@ -104,6 +104,13 @@ namespace Oblatec.Tests
             var samples = db.Samples.Where(x => ids.Contains(x.ID)).ToList();
             Assert.All(samples, x => Assert.Equal("mg/ml", JObject.Parse(x.Attributes).Value<string>("unit")));
             Assert.Equal(1, JObject.Parse(samples.Single(x => x.ID == ids[0]).Attributes).Value<int>("keep"));
+
+            _factory.As("USER", s => s.GetRequiredService<ServiceUpdateSampleHierarchy>().Execute(new List<ServiceUpdateSampleHierarchy.RootSample>
+                { new ServiceUpdateSampleHierarchy.RootSample { ID = ids[0], Attributes = new Dictionary<string, object> { { "unit", "g/l" } } },
+                  new ServiceUpdateSampleHierarchy.RootSample { ID = ids[1], Attributes = new Dictionary<string, object> { { "unit", "ug/ml" } } } }));
+            using var again = _factory.Dam.CreateEFContext();
+            var units = again.Samples.Where(x => ids.Contains(x.ID)).ToDictionary(x => x.ID, x => JObject.Parse(x.Attributes).Value<string>("unit"));
+            Assert.Equal(new[] { "g/l", "ug/ml", "ug/ml" }, ids.Select(id => units[id]));
         }
 
         [Fact]

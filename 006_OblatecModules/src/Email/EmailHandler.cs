@@ -63,7 +63,7 @@ namespace Oblatec.Modules.Email
             {
                 foreach (Tuple<string, byte[]> attachment in mail.Attachments)
                 {
-                    File file = _eman.AddFile(attachment.Item2, attachment.Item1, message,  "Attachment", "text/plain");
+                    File file = _eman.AddFile(attachment.Item2, attachment.Item1, message,  "Attachment", MimeTypes.GetMimeType(attachment.Item1));
                 }
             }
             if(mail.Inlines != null)

@@ -109,6 +109,10 @@ namespace Oblatec.Modules.Email
                 var begin = token.IndexOf("<");
                 var end = token.IndexOf(">");
 
+                // A marker without its angle brackets names no thread.
+                if (begin < 0 || end < begin)
+                    continue;
+
                 threadID = token.Substring(begin + 1, end - begin - 1);
             }
 

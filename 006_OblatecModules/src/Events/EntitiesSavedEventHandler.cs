@@ -31,7 +31,6 @@ namespace Oblatec.Modules.Events
 
             List<Notification> notifications = new List<Notification>();
             SavedEntities entities = JsonConvert.DeserializeObject<SavedEntities>(System.IO.File.ReadAllText(ev.EntitiesPath));
-            System.IO.File.Delete(ev.EntitiesPath);
 
             foreach (DynamicEntity entity in entities.New)
             {
@@ -51,6 +50,9 @@ namespace Oblatec.Modules.Events
             {
                 await _subscriptionManager.SendNotificationAsync(notification);
             }
+
+            // Deleted only once all is sent, so a retry of a failed message still finds it.
+            System.IO.File.Delete(ev.EntitiesPath);
         }
     }
 }

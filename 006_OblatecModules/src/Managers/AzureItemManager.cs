@@ -8,6 +8,7 @@ using Microsoft.VisualStudio.Services.WebApi.Patch.Json;
 using Newtonsoft.Json.Linq;
 using Oblatec.Core.Common.Interfaces;
 using Oblatec.Core.DataAccess;
+using Oblatec.Core.Settings;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,11 +24,11 @@ namespace Oblatec.Modules.Managers
         private readonly string _personalAccessToken;
         private readonly string _project;
 
-        public AzureItemManager(TelemetryClient telemetry)
+        public AzureItemManager(TelemetryClient telemetry, OblatecSettings settings)
         {
-            _uri = "https://dev.azure.com/oblatec";
-            _personalAccessToken = "<personal-access-token>";
-            _project = "Oblatec";
+            _uri = settings.AzureDevOps.Uri;
+            _personalAccessToken = settings.AzureDevOps.PersonalAccessToken;
+            _project = settings.AzureDevOps.Project;
             _telemetry = telemetry;
         }
 

@@ -140,7 +140,7 @@ namespace Oblatec.Modules.Managers
         {
             dashboard.Name = input.Value<string>("name");
             dashboard.Description = input.Value<string>("description");
-            dashboard.Widgets = input["widgets"].ToString();
+            dashboard.Widgets = input["widgets"]?.ToString() ?? "[]";
             JToken sharePart = input["shares"];
             if (sharePart != null && (sharePart[SHARES_USER_IDS] != null || sharePart[SHARES_DEPARTMENT_IDS] != null || sharePart[SHARES_PROJECT_IDS] != null || sharePart[SHARES_USER_ROLES] != null))
             {

@@ -24,7 +24,7 @@ namespace Oblatec.Modules.Managers
         {
             using (IDatabaseAdapter adapter = _dam.CreateAdapter())
             {
-                IDataReader reader = adapter.ExecuteReader("SELECT id, prefix, minDigits, type FROM Core_Sequence");
+                using IDataReader reader = adapter.ExecuteReader("SELECT id, prefix, minDigits, type FROM Core_Sequence");
 
                 List<DynamicEntity> entities = new List<DynamicEntity>();
                 while (reader.Read())

@@ -35,11 +35,10 @@ namespace Oblatec.Modules.Managers
             _instance = settings.GetInstanceSettings();
             _dam = dam;
             _model = model;
-            // Overwrites the current user on the shared accessor with an admin service identity,
-            // so every save through _saveEntities runs as that user. Anything else holding the
-            // same accessor sees it too.
-            currentUserAccessor.CurrentUser = new CurrentUser(new User { ID = "SEED-SERVICE", DepartmentID = "SEED-SERVICE", Name = "SEED-SERVICE", Type = "SEED-SERVICE", IsAdmin = true, IsActive = true }, null);
-            _saveEntities = new SaveEntitiesService(dam, model, currentUserAccessor, settings,null,null,null,null);
+            // The saves through _saveEntities run as an admin service identity, held by an
+            // accessor of their own, so the request's current user stays as it is.
+            var serviceUserAccessor = new ServiceUserAccessor { CurrentUser = new CurrentUser(new User { ID = "SEED-SERVICE", DepartmentID = "SEED-SERVICE", Name = "SEED-SERVICE", Type = "SEED-SERVICE", IsAdmin = true, IsActive = true }, null) };
+            _saveEntities = new SaveEntitiesService(dam, model, serviceUserAccessor, settings,null,null,null,null);
 
             // Ensure directory is available
             if (!Directory.Exists(_base))
@@ -142,9 +141,9 @@ namespace Oblatec.Modules.Managers
                 if (!overrideAll.Value && existingEntities.Count > 0)
                 {
                     // Unless overrideAll is set, the whole load is rejected before anything is
-                    // written. It goes ahead only when overrideNames contains the name of at least
-                    // one existing entity.
-                    if (overrideNames == null || !overrideNames.Any(n => existingEntities.Any(e => e.Value<string>("name").Equals(n, StringComparison.InvariantCultureIgnoreCase))))
+                    // written. It goes ahead only when overrideNames contains the name of every
+                    // existing entity.
+                    if (overrideNames == null || !existingEntities.All(e => overrideNames.Any(n => e.Value<string>("name").Equals(n, StringComparison.InvariantCultureIgnoreCase))))
                         throw new UserMessageException(ErrorCode.InputInvalid, "One or more entities with the names supplied were already found.", "Set the settings.overrideAll, settings.overrideNames or settings.mapNames.");
                 }
 
@@ -277,5 +276,12 @@ namespace Oblatec.Modules.Managers
             return sourced;
         }
 
+        /// <summary>
+        /// Holds the user of the sync saves alone, apart from the request's current user.
+        /// </summary>
+        private class ServiceUserAccessor : ICurrentUserAccessor
+        {
+            public CurrentUser CurrentUser { get; set; }
+        }
     }
 }

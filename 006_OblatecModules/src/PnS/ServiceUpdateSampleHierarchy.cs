@@ -84,8 +84,8 @@ namespace Oblatec.Modules.PnS
             var sampleIDs = samples.Select(s => s.ID).ToList();
             var children = db.Samples.Where(s => sampleIDs.Contains(s.ParentID)).ToList();
             // Each child inherits its parent's root, so descendants apply the same update as their
-            // root.
-            foreach (var x in children) rootSampleIDs[x.ID] = rootSampleIDs[x.ParentID];
+            // root; a child that is a given root itself keeps its own.
+            foreach (var x in children) rootSampleIDs[x.ID] = rootSamples.Any(r => r.ID == x.ID) ? x.ID : rootSampleIDs[x.ParentID];
             UpdateSamples(db, children);
         }
     }

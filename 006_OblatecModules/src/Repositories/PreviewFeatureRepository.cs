@@ -252,9 +252,9 @@ namespace Oblatec.Modules.Repositories
                 var match = previewFeatures.Find(x => x.ID == feature.ID);
                 if (match == null)
                 {
-                    // The registered instance itself is added, not a copy, so later edits to the
-                    // returned model change the registration.
-                    previewFeatures.Add(feature);
+                    // A copy of the registered instance is added, so edits to the returned model
+                    // leave the registration as it is.
+                    previewFeatures.Add(new PreviewFeatureModel(feature.ID, feature.Name, feature.Description, feature.Enabled));
                 }
             }
             return previewFeatures;

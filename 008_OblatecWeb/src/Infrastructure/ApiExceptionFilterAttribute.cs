@@ -74,11 +74,11 @@ namespace Oblatec.Web.Infrastructure
 
             var properties = new Dictionary<string, string>();
 
-            // Data values are turned into strings for telemetry; a null value would throw here,
-            // and so would a key whose text repeats another's.
+            // Data values are turned into strings for telemetry; a null value stays null, and a key
+            // whose text repeats another's keeps the last value.
             foreach (var key in context.Exception.Data.Keys)
             {
-                properties.Add(key.ToString(), context.Exception.Data[key].ToString());
+                properties[key.ToString()] = context.Exception.Data[key]?.ToString();
             }
 
             // Resolved per request; if no TelemetryClient is registered, this is null and the next

@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using Oblatec.Core.Common;
 using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
+using Oblatec.Modules.DataUpload.Save;
 using Table = Oblatec.Core.DataAccess.Model.Datamodel.Table;
 
 namespace Oblatec.Modules.DataUpload.Pipe
@@ -93,7 +94,12 @@ namespace Oblatec.Modules.DataUpload.Pipe
                 //If the value stored in the db is exactly the same as the value sent, 
                 //don't update and don't bother looking for payloads in the incoming data
                 if (content == null || (dbContent != null && content.Equals(dbContent)))
+                {
+                    // A null clears the stored HTML.
+                    if (content == null && dbContent != null)
+                        entity[fieldName] = null;
                     return true;
+                }
 
                 //See if there are any embedded images which need saving
                 var matches = _imgRegex.Matches(content);
@@ -161,13 +167,19 @@ namespace Oblatec.Modules.DataUpload.Pipe
                 return true;
             }
 
-            // Listed File properties are claimed on update so no other handler touches them.
+            // Listed File properties are claimed and set on update so no other handler touches them.
             if ((entity.Table as View).FullName == "Core_File" && entity.State == DynamicEntity.EntityState.Update)
             {
                 // Editable File properties are handled here when updating
                 List<string> fields = new List<string> {"mediatype", "size", "name", "symlinkid", "subjectid", "subjectclass", "resultsetid", "status" };
                 if (fields.Contains(fieldName.ToLowerInvariant()))
+                {
+                    // Like any other field, only a changed value is set.
+                    var fieldValue = FieldHelper.GetFieldValue(column, value);
+                    if (fieldValue?.ToString() != dbEntity?.Value(fieldName)?.ToString())
+                        entity[fieldName] = fieldValue;
                     return true;
+                }
             }
             return false;
         }

@@ -18,13 +18,13 @@ namespace Oblatec.Modules.DataUpload.Pipe
 	{
 		/// <summary>
 		/// The leading greedy .* makes each match land on the last data-entity attribute in the
-		/// string, so the loop rewrites mentions from last to first.
+		/// string, line breaks included, so the loop rewrites mentions from last to first.
 		/// </summary>
-		private static Regex dataEntityReg = new Regex("^.*(data-entity=\")([^\"]+)\"");
+		private static Regex dataEntityReg = new Regex("^.*(data-entity=\")([^\"]+)\"", RegexOptions.Singleline);
 		/// <summary>
 		/// Greedy like dataEntityReg, so each pass finds the last remaining xref attribute.
 		/// </summary>
-		private static Regex xRefReg = new Regex("^.*(xref=\")([^\"]+)\"");
+		private static Regex xRefReg = new Regex("^.*(xref=\")([^\"]+)\"", RegexOptions.Singleline);
 		private readonly Table XRefTable;
 
 		public MentionHandler(SaveEntitiesService saveService) : base(saveService)
@@ -63,6 +63,18 @@ namespace Oblatec.Modules.DataUpload.Pipe
 			}
 
 			return false;
+		}
+
+		/// <summary>
+		/// A mention of an entity of the same batch names it by its alias; once the alias has its
+		/// ID, the xref attribute names the ID, as the mention's XRef does.
+		/// </summary>
+		public override void PostReplaceIDAliases(List<DynamicEntity> entitiesToInsert, List<DynamicEntity> entitiesToUpdate, Dictionary<string, string> aliases)
+		{
+			foreach (var entity in entitiesToInsert.Concat(entitiesToUpdate))
+				foreach (var column in ((View)entity.Table).Columns.Where(c => c.Database.Type == "HTML" && (entity.Value<string>(c.Name)?.Contains("xref=") ?? false)))
+					foreach (var alias in aliases)
+						entity[column.Name] = entity.Value<string>(column.Name).Replace(":" + alias.Key + "\"", ":" + alias.Value + "\"");
 		}
 
 		/// <summary>

@@ -13,9 +13,8 @@ namespace Oblatec.Modules.DataUpload.Pipe
 
 		public override void AllPostCommit(List<DynamicEntity> entitiesToInsert, List<DynamicEntity> entitiesToUpdate)
 		{
-			// Only inserted PermissionMatrix rows trigger a refresh; updated rows are not looked
-			// at.
-			var permissions = GetPermissions(entitiesToInsert);
+			// Inserted and updated PermissionMatrix rows trigger a refresh.
+			var permissions = GetPermissions(entitiesToInsert.Concat(entitiesToUpdate).ToList());
 			// Returns early when no user manager is configured, for example when running outside a
 			// user session.
 			if (!permissions.Any() || _saveService.OblatecUserManager == null)
@@ -26,8 +25,9 @@ namespace Oblatec.Modules.DataUpload.Pipe
 				var roles = new HashSet<string>();
 				var userIds = new HashSet<string>();
 				var departmentIds = new HashSet<string>();
-				foreach (var permission in permissions.Where(p => p.HasField("userRoleID"))) {
-					roles.Add(permission.Value<string>("userRoleID"));
+				// An updated row that keeps its role carries none, so its role is read back.
+				foreach (var permission in permissions) {
+					roles.Add(permission.Value<string>("userRoleID") ?? context.PermissionMatrix.Find(permission.ID)?.UserRoleID);
 				}
 
 				// Get all users that have the roles that were updated

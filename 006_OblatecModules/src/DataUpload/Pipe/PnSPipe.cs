@@ -119,7 +119,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
 				// The parent name is copied only when the child has no name of its own (empty, or
 				// equal to its ID) and the parent has a real name.
 				if ((string.IsNullOrEmpty(child.Value<string>("Name")) || child.Value<string>("Name").Equals(child.ID))
-					&& !foundParent.Value<string>("Name").Equals(foundParent.ID,StringComparison.InvariantCultureIgnoreCase))
+					&& foundParent.Value<string>("Name")?.Equals(foundParent.ID,StringComparison.InvariantCultureIgnoreCase) == false)
 					child["Name"] = foundParent["Name"];
 
 				var childTags = child.Value<JArray>("Tags");

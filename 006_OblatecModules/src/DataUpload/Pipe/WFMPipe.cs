@@ -109,10 +109,10 @@ namespace Oblatec.Modules.DataUpload.Pipe
 
                 // There are already N such experiments with the starting prefix. The next will be the N+1.
                 nextExperimentSeqNo = existingExperiments.Count() + 1;
-
-                // MAKS SURE NEXT EXPERIMENT NO IS NOT IN USE.
-                while (existingExperiments.Any(e => e.Value<string>("Name") == prefix + nextExperimentSeqNo.ToString("000"))) nextExperimentSeqNo++;
             }
+
+            // MAKE SURE EVERY NEXT EXPERIMENT NO IS NOT IN USE, as existing numbers may have gaps.
+            while (existingExperiments.Any(e => e.Value<string>("Name") == prefix + nextExperimentSeqNo.ToString("000"))) nextExperimentSeqNo++;
             entity["Name"] = prefix + nextExperimentSeqNo.ToString("000");
             nextExperimentSeqNo++;
         }

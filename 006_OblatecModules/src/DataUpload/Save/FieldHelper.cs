@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -11,10 +12,10 @@ namespace Oblatec.Modules.DataUpload.Save
     public class FieldHelper
     {
         /// <summary>
-        /// Static cache shared across all calls and threads, keyed by table name; Dictionary is not
-        /// thread-safe for concurrent Add.
+        /// Static cache shared across all calls and threads, keyed by table name; concurrent saves
+        /// may fill it at once.
         /// </summary>
-        static readonly Dictionary<string, List<Column>> _cachedTableNullColumns = new Dictionary<string, List<Column>>();
+        static readonly ConcurrentDictionary<string, List<Column>> _cachedTableNullColumns = new ConcurrentDictionary<string, List<Column>>();
 
         public static void SetDefault(DynamicEntity entity,
             string fieldName,
@@ -50,9 +51,9 @@ namespace Oblatec.Modules.DataUpload.Save
                     // shorter than two characters makes Substring throw.
                     o = column.DefaultValue.Substring(1, column.DefaultValue.Length - 2);
                 }
-                // For other CLR types o stays null, and SetDefault only adds it when the field is
-                // absent.
-                SetDefault(entity, column.Name, o);
+                // For other CLR types o stays null. A field that is present with a null value is
+                // set as well.
+                entity[column.Name] = o;
             }
         }
 
@@ -124,7 +125,7 @@ namespace Oblatec.Modules.DataUpload.Save
                 // Unlike EntityValidator, field names are matched ordinally here, not
                 // culture-invariantly, while still ignoring case.
                 columns = entity.Table.Columns.Where(c => !SaveEntitiesService.IgnoreFields.Contains(c.Name, StringComparer.OrdinalIgnoreCase) && types.Contains(c.ClrType)).ToList();
-                _cachedTableNullColumns.Add(entity.Table.FullName, columns);
+                _cachedTableNullColumns.TryAdd(entity.Table.FullName, columns);
             }
 
             foreach (var column in columns)

@@ -79,7 +79,7 @@ namespace Oblatec.Modules.DataUpload.Save
             var noteTable = _saveService.Model.FindTable("Note");
             // Entries that carry an accessType are treated as existing notes and are not inserted
             // again.
-            foreach (JObject innerJson in value as JArray)
+            foreach (JObject innerJson in value as JArray ?? new JArray())
             {
                 var accessType = innerJson.GetValue("accessType", StringComparison.InvariantCultureIgnoreCase);
                 if (accessType != null)
@@ -98,7 +98,7 @@ namespace Oblatec.Modules.DataUpload.Save
 
         private bool ProcessXRefs(DynamicEntity entity, JToken value)
         {
-            foreach (JObject innerJson in value as JArray)
+            foreach (JObject innerJson in value as JArray ?? new JArray())
             {
                 var xrefEntity = new DynamicEntity(_saveService.Model.FindTable("XRef"));
                 // fromClass and fromID default to the current entity only when the JSON leaves
