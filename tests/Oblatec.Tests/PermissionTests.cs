@@ -69,18 +69,27 @@ namespace Oblatec.Tests
             Assert.Throws<Oblatec.Core.Common.UserMessageException>(() => seed.SeedE2ETestUsers(new JArray(new JObject { { "id", "SHORTPW" } }), "1").GetAwaiter().GetResult());
         }
 
-        [Fact]
-        public void AnEditedPermissionRowReachesTheRoleHolders()
+        /// <summary>
+        /// Adds, as ADMIN, a permission row for a role and the role to the user, and refreshes the user.
+        /// </summary>
+        private IOblatecUserManager GrantThroughRole(string permissionRowID, string role, string permission, string user)
         {
             var users = _factory.Services.GetRequiredService<IOblatecUserManager>();
             using (_factory.ScopeAs("ADMIN"))
             using (var db = _factory.Dam.CreateEFContext())
             {
-                db.PermissionMatrix.Add(new PermissionMatrix { ID = "PMEDIT", UserRoleID = "Editor", PermissionID = "Project.Read" });
-                db.RoleAccessMatrix.Add(new RoleAccessMatrix { Role = "Editor", UserID = "CUSTOMER" });
+                db.PermissionMatrix.Add(new PermissionMatrix { ID = permissionRowID, UserRoleID = role, PermissionID = permission });
+                db.RoleAccessMatrix.Add(new RoleAccessMatrix { Role = role, UserID = user });
                 db.SaveChanges();
             }
-            users.Refresh("CUSTOMER");
+            users.Refresh(user);
+            return users;
+        }
+
+        [Fact]
+        public void AnEditedPermissionRowReachesTheRoleHolders()
+        {
+            var users = GrantThroughRole("PMEDIT", "Editor", "Project.Read", "CUSTOMER");
             Assert.DoesNotContain("Project.Create", users.Find("CUSTOMER").Permissions);
 
             _factory.As("ADMIN", s => s.GetRequiredService<Oblatec.Modules.DataUpload.SaveEntitiesService>().Save(JObject.Parse(@"{ ""entities"": [ { ""eClass"": ""PermissionMatrix"", ""id"": ""PMEDIT"", ""permissionID"": ""Project.Create"" } ] }")));
@@ -90,14 +99,7 @@ namespace Oblatec.Tests
         [Fact]
         public async Task DeletingAPermissionRowTakesItFromTheRoleHolders()
         {
-            var users = _factory.Services.GetRequiredService<IOblatecUserManager>();
-            using (var db = _factory.Dam.CreateEFContext())
-            {
-                db.PermissionMatrix.Add(new PermissionMatrix { ID = "PMTEST", UserRoleID = "Creator", PermissionID = "Project.Create" });
-                db.RoleAccessMatrix.Add(new RoleAccessMatrix { Role = "Creator", UserID = "USER2" });
-                db.SaveChanges();
-            }
-            users.Refresh("USER2");
+            var users = GrantThroughRole("PMTEST", "Creator", "Project.Create", "USER2");
             Assert.Contains("Project.Create", users.Find("USER2").Permissions);
 
             var admin = await _factory.CreateClient().SignedInAs(Admin);

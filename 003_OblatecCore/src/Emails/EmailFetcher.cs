@@ -78,10 +78,11 @@ namespace Oblatec.Core.Emails
             inbox.Close();
             // Moved mails without a reported UID are found in the in-progress folder by their
             // Message-Id.
-            if (mails.Any(m => !m.UniqueId.IsValid && m.MimeMessage.MessageId != null))
+            var withoutUniqueId = mails.Where(m => !m.UniqueId.IsValid && m.MimeMessage.MessageId != null).ToList();
+            if (withoutUniqueId.Any())
             {
                 inprogress.Open(FolderAccess.ReadOnly);
-                foreach (var mail in mails.Where(m => !m.UniqueId.IsValid && m.MimeMessage.MessageId != null))
+                foreach (var mail in withoutUniqueId)
                     mail.UniqueId = inprogress.Search(SearchQuery.HeaderContains("Message-Id", mail.MimeMessage.MessageId)).LastOrDefault();
                 inprogress.Close();
             }

@@ -207,12 +207,12 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                     // ones in the same order as their placeholders.
                     WhereBuilder builder = new WhereBuilder(filt, _parameters, _useIndexedParameters, _sqlBuilder);
 
-                    if (subQuerySqlBuilder.Length == 0) subQuerySqlBuilder.Append(builder._sql);
-                    else subQuerySqlBuilder.Append(" AND " + builder._sql);
-
                     // Every "ent." alias in the generated text is replaced with this group's alias;
                     // field and parameter names that hold the letters stay as they are.
-                    subQuerySqlBuilder = new StringBuilder(Regex.Replace(subQuerySqlBuilder.ToString(), @"\bent\.", "el" + indexOfEClass + "."));
+                    var filterSql = Regex.Replace(builder._sql, @"\bent\.", "el" + indexOfEClass + ".");
+
+                    if (subQuerySqlBuilder.Length == 0) subQuerySqlBuilder.Append(filterSql);
+                    else subQuerySqlBuilder.Append(" AND " + filterSql);
 
                 }
                 indexOfEClass++;

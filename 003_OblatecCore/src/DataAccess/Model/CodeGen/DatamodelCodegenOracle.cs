@@ -8,6 +8,15 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
     public class DatamodelCodegenOracle
     {
         /// <summary>
+        /// The Oracle type with the column's size; MAX types and types that carry their precision,
+        /// such as NUMBER(10,0), take none.
+        /// </summary>
+        private static string TypeWithSize(Datamodel.Column column)
+        {
+            return column.Database.OracleType + (!string.IsNullOrEmpty(column.Database.Size) && column.Database.Size != "MAX" && !column.Database.OracleType.Contains("(") ? "(" + column.Database.Size + ")" : "");
+        }
+
+        /// <summary>
         /// Every statement is followed by a line holding "/", which ends a statement or PL/SQL
         /// block in script runners that read that separator.
         /// </summary>
@@ -19,7 +28,7 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 sb.AppL("CREATE TABLE {0}(", table.FullName);
                 foreach (var column in table.Columns)
                 {
-                    sb.AppL("  {0} {1} {2} {3},", column.Name, column.Database.OracleType + (!string.IsNullOrEmpty(column.Database.Size) && column.Database.Size != "MAX" && !column.Database.OracleType.Contains("(") ? "(" + column.Database.Size + ")" : ""),
+                    sb.AppL("  {0} {1} {2} {3},", column.Name, TypeWithSize(column),
                         column.Database.AllowNull ? "" : "NOT NULL",
                         column.Database.IsPrimaryKey ? "PRIMARY KEY" : "");
                 }
@@ -62,7 +71,7 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 sb.AppL("  AuditOp CHAR(1) NOT NULL,");
                 foreach (var column in table.Columns)
                 {
-                    sb.AppL("  {0} {1} {2},", column.Name, column.Database.OracleType + (!string.IsNullOrEmpty(column.Database.Size) && column.Database.Size != "MAX" && !column.Database.OracleType.Contains("(") ? "(" + column.Database.Size + ")" : ""),
+                    sb.AppL("  {0} {1} {2},", column.Name, TypeWithSize(column),
                           column.Database.AllowNull ? "" : "NOT NULL");
                 }
                 sb.Remove(sb.Length - Environment.NewLine.Length - 1, 1);
