@@ -17,7 +17,7 @@ namespace Oblatec.Database.Upgrader
 		readonly IDatamodelCodegenDatabase _codegen;
 
 		/// <summary>
-		/// Creates a DynamicUpgrade exporter used with the specified adapter, code generator, differences and model
+		/// Creates a DynamicUpgrade used with the specified adapter, code generator, differences and model
 		/// </summary>
 		public DynamicUpgrade(IDatabaseAdapter adapter, IDatamodelCodegenDatabase codegen, DatamodelDifferences differences, Datamodel model)
 		{
@@ -28,7 +28,7 @@ namespace Oblatec.Database.Upgrader
 		}
 
 		/// <summary>
-		/// Execute the export
+		/// Execute the upgrade
 		/// </summary>
 		public void Execute()
 		{
@@ -51,16 +51,15 @@ namespace Oblatec.Database.Upgrader
 			// must generate the triggers for the missing columns before the sequences are
 			// recreated
 			// generate the triggers for the new columns in tables that already existed
-			var columns = _differences.MissingColumns.Select(c => c.Table).Distinct().ToList();
+			var tablesWithNewColumns = _differences.MissingColumns.Select(c => c.Table).Distinct().ToList();
 			// Existing tables that gained columns need their audit triggers regenerated, otherwise
 			// the new columns would not be captured in the audit tables.
-			_adapter.ExecuteMultiStatementSql(_codegen.GenerateAuditTriggers(columns));
+			_adapter.ExecuteMultiStatementSql(_codegen.GenerateAuditTriggers(tablesWithNewColumns));
 
 			// Sequences are upserted both for the newly created tables and for those listed as
 			// missing sequences, so each table ends up with its sequence after the trigger steps.
 			_adapter.ExecuteMultiStatementSql(_codegen.UpsertSequences(missingTables));
-			var tables = _differences.MissingSequences.ToList();
-			_adapter.ExecuteMultiStatementSql(_codegen.UpsertSequences(tables));
+			_adapter.ExecuteMultiStatementSql(_codegen.UpsertSequences(_differences.MissingSequences));
 
 			// Only columns whose primary-key flag is unchanged are altered here; a column whose
 			// key status differs is still reported as changed in the audit events but gets no
