@@ -26,11 +26,11 @@ namespace Oblatec.Infrastructure
         {
             var currentUserAccessor = app.ApplicationServices.GetService<ICurrentUserAccessor>();
             var dam = app.ApplicationServices.GetService<IDataAccessManager>();
-            var db = app.ApplicationServices.GetService<Datamodel>();
+            var model = app.ApplicationServices.GetService<Datamodel>();
             var userManager = app.ApplicationServices.GetService<IOblatecUserManager>();
             var settings = app.ApplicationServices.GetService<OblatecSettings>();
 
-            var emailManager = new EmailManager(dam, userManager, db, settings);
+            var emailManager = new EmailManager(dam, userManager, model, settings);
             var listener = new EmailLocalListener(address, settings, emailManager, currentUserAccessor);
             listener.Start(5000);
             app.Properties[nameof(EmailLocalListener)] = listener;
@@ -41,7 +41,8 @@ namespace Oblatec.Infrastructure
         public static IApplicationBuilder UseOblatecAuthentication(this IApplicationBuilder app)
         {
             // A 401 on a GET under /api/file becomes a redirect to the root with the original path
-            // and query as ReturnUrl, e.g. /api/file/7?v=2 goes to /?ReturnUrl=/api/file/7?v=2.
+            // and query, escaped, as ReturnUrl, e.g. /api/file/7?v=2 goes to
+            // /?ReturnUrl=%2Fapi%2Ffile%2F7%3Fv%3D2.
             // Other status codes get nothing from this handler.
             app.UseStatusCodePages(async context =>
             {
@@ -109,7 +110,7 @@ namespace Oblatec.Infrastructure
 
             using (var scope = app.ApplicationServices.CreateScope())
             {
-                var db = scope.ServiceProvider.GetService<Datamodel>();
+                var model = scope.ServiceProvider.GetService<Datamodel>();
                 var settings = scope.ServiceProvider.GetService<OblatecSettings>();
 
                 // The schema upgrade comes first so the later steps in this scope see the upgraded
@@ -118,7 +119,7 @@ namespace Oblatec.Infrastructure
                     EnvUtils.IsDevelopmentEnvironment ||
                     settings.Database.DBMS == "SQLITE")
                 {
-                    var upgradeCommand = new UpgradeCommand(new Options(settings.DDLConnectionString, settings.Database.DBMS, null, db, false, settings.Instance.URIBase, false));
+                    var upgradeCommand = new UpgradeCommand(new Options(settings.DDLConnectionString, settings.Database.DBMS, null, model, false, settings.Instance.URIBase, false));
                     upgradeCommand.Execute();
                 }
 
@@ -145,11 +146,11 @@ namespace Oblatec.Infrastructure
                 using (IDatabaseAdapter adapter = dam.CreateAdapter())
                 {
                     var databaseModel = adapter.LoadDatabaseTables();
-                    db.UpdateTableColumns(databaseModel.Tables);
-                    db.UpdateViewColumns(databaseModel.Views);
+                    model.UpdateTableColumns(databaseModel.Tables);
+                    model.UpdateViewColumns(databaseModel.Views);
 
                     var repo = scope.ServiceProvider.GetService<SettingsRepository>();
-                    db.DataAccess = repo.GetDataAccess();
+                    model.DataAccess = repo.GetDataAccess();
                     repo.LoadResources();
                 }
             }
