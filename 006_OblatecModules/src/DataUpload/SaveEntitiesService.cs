@@ -439,8 +439,8 @@ namespace Oblatec.Modules.DataUpload
                     var dbVersion = dbEntity.Value<int>("version");
                     if (postedVersion != dbVersion)
                     {
-                        var error_message = $"The database entity version and updated entity version does not match: {dbVersion} != {postedVersion}";
-                        throw new UserMessageException(ErrorCode.OptimisticConcurrencyFailure, error_message, $"This is probably due to updates performed to the entity in the database after retrieval of the posted entity. Get the latest version through /api/query/entity/{entity.Table.Name}/{entity.ID}");
+                        var errorMessage = $"The database entity version and updated entity version does not match: {dbVersion} != {postedVersion}";
+                        throw new UserMessageException(ErrorCode.OptimisticConcurrencyFailure, errorMessage, $"This is probably due to updates performed to the entity in the database after retrieval of the posted entity. Get the latest version through /api/query/entity/{entity.Table.Name}/{entity.ID}");
                     }
                     entity["Version"] = dbVersion;
                 }
@@ -657,13 +657,11 @@ namespace Oblatec.Modules.DataUpload
             foreach (var entity in customIDAliases)
             {
                 var aliasParts = entity.ID.Split('!');
-                var alias = aliasParts[1];
-                var sequenceID = aliasParts[0];
-                // The part before '!' becomes both the entity ID and the alias key. The positional
-                // arguments below map it to the alias slot of SetIDAlias and the part after '!' to
-                // the sequence slot.
-                entity.ID = sequenceID;
-                SetIDAlias(generatedIDs, counts, entity, alias, sequenceID);
+                var sequenceID = aliasParts[1];
+                var alias = aliasParts[0];
+                // The part before '!' becomes both the entity ID and the alias key.
+                entity.ID = alias;
+                SetIDAlias(generatedIDs, counts, entity, sequenceID, alias);
             }
         }
 

@@ -27,10 +27,9 @@ namespace Oblatec.Modules.DataUpload.Pipe
             if ((table as View).Name != "Approval" || json == null || json.GetValue(FIELD_SIGNATURE, StringComparison.OrdinalIgnoreCase) != null)
                 return;
 
-			// Despite its name this holds the requested status.
-			var tableName = json.ValueIC<string>("status");
+			var status = json.ValueIC<string>("status");
             // Only these three final states need a signature; any other status passes.
-            if (tableName != "Completed" && tableName != "Reviewed" && tableName != "Rejected")
+            if (status != "Completed" && status != "Reviewed" && status != "Rejected")
                 return;
 
             throw new UserMessageException(ErrorCode.DataError, "A signature must be provided when saving Approval in state Completed, Reviewed or Rejected: " + json);

@@ -183,13 +183,11 @@ namespace Oblatec.Modules.DataUpload.Pipe
 		/// <summary>
 		/// Matches an attribute regex against the html so its groups can be read
 		/// </summary>
-		/// <param name="dataEntityMatch">Regex that is found as a static member of this class</param>
+		/// <param name="attributeRegex">Regex that is found as a static member of this class</param>
 		/// <param name="html">The string to match</param>
-		private Match MapHtmlAttributes(Regex dataEntityMatch, string html)
+		private Match MapHtmlAttributes(Regex attributeRegex, string html)
 		{
-			var value = dataEntityMatch.Match(html);
-
-			return value;
+			return attributeRegex.Match(html);
 		}
 
 		/// <summary>

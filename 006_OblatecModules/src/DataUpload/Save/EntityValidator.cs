@@ -64,20 +64,20 @@ namespace Oblatec.Modules.DataUpload.Save
                 _cachedTableNotRecognizedColumns.Add(entity.Table.FullName, fieldNames);
             }
 
-            var validateNullFields = new List<string>();
+            var notRecognizedFields = new List<string>();
             foreach(var fieldName in fieldNames)
             {
                 // An unknown field is tolerated when its value is null; only non-null values fail.
                 if (!entity.Table.HasColumn(fieldName) && entity.Value(fieldName) != null)
                 {
-                    validateNullFields.Add(fieldName);
+                    notRecognizedFields.Add(fieldName);
                 }
             }
 
-            if (validateNullFields.Count > 0)
+            if (notRecognizedFields.Count > 0)
             {
                 throw new UserMessageException(ErrorCode.EntityInvalidProperties,
-                    "Field(s) not recognized: " + string.Join(",", validateNullFields) + " in entity: " + entity,
+                    "Field(s) not recognized: " + string.Join(",", notRecognizedFields) + " in entity: " + entity,
                     "");
             }
         }

@@ -142,7 +142,7 @@ namespace Oblatec.Modules.DataUpload.Save
                         value = false;
                         break;
                     case "int":
-                        value = (int)0;
+                        value = 0;
                         break;
                     case "long":
                         value = (long)0;

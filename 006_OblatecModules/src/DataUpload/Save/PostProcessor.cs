@@ -96,8 +96,8 @@ namespace Oblatec.Modules.DataUpload.Save
             if (exist)
             {
                 // Draws exactly one ID from the sequence and replaces the marker with it.
-                var value2 = adapter.CreateIDs(new List<CreatedIDs>() { new CreatedIDs() { Count = 1, SequenceID = sequence } });
-                entity[field] = value2[0].Get(0);
+                var ids = adapter.CreateIDs(new List<CreatedIDs>() { new CreatedIDs() { Count = 1, SequenceID = sequence } });
+                entity[field] = ids[0].Get(0);
             }
             else
             {
