@@ -10,9 +10,9 @@ namespace Oblatec.Modules.Email
         private readonly EmailHandler _handler;
         private readonly string _address;
         private readonly OblatecSettings _settings;
-        public EmailLocalListener(string address, OblatecSettings settings, EmailManager eman, ICurrentUserAccessor cua)
+        public EmailLocalListener(string address, OblatecSettings settings, EmailManager emailManager, ICurrentUserAccessor currentUserAccessor)
         {
-            _handler = new EmailHandler(eman, cua);
+            _handler = new EmailHandler(emailManager, currentUserAccessor);
             _address = address;
             _settings = settings;
         }

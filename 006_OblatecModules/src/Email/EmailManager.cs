@@ -17,14 +17,14 @@ namespace Oblatec.Modules.Email
     {
         readonly IDataAccessManager _dam;
         readonly Core.Common.Interfaces.IOblatecUserManager _users;
-        readonly Core.DataAccess.Model.Datamodel _dm;
+        readonly Core.DataAccess.Model.Datamodel _model;
         readonly OblatecSettings _settings;
 
-        public EmailManager(IDataAccessManager dam, Core.Common.Interfaces.IOblatecUserManager users, Core.DataAccess.Model.Datamodel dm, OblatecSettings settings )
+        public EmailManager(IDataAccessManager dam, Core.Common.Interfaces.IOblatecUserManager users, Core.DataAccess.Model.Datamodel model, OblatecSettings settings )
         {
             _dam = dam;
             _users = users;
-            _dm = dm;
+            _model = model;
             _settings = settings;
         }
 
@@ -186,7 +186,7 @@ namespace Oblatec.Modules.Email
             {
                 using (var context = _dam.CreateEFContext())
                 {
-                    var mthread = new Core.DataAccess.Message { 
+                    var message = new Core.DataAccess.Message { 
                                                         SubjectClass = thread.SubjectClass, 
                                                         SubjectID = thread.SubjectID,
                                                         ID = context.CreateID<Core.DataAccess.Message>(),
@@ -196,12 +196,12 @@ namespace Oblatec.Modules.Email
                                                         Status = "Open"
                     };
                     if (thread.SubjectClass == "Project")
-                        mthread.ProjectID = thread.ProjectID;
-                    var msgEntry = context.Messages.Add(mthread);
+                        message.ProjectID = thread.ProjectID;
+                    var msgEntry = context.Messages.Add(message);
                     context.SaveChanges();
 
                     if (msgEntry == null) return null;
-                    return mthread;
+                    return message;
                 }
             }
         }

@@ -2,7 +2,7 @@ namespace Oblatec.Modules.Events
 {
     public class NotificationEvent
     {
-        public string RecepientID { get; set; }
+        public string RecipientID { get; set; }
         public bool SendEmail { get; set; }
         public string EmailSubject { get; set; }
         public string EmailMessage { get; set; }

@@ -19,14 +19,14 @@ namespace Oblatec.Modules.Events
 
         public async Task Handle(NotificationEvent ev)
         {
-            Core.DataAccess.User recepient = _userManager.Find(ev.RecepientID);
+            Core.DataAccess.User recipient = _userManager.Find(ev.RecipientID);
 
             if (ev.SendEmail) {
-                await _emailSender.SendEmailAsync(recepient.ID, ev.EmailSubject, ev.EmailMessage);
+                await _emailSender.SendEmailAsync(recipient.ID, ev.EmailSubject, ev.EmailMessage);
             }
 
             if (ev.SendSms) {
-                await _smsSender.SendSmsAsync(recepient.ID, ev.SmsMessage);
+                await _smsSender.SendSmsAsync(recipient.ID, ev.SmsMessage);
             }
         }
     }

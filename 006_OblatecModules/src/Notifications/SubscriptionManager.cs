@@ -68,7 +68,7 @@ namespace Oblatec.Modules.Notifications
                 var handler = _handlers[notification.Type];
                 await _bus.SendAsync(new NotificationEvent
                 {
-                    RecepientID = notification.UserID,
+                    RecipientID = notification.UserID,
                     SendEmail = notification.SendEmail,
                     EmailSubject = handler.GetTemplate(TemplateType.InApp),
                     EmailMessage = Fill(handler.GetTemplate(TemplateType.Email), notification),
