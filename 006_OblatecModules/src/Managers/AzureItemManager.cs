@@ -244,7 +244,7 @@ namespace Oblatec.Modules.Managers
             var workItemTrackingHttpClient = connection.GetClient<WorkItemTrackingHttpClient>();
             try
             {
-                var workItem = workItemTrackingHttpClient.GetWorkItemAsync((int)id).Result;
+                var workItem = workItemTrackingHttpClient.GetWorkItemAsync(id).Result;
                 return true;
             }
             catch

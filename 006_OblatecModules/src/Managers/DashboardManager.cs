@@ -106,18 +106,18 @@ namespace Oblatec.Modules.Managers
         public Dashboard Create(JObject newDashboard)
         {
             using var context = _dam.CreateEFContext();
-            var dbd = new Dashboard
+            var dashboard = new Dashboard
             {
                 ID = context.CreateID<Dashboard>(),
                 Status = "Active"
             };
 
-            SetValue(dbd, newDashboard);
+            SetValue(dashboard, newDashboard);
 
-            context.Dashboards.Add(dbd);
+            context.Dashboards.Add(dashboard);
             context.SaveChanges();
             ClearCache();
-            return Get(dbd.ID);
+            return Get(dashboard.ID);
         }
 
         public Dashboard Update(JObject updatedDashboard)

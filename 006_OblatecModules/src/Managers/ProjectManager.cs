@@ -44,13 +44,13 @@ namespace Oblatec.Modules.Managers
 
         public void Delete(string projectId)
         {
-            using (var a = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 // check access
-                CheckWritePermission(projectId, a);
+                CheckWritePermission(projectId, adapter);
 
                 // Write access is enough to delete a project.
-                a.DeleteEntity(projectId, "Project");
+                adapter.DeleteEntity(projectId, "Project");
             }
         }
 
@@ -58,10 +58,10 @@ namespace Oblatec.Modules.Managers
         {
             using (var db = _dam.CreateEFContext())
             {
-                using (var a = _dam.CreateAdapter())
+                using (var adapter = _dam.CreateAdapter())
                 {
                     // check access
-                    CheckWritePermission(projectId, a);
+                    CheckWritePermission(projectId, adapter);
 
                     // Listing who has access requires Write, not just Read.
                     return db.ProjectAccessMatrix
@@ -83,10 +83,10 @@ namespace Oblatec.Modules.Managers
         {
             using (OblatecDBContext db = _dam.CreateEFContext())
             {
-                using (var a = _dam.CreateAdapter())
+                using (var adapter = _dam.CreateAdapter())
                 {
                     // check access
-                    CheckReadPermission(projectId, a);
+                    CheckReadPermission(projectId, adapter);
 
                     // Under any data access setting other than "DP", every active user is listed
                     // without consulting the access rows.
@@ -122,10 +122,10 @@ namespace Oblatec.Modules.Managers
         {
             using (var db = _dam.CreateEFContext())
             {
-                using (var a = _dam.CreateAdapter())
+                using (var adapter = _dam.CreateAdapter())
                 {
                     // check access
-                    CheckWritePermission(projectId, a);
+                    CheckWritePermission(projectId, adapter);
 
                     // && binds tighter than ||, so this reads "no access type, or neither user nor
                     // department given".
@@ -201,12 +201,12 @@ namespace Oblatec.Modules.Managers
 
         public void RemoveAccess(string userOrDeptId, string projectId)
         {
-            using (var a = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 using (var db = _dam.CreateEFContext())
                 {
                     // check access
-                    CheckWritePermission(projectId, a);
+                    CheckWritePermission(projectId, adapter);
 
                     projectId = projectId.Trim().ToUpperInvariant();
                     userOrDeptId = userOrDeptId.Trim().ToUpperInvariant();
@@ -220,7 +220,7 @@ namespace Oblatec.Modules.Managers
                     }
 
                     // Delete the access
-                    a.DeleteAssociatedRecord(access.ID, "ProjectAccessMatrix");
+                    adapter.DeleteAssociatedRecord(access.ID, "ProjectAccessMatrix");
                     // Make sure the removal shows in the cache.
                     _users.Refresh(access.UserID != null ? new[] { access.UserID } : db.Users.Where(u => u.DepartmentID == access.DepartmentID).Select(u => u.ID).ToList());
                 }
@@ -235,51 +235,51 @@ namespace Oblatec.Modules.Managers
                 throw new UserMessageException(ErrorCode.NoProjectWriteAccess, "You are not authorized to check access for other users than the logged in user.");
             }
 
-            using (var a = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 // The project's own AccessType is checked below and is also the result when no
                 // access row matches.
-                var pro = a.FetchEntity(projectId, "Project", false);
+                var project = adapter.FetchEntity(projectId, "Project", false);
 
                 // We will check read-write access for the current user
-                string userDeptPermission = _currentUserAccessor.CurrentUser.DepartmentID;
+                string userDepartmentID = _currentUserAccessor.CurrentUser.DepartmentID;
                 User theUser = _currentUserAccessor.CurrentUser.User;
 
                 // If the userId is other than the current user, we need to fetch that user to get it's id and dept id
                 if (userId != _currentUserAccessor.CurrentUser.ID)
                 {
                     theUser = _users.Find(userId);
-                    userDeptPermission = theUser.DepartmentID;
+                    userDepartmentID = theUser.DepartmentID;
                 }
 
                 // if the access mode is "W", or the user is admin, or the project access type is already write, then access is write
-                if ((_settingsRepository.GetDataAccess() == "W" || theUser.IsAdmin) || pro.AccessType == "Write")
+                if ((_settingsRepository.GetDataAccess() == "W" || theUser.IsAdmin) || project.AccessType == "Write")
                     return "Write";
 
                 // check for write access acces
-                int writeAccess = CountAccessType(a, "Write", projectId, userId, userDeptPermission);
+                int writeAccess = CountAccessType(adapter, "Write", projectId, userId, userDepartmentID);
 
                 if (writeAccess > 0)
                     return "Write";
 
                 // check for read access
-                int readAccess = CountAccessType(a, "Read", projectId, userId, userDeptPermission);
+                int readAccess = CountAccessType(adapter, "Read", projectId, userId, userDepartmentID);
 
                 if (readAccess > 0)
                     return "Read";
 
                 // If not found by neither read or write access. Check to see if the project is public. If so we should return what the access type is (probably "Read").
-                return pro.AccessType;
+                return project.AccessType;
             }
         }
 
         public ProjectSettings GetSetting(string projectID, string settingName)
         {
-            using (var a = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 using (var db = _dam.CreateEFContext())
                 {
-                    CheckReadPermission(projectID, a);
+                    CheckReadPermission(projectID, adapter);
                     ProjectSettings value = GetProjectSettings(projectID, settingName, db);
 
                     // A missing setting is reported as an error rather than returned as null.
@@ -295,11 +295,11 @@ namespace Oblatec.Modules.Managers
 
         public ProjectSettings UpsertSetting(string projectID, string settingName, dynamic content)
         {
-            using (var a = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 using (var db = _dam.CreateEFContext())
                 {
-                    CheckWritePermission(projectID, a);
+                    CheckWritePermission(projectID, adapter);
 
                     ProjectSettings value = GetProjectSettings(projectID, settingName, db);
 

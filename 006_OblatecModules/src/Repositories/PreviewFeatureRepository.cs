@@ -40,7 +40,7 @@ namespace Oblatec.Modules.Repositories
         const string TYPE_PREVIEW_FEATURE = "PreviewFeatureToggle";
 
         private readonly IDataAccessManager _dam;
-        private readonly ICurrentUserAccessor _currrentUserAccessor;
+        private readonly ICurrentUserAccessor _currentUserAccessor;
 
         private readonly List<PreviewFeatureModel> allFeatures = new List<PreviewFeatureModel>();
         /// <summary>
@@ -50,10 +50,10 @@ namespace Oblatec.Modules.Repositories
         /// </summary>
         private Dictionary<string, List<string>> userEnabledFeatureIDs = new Dictionary<string, List<string>>();
 
-        public PreviewFeatureRepository(IDataAccessManager dam, ICurrentUserAccessor currrentUserAccessor)
+        public PreviewFeatureRepository(IDataAccessManager dam, ICurrentUserAccessor currentUserAccessor)
         {
             _dam = dam;
-            _currrentUserAccessor = currrentUserAccessor;
+            _currentUserAccessor = currentUserAccessor;
         }
 
         /// <summary>
@@ -63,13 +63,13 @@ namespace Oblatec.Modules.Repositories
         public void AddFeature(PreviewFeatureModel feature)
         {
             // after removing all existing features with the same ID + value, we can add the new feature
-            using (var c = _dam.CreateEFContext())
+            using (var context = _dam.CreateEFContext())
             {
                 // remove existing instance defaults for this feature
-                c.Options.RemoveRange(c.Options.Where(o => o.Type == TYPE_PREVIEW_FEATURE && o.Name == feature.ID && o.ValueText == feature.Enabled.ToString()));
+                context.Options.RemoveRange(context.Options.Where(o => o.Type == TYPE_PREVIEW_FEATURE && o.Name == feature.ID && o.ValueText == feature.Enabled.ToString()));
                 // remove existing user instances for this feature
-                c.UserPreferences.RemoveRange(c.UserPreferences.Where(o => o.Type == TYPE_PREVIEW_FEATURE && o.Name == feature.ID && o.Content == feature.Enabled.ToString()));
-                c.SaveChanges();
+                context.UserPreferences.RemoveRange(context.UserPreferences.Where(o => o.Type == TYPE_PREVIEW_FEATURE && o.Name == feature.ID && o.Content == feature.Enabled.ToString()));
+                context.SaveChanges();
             }
 
             allFeatures.Add(feature);
@@ -94,7 +94,7 @@ namespace Oblatec.Modules.Repositories
             using (var dbContext = _dam.CreateEFContext())
             {
                 userPreferences = dbContext.UserPreferences
-                    .Where(x => x.Type == TYPE_PREVIEW_FEATURE && x.UserID == _currrentUserAccessor.CurrentUser.ID)
+                    .Where(x => x.Type == TYPE_PREVIEW_FEATURE && x.UserID == _currentUserAccessor.CurrentUser.ID)
                     .Select(x => new PreviewFeatureModel { ID = x.Name, Enabled = bool.Parse(x.Content) })
                     .ToList();
             }
@@ -105,8 +105,7 @@ namespace Oblatec.Modules.Repositories
 
             // Drops preferences for features no longer registered and adds registered ones the
             // user has no value for.
-            var result = SyncCollection(userPreferences);
-            return result;
+            return SyncCollection(userPreferences);
 
         }
         /// <summary>
@@ -124,8 +123,7 @@ namespace Oblatec.Modules.Repositories
                     .ToList();
             }
 
-            var final = SyncCollection(result);
-            return final;
+            return SyncCollection(result);
         }
 
        
@@ -165,7 +163,7 @@ namespace Oblatec.Modules.Repositories
         /// </summary>
         public void UpdateFeatureForUser(PreviewFeatureModel feature)
         {
-            var currentUserID = _currrentUserAccessor.CurrentUser.ID;
+            var currentUserID = _currentUserAccessor.CurrentUser.ID;
             using (var dbContext = _dam.CreateEFContext())
             {
                 var preference = dbContext.UserPreferences.FirstOrDefault(up => up.Name == feature.ID && up.Type == TYPE_PREVIEW_FEATURE && up.UserID == currentUserID);
@@ -195,13 +193,13 @@ namespace Oblatec.Modules.Repositories
         /// </summary>
         public List<string> GetEnabledFeatureIDsForUser()
         {
-            if (!userEnabledFeatureIDs.TryGetValue(_currrentUserAccessor.CurrentUser.ID, out List<string> result))
+            if (!userEnabledFeatureIDs.TryGetValue(_currentUserAccessor.CurrentUser.ID, out List<string> result))
             {
                 result = GetFeaturesForUser()
                     .Where(x => x.Enabled)
                     .Select(x => x.ID)
                     .ToList();
-                userEnabledFeatureIDs[_currrentUserAccessor.CurrentUser.ID] = result;
+                userEnabledFeatureIDs[_currentUserAccessor.CurrentUser.ID] = result;
             }
             return result;
         }
@@ -212,12 +210,12 @@ namespace Oblatec.Modules.Repositories
         private PreviewFeatureModel SyncCollection(PreviewFeatureModel previewFeature)
         {
 
-            var reisteredFeature = allFeatures.Find(x => x.ID == previewFeature.ID);
+            var registeredFeature = allFeatures.Find(x => x.ID == previewFeature.ID);
             
-            if (reisteredFeature != null)
+            if (registeredFeature != null)
             {
-                previewFeature.Name = reisteredFeature.Name;
-                previewFeature.Description = reisteredFeature.Description;
+                previewFeature.Name = registeredFeature.Name;
+                previewFeature.Description = registeredFeature.Description;
                 return previewFeature;
             }
 

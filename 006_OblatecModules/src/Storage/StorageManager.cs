@@ -225,14 +225,14 @@ namespace Oblatec.Modules.Storage
             {
                 // The update entity carries only the tag and the ID, so no other column is written
                 // again.
-                var lUpdate = new DynamicEntity(input.Table, DynamicEntity.EntityState.Modified);
+                var tagUpdate = new DynamicEntity(input.Table, DynamicEntity.EntityState.Modified);
                 // The returned entity is updated as well, so the caller sees the filled tag
                 // without reading it again.
                 input["hierarchyTag"] = input["name"];
                 
-                lUpdate["hierarchyTag"] = input["hierarchyTag"];
-                lUpdate.ID = input.ID;
-                tagUpdates.Add(lUpdate);
+                tagUpdate["hierarchyTag"] = input["hierarchyTag"];
+                tagUpdate.ID = input.ID;
+                tagUpdates.Add(tagUpdate);
             }
 
             // This runs even when nothing needs a tag, in which case the list is empty.

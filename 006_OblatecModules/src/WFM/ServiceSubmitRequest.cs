@@ -37,7 +37,7 @@ namespace Oblatec.Modules.WFM
             JToken body = json;
             var records = new List<object>();
 
-            using (var pdb = _dam.CreateEFContext())
+            using (var db = _dam.CreateEFContext())
             {
                 // Parse request attributes
 
@@ -49,7 +49,7 @@ namespace Oblatec.Modules.WFM
 
                 var request = new Request
                 {
-                    ID          = pdb.CreateID("RequestID"),
+                    ID          = db.CreateID("RequestID"),
                     InboxID     = jsonReq.Value<string>("inboxID"),
                     Description = jsonReq.Value<string>("description"),
                     Status      = "Sent",
@@ -72,7 +72,7 @@ namespace Oblatec.Modules.WFM
                     records.Add(
                        new Note
                        {
-                          ID = pdb.CreateID<Note>(),
+                          ID = db.CreateID<Note>(),
                           SubjectClass = "Request",
                           SubjectID = request.ID,
                           Description = "Request Note",
@@ -85,7 +85,7 @@ namespace Oblatec.Modules.WFM
 
                 var col = new Collection
                 {
-                    ID = pdb.CreateID("CollectionID"),
+                    ID = db.CreateID("CollectionID"),
                     Type   = "RequestPayload",
                     Status = "Completed",
                 };
@@ -134,13 +134,13 @@ namespace Oblatec.Modules.WFM
                         {
                             plates[plateName] = new Plate
                             {
-                                ID     = pdb.CreateID("PlateID"),
+                                ID     = db.CreateID("PlateID"),
                                 Name   = plateName,
                                 NRows  = 8,
                                 NCols  = 12,
                                 Format = "Plate",
                             };
-                            pdb.Plates.Add(plates[plateName]);
+                            db.Plates.Add(plates[plateName]);
                         }
 
                         plate    = plates[plateName];
@@ -151,7 +151,7 @@ namespace Oblatec.Modules.WFM
                     }
                     else
                     {
-                        entityID = pdb.CreateID("SampleID");
+                        entityID = db.CreateID("SampleID");
                     }
 
                     var sample = new Sample
@@ -192,10 +192,10 @@ namespace Oblatec.Modules.WFM
 
                 // Save all the changes to the database
 
-                pdb.AddRows(records);
-                // Everything is saved in one call: plates added to pdb.Plates and the rows queued
+                db.AddRows(records);
+                // Everything is saved in one call: plates added to db.Plates and the rows queued
                 // through AddRows.
-                pdb.SaveChanges();
+                db.SaveChanges();
             }
             return changes;
         }
