@@ -232,7 +232,7 @@ GROUP: Core
     Read: All
 ");
 
-        var Lines = new List<string>();
+        var lines = new List<string>();
         foreach (var t in model.Tables.Where(x => x.IsInEntityIndex))
         {
             // Each table contributes one SELECT, and the URI is the instance URI base, a colon and
@@ -253,28 +253,28 @@ GROUP: Core
             // This builds the Searchables expression, for example "COALESCE(CAST(Name AS
             // NVARCHAR), '') + COALESCE(CAST(Barcode AS NVARCHAR), '')" when those two columns are
             // marked searchable.
-            var sc = new List<string>();
-            foreach (var sc1 in t.Columns.Where(c => c.Searchable))
+            var searchables = new List<string>();
+            foreach (var column in t.Columns.Where(c => c.Searchable))
             {
                 // Each searchable column is cast to NVARCHAR so that columns of different types
                 // can be joined with +. A NULL column adds an empty text, so the others are still
                 // found.
-                sc.Add("COALESCE(CAST(" + sc1.Name + " AS NVARCHAR), '')");
+                searchables.Add("COALESCE(CAST(" + column.Name + " AS NVARCHAR), '')");
             }
 
             // A table with no searchable columns still needs a Searchables column to keep the
             // UNION branches aligned, so a typed NULL is used instead.
-            if (sc.Count == 0) sc.Add("CAST(NULL AS NVARCHAR)");
-            l.Append(string.Join(" + ", sc) + " AS Searchables,");
+            if (searchables.Count == 0) searchables.Add("CAST(NULL AS NVARCHAR)");
+            l.Append(string.Join(" + ", searchables) + " AS Searchables,");
 
             l.Append("UserID FROM " + t.FullName);
-            Lines.Add(l.ToString());
+            lines.Add(l.ToString());
         }
 
         // The branches are joined with UNION, so every branch must list the same columns in the
         // same order, which is why missing columns fall back to NULL rather than being left out.
         // UNION also removes duplicate rows across tables.
-        s.AppendLine(string.Join(" UNION ", Lines));
+        s.AppendLine(string.Join(" UNION ", lines));
 
         return s.ToString();
     }

@@ -83,7 +83,7 @@ namespace Oblatec.Core.DataAccess.Queries
                 var collection = qItem["collection"]?.Value<string>();
                 var entity = qItem["entity"]?.Value<string>();
                 var expand = qItem.GetValue("expand", StringComparison.OrdinalIgnoreCase)?.Values<string>();
-                var ress = new List<DynamicEntity>();
+                var rows = new List<DynamicEntity>();
 
                 if (!String.IsNullOrWhiteSpace(entity))
                 {
@@ -94,7 +94,7 @@ namespace Oblatec.Core.DataAccess.Queries
                         // on to sub-queries or expand.
                         var res = QueryEntity(eClass, qItem, scope);
                         if (res != null)
-                            ress.Add(res);
+                            rows.Add(res);
 
                         result[entity] = res;
                     }
@@ -110,18 +110,18 @@ namespace Oblatec.Core.DataAccess.Queries
                     DynamicEntity res = QueryEntity(eClass, qItem, scope);
                     if (res == null)
                         throw new UserMessageException("Error populating alias " + alias + ": no entity found");
-                    ress.Add(res);
+                    rows.Add(res);
 
-                    result[alias] = ress[0];
+                    result[alias] = rows[0];
                 }
                 else if (!String.IsNullOrWhiteSpace(collection))
                 {
                     try
                     {
                         if (String.IsNullOrWhiteSpace(eClass))
-                            ress.AddRange(QueryView(view, qItem, scope));
+                            rows.AddRange(QueryView(view, qItem, scope));
                         else
-                            ress.AddRange(QueryEntities(eClass, qItem, scope));
+                            rows.AddRange(QueryEntities(eClass, qItem, scope));
                     }
                     catch (Exception ex)
                     {
@@ -130,7 +130,7 @@ namespace Oblatec.Core.DataAccess.Queries
 
                     // The same list instance is stored in the result and is later filled by
                     // expand, so the result sees the attached data.
-                    result[collection] = ress;
+                    result[collection] = rows;
                 }
                 else
                 {
@@ -139,9 +139,7 @@ namespace Oblatec.Core.DataAccess.Queries
 
                 if (qItem["queries"] != null)
                 {
-                    var rcs = ress;
-
-                    foreach (var res in rcs)
+                    foreach (var res in rows)
                     {
                         // Uses eClass even for view collections, so sub-queries require eClass to
                         // name a PrimaryEntity or ResultEntity table.
@@ -160,7 +158,7 @@ namespace Oblatec.Core.DataAccess.Queries
 
                 // Expand runs after the sub-queries, so sub-queries cannot reference fields that
                 // expand attaches.
-                AddExpand(qItem, eClass, ress, expand, scope);
+                AddExpand(qItem, eClass, rows, expand, scope);
 
                 var message = $"Query took: {sw.ElapsedMilliseconds}ms: \n" + eClass;
                 _logger?.LogDebug(message);
@@ -434,7 +432,7 @@ namespace Oblatec.Core.DataAccess.Queries
 
             foreach (var r in rows)
             {
-                var ts = (((JToken)r[((string)operation.Field).LC()]));
+                var ts = (JToken)r[operation.Field.LC()];
                 var colTitles = ts["colTitles"];
                 var colPositions = new Dictionary<string, int>();
                 
@@ -465,7 +463,7 @@ namespace Oblatec.Core.DataAccess.Queries
 
                 result["timeSeries"] = ja;
 
-                r[((string)operation.Field).LC()] = result;
+                r[operation.Field.LC()] = result;
             }
         }
     

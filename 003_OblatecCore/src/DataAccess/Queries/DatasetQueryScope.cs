@@ -71,7 +71,7 @@ namespace Oblatec.Core.DataAccess.Queries
             if (entityList.Count == 0)
                 return results;
 
-            foreach (var le in entityList)
+            foreach (var entity in entityList)
             {
                 KeyValuePair<string, object> field;
 
@@ -79,7 +79,7 @@ namespace Oblatec.Core.DataAccess.Queries
                 {
                     // Single also throws when two keys differ only by case, which is reported the
                     // same way as a missing field.
-                    field = le.Single(x => x.Key.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase));
+                    field = entity.Single(x => x.Key.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase));
                 }
                 catch (Exception ex)
                 {
@@ -116,12 +116,12 @@ namespace Oblatec.Core.DataAccess.Queries
 
         public DynamicEntity LookupEntity(string fieldValue)
         {
-            var m = reFieldLookup.Match(fieldValue);
+            var match = reFieldLookup.Match(fieldValue);
 
-            if (!m.Success)
+            if (!match.Success)
                 throw new UserMessageException("Invalid lookup: " + fieldValue);
 
-            var alias = m.Groups[1].Value;
+            var alias = match.Groups[1].Value;
 
             return (DynamicEntity)Lookup(alias);
         }
@@ -132,13 +132,13 @@ namespace Oblatec.Core.DataAccess.Queries
             if (String.IsNullOrEmpty(fieldValue) || fieldValue[0] != '$')
                 return fieldValue;
 
-            var le = LookupEntity(fieldValue);
+            var entity = LookupEntity(fieldValue);
 
-            var m = reFieldLookup.Match(fieldValue);
+            var match = reFieldLookup.Match(fieldValue);
 
-            var fieldName = m.Groups[2].Value;
+            var fieldName = match.Groups[2].Value;
 
-            var fieldValueEx = le.Single(x => x.Key.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase));
+            var fieldValueEx = entity.Single(x => x.Key.Equals(fieldName, StringComparison.InvariantCultureIgnoreCase));
 
 
             // A value that is not a string yields null.

@@ -221,15 +221,15 @@ namespace Oblatec.Core.DataAccess.Queries
         }
         public class Join
         {
-            public Join(string tableOrViewName, string alias, string constraint, bool left = false, List<object> contraintParameters = null)
+            public Join(string tableOrViewName, string alias, string constraint, bool left = false, List<object> constraintParameters = null)
             {
                 TableOrViewName = tableOrViewName;
                 Alias = alias;
                 Constraint = constraint;
                 Left = left;
-                if (contraintParameters != null)
+                if (constraintParameters != null)
                 {
-                    ConstraintParameters = contraintParameters;
+                    ConstraintParameters = constraintParameters;
                 }
             }
 
@@ -560,7 +560,7 @@ namespace Oblatec.Core.DataAccess.Queries
             //        "op": "eq",
             //        "field": "OwnerGUID",
             var filterFinal = new Filter(field, op);
-            SubQuery sqf = new SubQuery();
+            SubQuery subQuery = new SubQuery();
 
             var subQueryFilters = new List<Filter[]>();
             // Get subQuery parts
@@ -578,7 +578,7 @@ namespace Oblatec.Core.DataAccess.Queries
                     {
                         throw new UserMessageException(ErrorCode.INPUT_INVALID, "The Filter supplied doesn't make sense please verify the content", "SubQuery failed validation via Master Lookup associated record doesn't contain the master's FK");
                     }
-                    sqf.EClass = eClass;
+                    subQuery.EClass = eClass;
                 }
                 else if (prop.Value is JArray)
                 {
@@ -595,9 +595,9 @@ namespace Oblatec.Core.DataAccess.Queries
                 }
             }
 
-            sqf.Filters = subQueryFilters.AsEnumerable();
+            subQuery.Filters = subQueryFilters.AsEnumerable();
 
-            filterFinal.SubQuery = sqf;
+            filterFinal.SubQuery = subQuery;
             return filterFinal;
         }
 

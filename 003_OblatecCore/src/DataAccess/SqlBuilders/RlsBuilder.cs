@@ -36,8 +36,8 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
         void Generate()
         {
             var rls = GenerateACLAndConditions(_view);
-            _acl.AddRange(rls.writeAccess);
-            _conditions.AddRange(rls.rlsConditions);
+            _acl.AddRange(rls.acl);
+            _conditions.AddRange(rls.conditions);
             AddCustomRules();
         }
 
@@ -56,7 +56,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             return _refJoin;
         }
 
-        (List<string> writeAccess, List<string> rlsConditions) GenerateACLAndConditions(Datamodel.View view)
+        (List<string> acl, List<string> conditions) GenerateACLAndConditions(Datamodel.View view)
         {
 
             var table = view as Datamodel.Table;
@@ -196,12 +196,12 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 {
                     var parentTable = _model.FindTable(parent.Database.ForeignKeyTo);
                     var rls = GenerateACLAndConditions(parentTable);
-                    _acl.AddRange(rls.writeAccess);
+                    _acl.AddRange(rls.acl);
                     // Parent conditions are written against the entity alias; renaming "ent." to
                     // "ref." points them at the joined parent row. The replace is textual, so
                     // every occurrence of "ent." in a condition is rewritten, including inside
                     // subqueries.
-                    _conditions.AddRange(rls.rlsConditions.Select(j => j.Replace("ent.", "ref.")).ToList());
+                    _conditions.AddRange(rls.conditions.Select(j => j.Replace("ent.", "ref.")).ToList());
                     _refJoin = "LEFT JOIN " + parentTable.FullName + " ref ON ref.ID = ent." + parent.Name;
                 }
                 else
@@ -248,10 +248,10 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             else if (_view.FullName == "WFM_Step")
             {
                 var parent = GenerateACLAndConditions(_model.FindTable("Experiment"));
-                _acl.AddRange(parent.writeAccess);
+                _acl.AddRange(parent.acl);
                 // Workflow steps add the experiment's rules on top of their own, evaluated against
                 // the experiment row joined through ExperimentID.
-                _conditions.AddRange(parent.rlsConditions.Select(j => j.Replace("ent.", "ref.")).ToList());
+                _conditions.AddRange(parent.conditions.Select(j => j.Replace("ent.", "ref.")).ToList());
                 _refJoin = "LEFT JOIN WFM_Experiment ref ON ref.ID = ent.ExperimentID";
             }
             else if (_view.FullName == "Core_File")
@@ -263,11 +263,11 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             else if (table != null && table.TableCategory == "ResultEntity")
             {
                 var parent = GenerateACLAndConditions(_model.FindTable("ResultSet"));
-                _acl.AddRange(parent.writeAccess);
+                _acl.AddRange(parent.acl);
                 _conditions.Clear();
                 // Result entities use only the result set's conditions, joined through
                 // ResultSetID; an inner join drops rows without a result set.
-                _conditions.AddRange(parent.rlsConditions.Select(j => j.Replace("ent.", "ref.")));
+                _conditions.AddRange(parent.conditions.Select(j => j.Replace("ent.", "ref.")));
                 _refJoin = "JOIN Assay_ResultSet ref ON ref.ID = ent.ResultSetID";
 
             }

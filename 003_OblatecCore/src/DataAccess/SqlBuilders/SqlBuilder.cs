@@ -153,9 +153,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
         private string GenerateWhereClause()
         {
-            var whereClause = new WhereBuilder(_query.FilterExpression, _parameters, _useIndexedParameters, this);
-            var sql = whereClause.GetSql();
-            return sql;
+            return new WhereBuilder(_query.FilterExpression, _parameters, _useIndexedParameters, this).GetSql();
         }
 
         private string GenerateOrderBy()

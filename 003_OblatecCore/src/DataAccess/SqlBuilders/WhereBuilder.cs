@@ -86,7 +86,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                             AddWhereContains(filter, sql);
                             break;
                         case "doesnotcontain":
-                            AddWhereWhereDoesNotContain(filter, sql);
+                            AddWhereDoesNotContain(filter, sql);
                             break;
                         case "endswith":
                             AddWhereEndsWith(filter, sql);
@@ -284,7 +284,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             AddParameter(filter.Field, "%" + filter.Value + "%", sql);
         }
 
-        void AddWhereWhereDoesNotContain(Filter filter, StringBuilder sql)
+        void AddWhereDoesNotContain(Filter filter, StringBuilder sql)
         {
             sql.Append(GetField(filter.Field) + " NOT LIKE ");
             AddParameter(filter.Field, "%" + filter.Value + "%", sql);
