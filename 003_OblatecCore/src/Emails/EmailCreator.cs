@@ -15,11 +15,11 @@ namespace Oblatec.Core.Emails
 	/// </summary>
 	public static class EmailCreator
 	{
-		public static EmailObject CreateFromMultipartForm(IFormCollection forms)
+		public static EmailObject CreateFromMultipartForm(IFormCollection form)
 		{
-			if (forms is null) return null;
-			if (!forms.ContainsKey("mailData")) throw new UserMessageException(ErrorCode.INPUT_MISSING, "Missing mailData");
-			string mailData = (string)forms["mailData"];
+			if (form is null) return null;
+			if (!form.ContainsKey("mailData")) throw new UserMessageException(ErrorCode.INPUT_MISSING, "Missing mailData");
+			string mailData = (string)form["mailData"];
             var mailDataJson = JObject.Parse(mailData);
 			// The "auth" field must equal the shared token string exactly; any other value, or no
 			// field, is rejected as not authorized.
@@ -27,7 +27,7 @@ namespace Oblatec.Core.Emails
 			// from, subject and body are all required; a missing one throws before any file is
 			// read.
 			if (!(mailDataJson.ContainsKey("from") && mailDataJson.ContainsKey("subject")) || !mailDataJson.ContainsKey("body")) throw new UserMessageException(ErrorCode.INPUT_MISSING, "JSON object does not contain the proper fields");
-			IFormFileCollection formFiles = forms.Files;
+			IFormFileCollection formFiles = form.Files;
 			var attachments = new List<Tuple<string, byte[]>>();
 			var inlines = new List<Tuple<string, byte[]>>();
 			// Files are sorted by form field name only: "attachment" and "inline" are kept, any

@@ -47,11 +47,11 @@ namespace Oblatec.Core.DataAccess.Adapters
       /// </summary>
       List<IDbCommand> _commands = new List<IDbCommand>();
 
-      protected DatabaseAdapterBase(IDbConnection connection, Datamodel model, SqlBuilder sqlBuiler)
+      protected DatabaseAdapterBase(IDbConnection connection, Datamodel model, SqlBuilder sqlBuilder)
       {
          _connection = connection;
          _model = model;
-         _sqlBuilder = sqlBuiler;
+         _sqlBuilder = sqlBuilder;
          // The connection is opened as soon as the adapter is constructed, and the adapter owns it
          // until Dispose.
          _connection.Open();

@@ -81,7 +81,7 @@ namespace Oblatec.Core.DataAccess.Adapters
             var sText = "SELECT ID, CONVERT(NVARCHAR(MAX), [Content]) AS [Content], SubjectClass, SubjectID FROM [dbo].[FreeTextSearch] WHERE FREETEXT( [Content], @searchTerm );";
             parameters.Add("@searchTerm");
             parameters.Add(searchTerm);
-            using (var reader = ExecuteReader(sText.ToString(), parameters.ToArray()))
+            using (var reader = ExecuteReader(sText, parameters.ToArray()))
             {
                 while (reader.Read())
                 {
@@ -307,19 +307,19 @@ ORDER BY c.table_name, c.ordinal_position"))
             var fullName = reader.GetString(0);
             // View names that do not match the pattern are skipped; group 1 is the group and group
             // 2 the view name.
-            var pattern = OBLATEC_VIEW_NAME_PATTERN.Match(fullName);
-            if (!pattern.Success) return;
-            var group = pattern.Groups[1].Value;
-            var viewName = pattern.Groups[2].Value;
+            var match = OBLATEC_VIEW_NAME_PATTERN.Match(fullName);
+            if (!match.Success) return;
+            var group = match.Groups[1].Value;
+            var viewName = match.Groups[2].Value;
 
             if (!model.Views.Any(t => t.Name == viewName && t.Group == group))
             {
                 model.Views.Add(new Datamodel.View() { Name = viewName, Group = group });
             }
 
-            var table = model.Views.Single(t => t.Name == viewName && t.Group == group);
+            var view = model.Views.Single(t => t.Name == viewName && t.Group == group);
 
-            table.Columns.Add(GetColumn(reader));
+            view.Columns.Add(GetColumn(reader));
         }
 
         private Datamodel.Column GetColumn(IDataReader reader)

@@ -187,9 +187,9 @@ namespace Oblatec.Core.DataAccess.Adapters
                 var hour = Convert.ToInt32(match.Groups[4].Value);
                 var minute = Convert.ToInt32(match.Groups[5].Value);
                 var second = Convert.ToInt32(match.Groups[6].Value);
-                var milisecond = Convert.ToInt32(match.Groups[7].Value);
+                var millisecond = Convert.ToInt32(match.Groups[7].Value);
                 // Out-of-range parts such as month 13 throw from the DateTime constructor.
-                return new DateTime(year, month, day, hour, minute, second, milisecond);
+                return new DateTime(year, month, day, hour, minute, second, millisecond);
             }
             pattern = "(\\d{4})-(\\d{2})-(\\d{2}) (\\d{2}):(\\d{2}):(\\d{2})";
             match = Regex.Match(date, pattern);

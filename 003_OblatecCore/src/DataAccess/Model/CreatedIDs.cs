@@ -15,13 +15,12 @@ namespace Oblatec.Core.DataAccess.Model
         /// </summary>
         public string Get(int index)
         {
-            int num = FirstValue + index;
-            string numStr = num.ToString();
-            while (numStr.Length < MinDigits)
+            string digits = (FirstValue + index).ToString();
+            while (digits.Length < MinDigits)
             {
-                numStr = '0' + numStr;
+                digits = '0' + digits;
             }
-            return Prefix + numStr;
+            return Prefix + digits;
         }
     }
 }

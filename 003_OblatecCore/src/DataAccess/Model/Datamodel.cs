@@ -265,9 +265,9 @@ namespace Oblatec.Core.DataAccess.Model
                 set
                 {
                     _size = value;
-                    if (int.TryParse(_size, out var oSize))
+                    if (int.TryParse(_size, out var size))
                     {
-                        _column.Validation.Max = oSize;
+                        _column.Validation.Max = size;
                     }
                 }
             }
@@ -286,17 +286,17 @@ namespace Oblatec.Core.DataAccess.Model
                     var iOfOpenBrace = _type.IndexOf('(');
                     if (iOfOpenBrace > 1)
                     {
-                        var dType = _type.Substring(0, iOfOpenBrace);
+                        var baseType = _type.Substring(0, iOfOpenBrace);
                         // The regex captures everything inside the outer parentheses, so
                         // "DECIMAL(18,4)" sets Size "18,4", which does not parse as an int and
                         // leaves Max untouched.
-                        var m = reSize.Match(_type);
+                        var match = reSize.Match(_type);
 
-                        if (m.Success)
+                        if (match.Success)
                         {
-                            Size = m.Groups[1].Value;
+                            Size = match.Groups[1].Value;
                         }
-                        _type = dType;
+                        _type = baseType;
                     }
                     // Runs on every Type assignment and recomputes all engine types from scratch.
                     SetTypes();

@@ -300,9 +300,9 @@ namespace Oblatec.Core.DataAccess.Model
                                 masterIdColumn = parts[2];
                             }
 
-                            var dotId = new Datamodel.Column(table, masterIdColumn, "VARCHAR(30)", false, false, false, parts[1], false);
-                            dotId.Database.IsMasterID = true;
-                            table.Columns.Add(dotId);
+                            var masterColumn = new Datamodel.Column(table, masterIdColumn, "VARCHAR(30)", false, false, false, parts[1], false);
+                            masterColumn.Database.IsMasterID = true;
+                            table.Columns.Add(masterColumn);
                         }
 
                         table.TableCategory = "Associated";

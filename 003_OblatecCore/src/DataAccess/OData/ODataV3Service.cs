@@ -45,8 +45,7 @@ namespace Oblatec.Core.DataAccess.OData
             xml.Append(@"</workspace>");
             xml.Append(@"</service>");
 
-            var result = xml.ToString();
-            return result;
+            return xml.ToString();
         }
 
         /// <summary>

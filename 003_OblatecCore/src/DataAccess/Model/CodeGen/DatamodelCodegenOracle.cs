@@ -89,8 +89,7 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 sb.AppL("/\n");
             }
 
-            string s = sb.ToString();
-            return s;
+            return sb.ToString();
         }
 
         /// <summary>
