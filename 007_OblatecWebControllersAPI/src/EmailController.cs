@@ -15,13 +15,13 @@ namespace Oblatec.Web.Controllers.API
     [Route("api/email")]
     public class EmailController : ApiController
     {
-        private readonly EmailManager _eman;
-        private readonly ICurrentUserAccessor _cua;
+        private readonly EmailManager _emailManager;
+        private readonly ICurrentUserAccessor _currentUserAccessor;
 
-        public EmailController(EmailManager eman, ICurrentUserAccessor cua)
+        public EmailController(EmailManager emailManager, ICurrentUserAccessor currentUserAccessor)
         {
-            _eman = eman;
-            _cua = cua;
+            _emailManager = emailManager;
+            _currentUserAccessor = currentUserAccessor;
         }
 
         [HttpPost]
@@ -32,9 +32,9 @@ namespace Oblatec.Web.Controllers.API
             if (!Request.HasFormContentType)
                 throw new UserMessageException(ErrorCode.BadRequest, "Wrong content type");
 
-            var forms = await Request.ReadFormAsync();
-            var email = EmailCreator.CreateFromMultipartForm(forms);
-            var handler = new EmailHandler(_eman, _cua);
+            var form = await Request.ReadFormAsync();
+            var email = EmailCreator.CreateFromMultipartForm(form);
+            var handler = new EmailHandler(_emailManager, _currentUserAccessor);
             handler.HandleEmail(email);
             // Ok is sent only after HandleEmail returns; any exception from it escapes this
             // action.

@@ -17,7 +17,7 @@ namespace Oblatec.Web.Controllers.API
 			if (json["html"] == null)
 				throw new UserMessageException(ErrorCode.MissingHtml, "HTML missing.", "Request with JSON { html: '<html>...</html>' }.");
 
-			dynamic html = json.Value<string>("html");
+			string html = json.Value<string>("html");
 			bool landscape = false;
 			string watermark = "";
 			dynamic options = json["options"];
