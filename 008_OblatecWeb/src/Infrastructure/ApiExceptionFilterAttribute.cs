@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.ApplicationInsights;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Data.Sqlite;
@@ -42,17 +43,17 @@ namespace Oblatec.Web.Infrastructure
                 {
                     case ErrorCode.SecurityError:
                         {
-                            jsonResult.StatusCode = 403;
+                            jsonResult.StatusCode = StatusCodes.Status403Forbidden;
                             break;
                         }
                     case ErrorCode.NotFoundError:
                         {
-                            jsonResult.StatusCode = 404;
+                            jsonResult.StatusCode = StatusCodes.Status404NotFound;
                             break;
                         }
                     default:
                         {
-                            jsonResult.StatusCode = 400;
+                            jsonResult.StatusCode = StatusCodes.Status400BadRequest;
                             break;
                         }
                 }
@@ -69,7 +70,7 @@ namespace Oblatec.Web.Infrastructure
                 {
                     GetException(ErrorCode.Unknown, context.Exception.Message,"", context.Exception)
                 });
-                jsonResult.StatusCode = 500;
+                jsonResult.StatusCode = StatusCodes.Status500InternalServerError;
             }
 
             var properties = new Dictionary<string, string>();
@@ -92,7 +93,7 @@ namespace Oblatec.Web.Infrastructure
         private JsonResult GetDatabaseErrorResult(Exception exception)
         {
             var message = exception.InnerException.Message;
-            var statucCode = 500;
+            var statusCode = StatusCodes.Status500InternalServerError;
             var errorHint = string.Empty;
             if (exception.InnerException is SqlException)
             {
@@ -101,7 +102,7 @@ namespace Oblatec.Web.Infrastructure
                 // other database errors stay at 500.
                 if (sqlError.Number == 2601 || sqlError.Number == 2627)
                 {
-                    statucCode = 400;
+                    statusCode = StatusCodes.Status400BadRequest;
                 }
                 errorHint = $"ErrorCode: {sqlError.Number} (https://technet.microsoft.com/en-us/library/cc645603(v=sql.105).aspx)";
             }
@@ -109,16 +110,16 @@ namespace Oblatec.Web.Infrastructure
             {
                 var sqlError = exception.InnerException as SqliteException;
                 // SQLite code 19 is a constraint violation, reported as a client error.
-                if (sqlError.SqliteErrorCode == 19)
+                if (sqlError.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
                 {
-                    statucCode = 400;
+                    statusCode = StatusCodes.Status400BadRequest;
                 }
                 errorHint = $"ErrorCode: {sqlError.SqliteErrorCode} (https://www.sqlite.org/c3ref/c_abort.html)";
             }
 
             var jsonResult = new JsonResult(new List<object>() {GetException(ErrorCode.DatabaseError, message, errorHint, exception)});
 
-            jsonResult.StatusCode = statucCode;
+            jsonResult.StatusCode = statusCode;
 
             return jsonResult;
         }
@@ -128,14 +129,12 @@ namespace Oblatec.Web.Infrastructure
         /// </summary>
         private object GetException(ErrorCode code, string message, string hint, Exception exception)
         {
-            var throwable = new
+            return new
             {
                 code,
                 message,
                 hint
             };
-
-            return throwable;
         }
 
         public class ExceptionSummary
