@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Oblatec.Core.Utils;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.Settings;
@@ -50,7 +51,7 @@ namespace Oblatec.Infrastructure
                 var response = context.HttpContext.Response;
                 var path = request.Path.Value ?? "";
 
-                if (response.StatusCode == 401 && request.Method == "GET" &&
+                if (response.StatusCode == StatusCodes.Status401Unauthorized && request.Method == "GET" &&
                     path.StartsWith("/api/file", System.StringComparison.InvariantCultureIgnoreCase))
                 {
                     response.Redirect("/?ReturnUrl=" + System.Uri.EscapeDataString(path + request.QueryString));
