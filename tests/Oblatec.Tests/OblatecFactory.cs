@@ -24,9 +24,9 @@ namespace Oblatec.Tests
         static OblatecFactory()
         {
             var folder = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "008_OblatecWeb")))
+            while (!Directory.Exists(Path.Combine(folder.FullName, "Oblatec.Web")))
                 folder = folder.Parent;
-            var start = Path.Combine(folder.FullName, "008_OblatecWeb");
+            var start = Path.Combine(folder.FullName, "Oblatec.Web");
             Environment.SetEnvironmentVariable("ASPNETCORE_TEST_CONTENTROOT_OBLATEC_WEB", start);
             Directory.SetCurrentDirectory(start);
         }
